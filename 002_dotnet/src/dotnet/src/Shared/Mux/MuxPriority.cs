@@ -1,0 +1,7 @@
+namespace PriviRen.RC.Mux;
+
+internal enum MuxPriority
+{
+    Strict = 0,
+    Weighted = 1,
+}

@@ -1,0 +1,8 @@
+namespace PriviRen.RC.Shared;
+
+public enum BrokerPinMatch
+{
+    None,
+    Current,
+    Spare,
+}
