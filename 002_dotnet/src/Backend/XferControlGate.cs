@@ -80,7 +80,7 @@ internal sealed class XferControlGate
                 return XferControlAction.Act;
 
             // Only a cancel is worth remembering for a job that is not underway.
-            if (cmd.Verb != XferCommandType.Cancel)
+            if (cmd.Verb != XferVerb.Cancel)
                 return XferControlAction.Ignore;
 
             if (_cancelledEarly.Contains(cmd.JobId))

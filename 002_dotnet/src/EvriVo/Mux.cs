@@ -349,7 +349,7 @@ internal sealed class MuxConnection : IDisposable
             }
         }
 
-        public override void Write(ReadOnlySpan<byte> buffer) => Write(buffer.ToArray(), 0, buffer.Length);
+        public void Write(ReadOnlySpan<byte> buffer) => Write(buffer.ToArray(), 0, buffer.Length);
 
         public override void Flush()
         {
@@ -368,7 +368,7 @@ internal sealed class MuxConnection : IDisposable
 
         /// <summary>Reads the peer's chunks of this id in DATA-frame order (arbitrary read sizes);
         /// returns 0 at the peer's CLOSE or when the mux connection was closed with no fault.</summary>
-        public override async ValueTask<int> ReadAsync(
+        public async ValueTask<int> ReadAsync(
             Memory<byte> buffer, CancellationToken ct = default)
         {
             if (buffer.Length == 0) return 0;

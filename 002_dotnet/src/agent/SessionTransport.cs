@@ -39,7 +39,7 @@ namespace PriviRen.RC.Transport
             {
                 DirectChannels.FileRoute fileRoute = route.Lane == LanePolicy.AbortOnFailure
                     ? DirectChannels.FileEnvelopeRoute()
-                    : DirectChannels.FileRoute.Bridge;
+                    : DirectChannels.FileRoute.Free;
                 // The file lane changed under a transfer in flight: continuing on another
                 // transport would corrupt the file.
                 if (fileRoute == DirectChannels.FileRoute.TransportGone)
@@ -57,7 +57,7 @@ namespace PriviRen.RC.Transport
             try
             {
                 if (_bridge.TrySend(type, body, bodyLen)) { Health.Report("transport", "bridge", bodyLen); return true; }
-                if (route.Bridge == BridgePolicy.MustSucceed)
+                if (route.Bridge == BridgePolicy.Propagate)
                     throw new IOException("no operator session to carry " + route.Name + " (type " + type + ")");
                 return false;
             }

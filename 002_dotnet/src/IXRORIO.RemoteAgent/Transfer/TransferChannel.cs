@@ -199,7 +199,7 @@ internal sealed class TransferChannel : IDisposable {
         public override int Read(byte[] buffer, int offset, int count)
             => _ch.ReadInto(buffer, offset, count);
 
-        public override ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken ct = default)
+        public ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken ct = default)
             => new(Task.Run(() => {
                 var tmp = new byte[buffer.Length];
                 int n = _ch.ReadInto(tmp, 0, tmp.Length, ct);
@@ -233,8 +233,8 @@ internal sealed class TransferChannel : IDisposable {
 
         public override void Write(byte[] buffer, int offset, int count)
             => _ch.WriteIntoBuf(buffer.AsSpan(offset, count));
-        public override void Write(ReadOnlySpan<byte> buffer) => _ch.WriteIntoBuf(buffer);
-        public override ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken ct = default) {
+        public void Write(ReadOnlySpan<byte> buffer) => _ch.WriteIntoBuf(buffer);
+        public ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken ct = default) {
             _ch.WriteIntoBuf(buffer.Span);
             return ValueTask.CompletedTask;
         }

@@ -116,3 +116,36 @@ internal static class CompanyList
                 "file upgraded in place.");
     }
 }
+
+/// <summary>
+/// Moves a company's trust (or block) from its old id to the id the broker now knows it by, in
+/// both lists, keeping the row's added date.
+/// </summary>
+internal static class TrustRename
+{
+    /// <summary>Re-key <paramref name="from"/> to <paramref name="to"/> in each list that holds it,
+    /// storing <paramref name="name"/> as its display name. Returns which lists moved ("trusted",
+    /// "blocked" or "trusted+blocked"), or "" when neither held the old id.</summary>
+    public static string Apply(Dictionary<string, CompanyRecord> trusted, Dictionary<string, CompanyRecord> blocked,
+                               string from, string to, string name)
+    {
+        if (string.IsNullOrEmpty(from) || string.IsNullOrEmpty(to) || from == to) return "";
+        var moved = new List<string>();
+        if (Move(trusted, from, to, name)) moved.Add("trusted");
+        if (Move(blocked, from, to, name)) moved.Add("blocked");
+        return string.Join("+", moved);
+    }
+
+    private static bool Move(Dictionary<string, CompanyRecord> list, string from, string to, string name)
+    {
+        if (!list.TryGetValue(from, out var row)) return false;
+        list.Remove(from);
+        list[to] = new CompanyRecord
+        {
+            Id = to,
+            Name = string.IsNullOrEmpty(name) ? row.Name : name,
+            AddedUtc = row.AddedUtc,
+        };
+        return true;
+    }
+}

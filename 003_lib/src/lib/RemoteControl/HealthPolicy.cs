@@ -57,11 +57,3 @@ internal static class HealthPolicy
         public const int UnreachableIdleMs     = 10000;
     }
 }
-
-internal enum Liveness
-{
-    Unknown,
-    Live,
-    Stale,
-    Down,
-}

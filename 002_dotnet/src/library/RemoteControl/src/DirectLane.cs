@@ -12,6 +12,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using PriviRen.RC.Crypto;
 using PriviRen.RC.Mux;
+using PriviRen.RC.Wire;
 
 namespace PriviRen.RC.Direct;
 
@@ -135,7 +136,7 @@ internal static class DirectLane
                 using (var preCts = CancellationTokenSource.CreateLinkedTokenSource(ct))
                 {
                     preCts.CancelAfter(PreambleDeadlineMs);
-                    var frame = await ReadFrameAsync(raw, preCts.Token).ConfigureAwait(false);
+                    var frame = await BrokerWire.ReadMessageAsync(raw, preCts.Token).ConfigureAwait(false);
                     if (frame == null || frame.Header != "DDMMS-DIRECT/1" || !NonceEquals(frame.Get("NONCE"), nonce))
                     {
                         log("[DIRECT] rejected inbound dial (bad/absent nonce) — dropping, still listening.");
@@ -476,53 +477,6 @@ internal static class DirectLane
             var bytes = Encoding.UTF8.GetBytes(sb.ToString());
             await s.WriteAsync(bytes, ct).ConfigureAwait(false);
             await s.FlushAsync(ct).ConfigureAwait(false);
-        }
-
-        /// <summary>Read a header line plus "Key: Value" lines up to a blank line; null on
-        /// end of stream, an empty frame or an overlong line.</summary>
-        private static async Task<Frame?> ReadFrameAsync(Stream stream, CancellationToken ct)
-        {
-            var buf = new byte[1];
-            var lines = new List<string>();
-            var line = new StringBuilder();
-            while (true)
-            {
-                int n;
-                try { n = await stream.ReadAsync(buf, ct).ConfigureAwait(false); }
-                catch (IOException) { return null; }
-                if (n <= 0) return null;
-                var c = (char)buf[0];
-                if (c == '\r') continue;
-                if (c == '\n')
-                {
-                    if (line.Length == 0)
-                    {
-                        if (lines.Count == 0) return null;
-                        var frame = new Frame { Header = lines[0] };
-                        for (var i = 1; i < lines.Count; i++)
-                        {
-                            var colon = lines[i].IndexOf(':');
-                            if (colon > 0)
-                                frame.Fields[lines[i].Substring(0, colon).Trim()] = lines[i].Substring(colon + 1).Trim();
-                        }
-                        return frame;
-                    }
-                    lines.Add(line.ToString());
-                    line.Clear();
-                }
-                else
-                {
-                    line.Append(c);
-                    if (line.Length > 4096) return null;
-                }
-            }
-        }
-
-        private sealed class Frame
-        {
-            public string Header = "";
-            public Dictionary<string, string> Fields = new(StringComparer.OrdinalIgnoreCase);
-            public string? Get(string k) => Fields.TryGetValue(k, out var v) ? v : null;
         }
 
 #endregion

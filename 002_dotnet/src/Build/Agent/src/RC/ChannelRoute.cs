@@ -15,5 +15,5 @@ internal readonly struct PacketRoute
     public BridgePolicy Bridge { get; }
     public string LaneTag { get; }
 
-    public bool MayRideALane => Lane != LanePolicy.ControlOnly;
+    public bool MayRideALane => Lane != LanePolicy.None;
 }

@@ -343,7 +343,7 @@ internal static class Link
             Volatile.Write(ref s_lastRefusalReason, "");
             Volatile.Write(ref s_lastRefusalTicks, 0);
         }
-        Enter(s_brokerUp ? LinkPhase.BrokerLink : LinkPhase.Dark, reason ?? "session ended");
+        Enter(s_brokerUp ? LinkPhase.BrokerUp : LinkPhase.Offline, reason ?? "session ended");
     }
 
     /// <summary>Returns every fact to a known starting point.</summary>

@@ -25,6 +25,7 @@ internal static class BuildStatus
     public const string Partial = "partial";
 }
 
+// Wire/log vocabulary for the update history: budget states, events and phases.
 internal static class HistoryBudget
 {
     public const string Working = "working";

@@ -46,13 +46,6 @@ internal enum TransferDirection
     CustomerToOperator = 1,
 }
 
-internal enum XferControlAction
-{
-    Act = 0,
-    Ignore = 1,
-    Remembered = 2,
-}
-
 internal enum XferVerb
 {
     Cancel = 0,

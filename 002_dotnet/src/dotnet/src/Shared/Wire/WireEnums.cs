@@ -9,6 +9,8 @@ internal enum ConsentAudience
     SignedOut = 4,
 }
 
+// UI-free decision vocabulary for exit partnership: when the app exits, the host either
+// lets it go at once or asks it to wait for, or refuses it over, a running exit step.
 internal enum ExitVerdict
 {
     Go = 0,
@@ -17,9 +19,15 @@ internal enum ExitVerdict
     RefuseAskAgain = 3,
 }
 
+/// <summary>
+/// Client-side exit advisory: what closing now would interrupt.
+/// </summary>
 internal enum ExitWarning
 {
+    /// <summary>No observable backend work.</summary>
     None = 0,
+    /// <summary>An active session.</summary>
     Session = 1,
+    /// <summary>A file transfer.</summary>
     Transfer = 2,
 }

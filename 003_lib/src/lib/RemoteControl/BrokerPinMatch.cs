@@ -1,8 +1,0 @@
-namespace PriviRen.RC.Shared;
-
-public enum BrokerPinMatch
-{
-    None,
-    Current,
-    Spare,
-}
