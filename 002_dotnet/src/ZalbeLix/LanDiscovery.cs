@@ -90,7 +90,7 @@ internal static class LanDiscovery {
             string body  = sb.ToString();
             string hmac  = ComputeHmacHex(body);
             byte[] bytes = Encoding.UTF8.GetBytes(body + "HMAC: " + hmac + "\n");
-            s_udp.Send(bytes, bytes.Length, new IPEndPoint(IPAddress.Broadcast, DiscoveryPort));
+            s_udp.Send(bytes, bytes.Length, new IPEndPoint(DDMMSConfig.LanBroadcastAddress, DiscoveryPort));
         } catch (Exception ex) {
             s_log("[DISCO] Broadcast send failed: " + ex.Message);
         }
