@@ -49,7 +49,7 @@ internal static class Program
             try { out0 = PriviRen.RC.Config.HardenedConfig.SelfTest(); } catch (Exception ex) { out0 = "HardenedConfig self-test: 1 failed\n  EXCEPTION: " + ex; }
             try { File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "config-selftest.log"), out0); } catch { }
             try { Console.WriteLine(out0); } catch { }
-            return out0.Contains("0 failed") ? 0 : 1;
+            return System.Text.RegularExpressions.Regex.IsMatch(out0, @"(?<!\d)0 failed") ? 0 : 1;
         }
 
         Application.EnableVisualStyles();
@@ -83,10 +83,10 @@ internal static class Program
             Say("[UNINST] Uninstall confirmed on this machine — telling the PriviRen server.");
             // The deadline timer above bounds the whole call.
             PriviRen.RC.Shared.UninstallReport.SendAsync(
-                    reportChannel: "DDC",
-                    serverHost: cfg.DDMMSHost, serverPort: cfg.DDMMSPort, serial: cfg.Serial,
-                    machineId: PriviRen.RC.LogUpload.MachineId(), machineName: SafeMachineName(),
-                    trigger: trigger, version: DDMMSConnection.InstalledVersionBundle(), log: Say)
+                    productRole: "DDC",
+                    host: cfg.DDMMSHost, port: cfg.DDMMSPort, serial: cfg.Serial,
+                    machineId: PriviRen.RC.LogUpload.MachineId(), hostName: SafeMachineName(),
+                    trigger: trigger, versions: DDMMSConnection.InstalledVersionBundle(), log: Say)
                 .GetAwaiter().GetResult();
         }
         catch (Exception ex)

@@ -16,15 +16,11 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Linq;
 using Microsoft.Win32;
-using Vortice.Direct3D11;
 using PriviRen.RC;
 using PriviRen.RC.Direct;
 using PriviRen.RC.Shared;
 using PriviRen.RC.Config;
 using PriviRen.RC.Wire;
-using D3D11 = Vortice.Direct3D11.ID3D11Device;
-using D3D11Ctx = Vortice.Direct3D11.ID3D11DeviceContext;
-using D3D11Tex = Vortice.Direct3D11.ID3D11Texture2D;
 
 namespace DorriDor
 {
