@@ -42,10 +42,12 @@ internal partial class HeadlessContext : ApplicationContext
         Log("[START] Started: tray pipes, broker link and LAN discovery are running.");
     }
 
-    /// <summary>Stop the pipe loops when the message loop ends.</summary>
+    /// <summary>Stop the pipe loops and LAN discovery when the message loop ends.</summary>
     protected override void ExitThreadCore()
     {
         _running = false;
+        LanDiscovery.Stop();
+        Log("[EXIT] Agent stopping.");
         base.ExitThreadCore();
     }
 
@@ -305,7 +307,7 @@ internal partial class HeadlessContext : ApplicationContext
     private const int MaxChatBase64Chars = 4000;
     private static volatile int s_remoteClipCount;
     private static long s_remoteClipBytes;
-    private static volatile string? s_dducUsername, s_dducUserProfile, s_dducDownloads, s_dducDocuments, s_dducPublicDownloads;
+    internal static volatile string? s_dducUsername, s_dducUserProfile, s_dducDownloads, s_dducDocuments, s_dducPublicDownloads;
 
     /// <summary>The ready-marker Apply-Update.bat looks for in the install root.</summary>
     private const string PendingUpdateMarker = "PendingUpdate.txt";
