@@ -12,6 +12,9 @@ namespace PriviRen.RC.Shared;
 /// <para>The history is append-only and the service is its only writer, so this reader
 /// takes no lock. A record that cannot be read is simply not in the answer — see
 /// <see cref="HistoryReport"/> for where the count of what was skipped goes.</para>
+///
+/// <para>Pure logic over <see cref="HistoryEntry"/> rows and a filesystem path, with no I/O of its own
+/// beyond checking the version store. Everything here is testable on Linux.</para>
 /// </summary>
 internal sealed class InstallState
 {
@@ -26,7 +29,8 @@ internal sealed class InstallState
 	/// <summary>Every generation, oldest first.</summary>
 	public IReadOnlyList<Generation> Generations => _gens;
 
-	/// <summary>The newest recorded generation of the running commit, or null when there is none.</summary>
+	/// <summary>The newest recorded generation of the running commit, or null when there is none.
+	/// Prefer this over guessing from seal state or from what the broker is offering.</summary>
 	public Generation Running { get; private set; }
 
 	/// <summary>The generation number a first-time apply of some commit would be given.</summary>
@@ -37,6 +41,9 @@ internal sealed class InstallState
 	/// this commit has already got an unfinished attempt — the process was killed after
 	/// it was given a number but before its outcome was published — that attempt is the
 	/// one the new outcome completes, so the two are one line of the table.
+	/// <para>This is what makes a retry visible: attempts at one build that never settled are
+	/// records for one generation, not many generations.</para>
+	/// The commit is the identity, not the broker's sequence number.
 	/// </summary>
 	public int GenForApply(string commit)
 	{
@@ -57,10 +64,13 @@ internal sealed class InstallState
 	/// <summary>True when the history holds no recorded generation.</summary>
 	public bool IsEmpty => _gens.Count == 0;
 
-	/// <summary>Build the state of this installation from its history entries.</summary>
+	/// <summary>Build the state of this installation from its history entries. The entries are
+	/// folded line by line in order, so "latest wins" is literal.</summary>
 	/// <param name="versionStoreRoot">
 	/// Where the build folders live. Pass it and <see cref="Generation.OnDisk"/> and
 	/// <see cref="Generation.Sealed"/> are filled in; omit it and those stay false.
+	/// "healthy" in the log does not mean the files are still present, and a half-deleted
+	/// tree must not be offered for rollback.
 	/// </param>
 	public static InstallState Build(
 		IReadOnlyList<HistoryEntry> entries,
@@ -110,6 +120,7 @@ internal sealed class InstallState
 			switch(e.Ev)
 			{
 				case "healthy":
+					// Fact, not state — rollback correctness depends on this staying set.
 					g.ReachedHealthy = true;
 					// A later success settles an earlier failure of the same generation.
 					g.HasFailed = false; g.FailPhase = ""; g.FailWhy = "";
@@ -172,7 +183,8 @@ internal sealed class InstallState
 		return state;
 	}
 
-	/// <summary>Build the state of this installation from its history log.</summary>
+	/// <summary>Build the state of this installation from its history log. A missing history
+	/// yields an empty state; a read problem is carried in <see cref="Report"/>.</summary>
 	public static InstallState Load(InstallHistory history)
 	{
 		if(history == null)
@@ -193,7 +205,7 @@ internal sealed class InstallState
 		}
 		catch
 		{
-			return (false, false);
+			return (false, false); // an unreadable directory is not a usable copy
 		}
 	}
 
@@ -205,7 +217,8 @@ internal sealed class InstallState
 	/// Whether the build the service is running should get a row of its own, and
 	/// why if it should not: only when the history does not yet name the running build
 	/// and its newest row is not still in flight. Without the second half, a row gets
-	/// appended on every restart of the service.
+	/// appended on every restart of the service. It also keeps an apply still in flight
+	/// from being mistaken for a running build that the history forgot to record.
 	///
 	/// Pure so the ordering can be pinned by a test; the service does the appending.
 	/// </summary>
@@ -254,6 +267,10 @@ internal sealed class InstallState
 	/// The newest recorded generation, other than the running one, that reached healthy
 	/// and is still on disk in full — the one a rollback should go to — or null, with the
 	/// reason, if there is no such generation.
+	/// <para>A machine that has only ever run unhealthy builds has no rollback target at all,
+	/// which is the honest answer and the reason an unverified image must never be reported as good.
+	/// "No rollback target" can mean the copies are gone or unsealed, or that the machine has
+	/// simply never been healthy; <paramref name="why"/> says which.</para>
 	/// </summary>
 	public Generation RollbackTarget(out string why)
 	{
@@ -301,6 +318,8 @@ internal sealed class InstallState
 	/// Whether this build may be installed at all: refused only when the newest settled
 	/// attempt of this commit failed in a quarantining phase and the offer is not a
 	/// strictly newer publish of it.
+	/// <para>An unseen commit, one that has reached healthy, and one that failed at a transient
+	/// stage may all be installed.</para>
 	/// </summary>
 	public bool MayInstall(string commit, long offeredCSeq, out string refusal)
 	{
@@ -326,7 +345,9 @@ internal sealed class InstallState
 				return true; // retriable failure; the normal path applies
 			// Quarantined by phase. But where the commit has been offered again under a
 			// strictly newer sequence, the record has to yield. Requires both sequences:
-			// an offer without one cannot prove it is newer, and fails safe.
+			// an offer without one cannot prove it is newer, and fails safe. Keyed on the
+			// GENERATION's own number, never on the last offer seen, so the same stale offer
+			// presented again is still refused.
 			if(offeredCSeq > 0 && g.CSeq > 0 && offeredCSeq > g.CSeq)
 				return true;
 			refusal = $"generation {g.Gen} of {Generation.Short(commit)} failed at {(g.FailPhase.Length > 0 ? g.FailPhase : "an unrecorded stage")}"
@@ -339,15 +360,17 @@ internal sealed class InstallState
 
 	public bool MayInstall(string commit, long offeredCSeq) { string w; return MayInstall(commit, offeredCSeq, out w); }
 
-	// The phases that mean "this release was rejected after it was applied". Every
-	// other phase (download and the checks before it, among others) is never a reason
-	// to refuse.
+	// The phases that mean "this release was rejected after it was applied": they describe
+	// the image failing to run ON this machine rather than a transfer or install step that
+	// may simply need another attempt. Every other phase (download and the checks before
+	// it, among others) is never a reason to refuse.
 	static bool IsQuarantining(string phase)
 		=> phase == "apply" || phase == "watch" || phase == "verify";
 
 	/// <summary>
-	/// The failed generation of <paramref name="commit"/> whose failure quarantines it,
-	/// or null if there isn't one and the build is free to run.
+	/// The failed generation of <paramref name="commit"/> whose failure quarantines it — its
+	/// newest settled generation failed at a stage that says the image does not run here, and
+	/// it has not been proven healthy — or null if there isn't one and the build is free to run.
 	/// </summary>
 	public Generation QuarantiningGeneration(string commit)
 	{
@@ -371,7 +394,8 @@ internal sealed class InstallState
 
 	/// <summary>
 	/// How many of the latest attempts of this commit ended in failure, counted
-	/// back from the newest until one that did not fail.
+	/// back from the newest until one that did not fail. A generation that reached healthy
+	/// answers 0. A commit this machine has never seen answers 0.
 	/// </summary>
 	public int ConsecutiveFailures(string commit)
 	{
@@ -393,7 +417,10 @@ internal sealed class InstallState
 	/// <summary>
 	/// Whether a commit whose last <paramref name="cap"/> or more attempts all failed at
 	/// download should rest before it is downloaded again: true until
-	/// <paramref name="window"/> has passed since the newest of those attempts.
+	/// <paramref name="window"/> has passed since the newest of those attempts, and says how
+	/// long is left, so the caller can report it as resting rather than as retrying.
+	/// <para>Measured off the recorded failure times, not a sleep, so a restart is never a way
+	/// around the cap.</para>
 	/// </summary>
 	public bool RestingAfterDownloadFailures(string commit, DateTime utcNow, int cap, TimeSpan window, out string why)
 	{
@@ -430,7 +457,8 @@ internal sealed class InstallState
 
 	/// <summary>
 	/// How many of the latest attempts of this commit failed at the download phase,
-	/// counted back from the newest until one that did not.
+	/// counted back from the newest until one that did not. Unlike every other failure stage
+	/// this one says nothing about the machine's machinery: the apply never started.
 	/// </summary>
 	public int ConsecutiveDownloadFailures(string commit)
 	{
@@ -456,7 +484,8 @@ internal sealed class InstallState
 	/// the running build, the rollback target, and anything still in flight. Working,
 	/// bad and orphan copies are each kept up to their own budget.</para>
 	///
-	/// <para>Pure, so the guarantee is one that can be demonstrated by tests.</para>
+	/// <para>Pure — a function of (history, on-disk listing, what the caller is protecting) — so
+	/// the guarantee is one that can be demonstrated by tests, on Linux and not only on a machine.</para>
 	/// </summary>
 	/// <param name="onDiskNewestFirst">
 	/// Every build folder in the versions store, newest first. The order is load-bearing:
@@ -495,9 +524,13 @@ internal sealed class InstallState
 			// ---- protected, absolutely -------------------------------
 			if(SameCommit(commit, protectCommit) || SameCommit(commit, RunningCommit))
 			{
+				// Deliberately does not spend the budget — a running copy is never
+				// the first thing a prune reaches for.
 				d.Class = "running"; d.Reason = "it is the build now running";
 				decisions.Add(d); continue;
 			}
+			// Checked BEFORE the history lookup on purpose: what this machine can fall
+			// back to must not be removed for any reason a prune would name.
 			if(targetCommit.Length > 0 && SameCommit(commit, targetCommit))
 			{
 				d.Class = "working"; working++;
@@ -550,7 +583,7 @@ internal sealed class InstallState
 				decisions.Add(d); continue;
 			}
 
-			// ---- everything else: still in flight ---------------------
+			// ---- everything else: still in flight, never removed by a prune
 			d.Class = "partial";
 			d.Reason = $"generation {g.Gen} is still {g.Outcome} — left alone";
 			decisions.Add(d);
@@ -559,7 +592,8 @@ internal sealed class InstallState
 		return decisions;
 	}
 
-	/// <summary>A complete, human-readable account — for the log and `DDUpdate.exe service state`.</summary>
+	/// <summary>A complete, human-readable account — for where an operator will actually look:
+	/// the startup log, the offer log, the status file and `DDUpdate.exe service state`.</summary>
 	public string Describe()
 	{
 		StringBuilder sb = new StringBuilder();
@@ -593,7 +627,11 @@ internal sealed class InstallState
 		   && string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 }
 
-/// <summary>One build the installer has actually made, as the history remembers it.</summary>
+/// <summary>
+/// One build the installer has actually made, as the history remembers it: the records made
+/// under one generation number. This is the row the history file gathers, so a machine can
+/// always be asked "what is the last build that came up healthy, and do you still have its files".
+/// </summary>
 internal sealed class Generation
 {
 	// Filled in by InstallState.Build from every history line of this generation.
@@ -603,38 +641,51 @@ internal sealed class Generation
 	public DateTime FirstUtc;
 	public DateTime LastUtc;
 
-	/// <summary>The commit sequence this generation was offered under; a strictly newer offer lifts its quarantine.</summary>
+	/// <summary>The commit sequence this generation was offered under; a strictly newer offer lifts its quarantine.
+	/// Re-offer detection keys on this generation's OWN number — never the offered one.</summary>
 	public long CSeq;
 
-	/// <summary>True once a <c>healthy</c> line was recorded for this generation.</summary>
+	/// <summary>True once a <c>healthy</c> line was recorded for this generation.
+	/// This is the ONLY thing that makes a generation rollback material.</summary>
 	public bool ReachedHealthy;
 
 	/// <summary>True once a line recorded this generation failing; cleared by a later <c>healthy</c> line.</summary>
 	public bool HasFailed;
 
-	/// <summary>True once a <c>pruned</c> line recorded this commit going.</summary>
+	/// <summary>True once a <c>pruned</c> line recorded this commit going. History is
+	/// append-only and must never be rewritten, so the prune is folded back here.</summary>
 	public bool PruneRecorded;
+
+	/// <summary>The outcome of the most recent record applied. Kept for display; NEVER the question
+	/// being asked — see <see cref="ReachedHealthy"/>.</summary>
 	public string Outcome = "";
 	public string FailPhase = "";
 	public string FailWhy = "";
 
-	// Filled in by InstallState.Build when given the versions store: whether the build
-	// folder is still there.
+	// Filled in by InstallState.Build when given the versions store — measured at startup
+	// rather than guessed: whether the build folder is still there.
 	public bool OnDisk;
 
 	// Whether the build folder on disk is sealed, i.e. known to have arrived whole.
 	public bool Sealed;
 
+	/// <summary>Currently serving. There is at most one; it is the newest generation carrying the
+	/// commit the history names as running.</summary>
 	public bool IsRunning;
 
 	/// <summary>True when the generation failed and never reached healthy.</summary>
 	public bool Failed => HasFailed && !ReachedHealthy;
 
+	/// <summary>
+	/// The outcome as it stands now, folding failure back in — a generation that is named
+	/// "applied" but has a failure recorded against it did not simply apply.
+	/// </summary>
 	public String EffectiveOutcome
 		=> Failed ? "failed" + (FailPhase.Length > 0 ? ":" + FailPhase : "")
 		   : ReachedHealthy ? "healthy" : Outcome;
 
-	/// <summary>The retention class of this copy, named the way the log reports it.</summary>
+	/// <summary>The retention class of this copy, named the way the log reports it — the same words
+	/// the prune log uses, so a person cross-reading the history and the log is not translating.</summary>
 	public String Budget
 	{
 		get
