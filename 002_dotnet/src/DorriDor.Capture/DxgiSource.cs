@@ -228,7 +228,7 @@ internal sealed class DxgiSource : ICaptureSource, IDisposable
         }
 
         if (bmp is not null)
-            return new CaptureResult(bmp, new FrameProvenance(Name, NullKind.None, PostReinitArtifact: false, Error: null));
+            return new CaptureResult(bmp, new FrameProvenance(Name, NullKind.None, isPostReinitArtifact: false, error: null));
 
         var kind = _dxgi.LastNullReason == DxgiCapture.NullReason.Error ? NullKind.Error : NullKind.Idle;
         return CaptureResult.Nothing(Name, kind, kind == NullKind.Error ? _dxgi.LastErrorText : null);
