@@ -18,6 +18,15 @@ internal sealed record ScreenSettings
     /// <summary>Frames per second the sender aims for.</summary>
     public int TargetFps { get; init; } = 30;
 
+    /// <summary>Milliseconds between captures; 0 paces at <see cref="TargetFps"/>.</summary>
+    public int CaptureIntervalMs { get; init; }
+
+    /// <summary>
+    /// The encoder slot frames go out in (<see cref="EncoderSlots"/>); a frame the slot cannot carry goes
+    /// out in <see cref="EncoderSlots.Fallback"/>.
+    /// </summary>
+    public string Slot { get; init; } = EncoderSlots.Block;
+
     /// <summary>Time one frame may take to encode and send, from <see cref="TargetFps"/>.</summary>
     public int FrameBudgetMs => 1000 / Math.Max(1, TargetFps);
 
