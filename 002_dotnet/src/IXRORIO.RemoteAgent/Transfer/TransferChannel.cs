@@ -207,6 +207,10 @@ internal sealed class TransferChannel : IDisposable {
                 return n;
             }, ct));
 
+        // .NET Framework's array overload, so a cancelled read unblocks here too.
+        public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken ct)
+            => ReadAsync(buffer.AsMemory(offset, count), ct).AsTask();
+
         public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
         public override void SetLength(long value) => throw new NotSupportedException();
         public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();

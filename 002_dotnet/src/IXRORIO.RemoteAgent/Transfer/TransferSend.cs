@@ -25,6 +25,262 @@ internal static class TransferSend {
         } catch (Exception ex) { failure = ex; return null; }
     }
 
+    /// <summary>
+    /// Offers <paramref name="inventory"/> on <paramref name="tx"/>, and once the receiver on
+    /// <paramref name="rx"/> accepts, streams the list and every file, then waits for the
+    /// receiver's COMPLETE (after its verify, when one was asked for). True when the receiver
+    /// confirmed every file; per-file outcomes go to <see cref="SendOptions.FileResult"/>, and
+    /// the verify outcome to <see cref="SendOptions.VerifyResult"/>.
+    /// </summary>
+    public static async Task<bool> SendAsync(Stream tx, Stream rx, IList<FileEntry> inventory, SendOptions opt, CancellationToken ct) {
+        Action<string> log = opt.Log ?? (_ => { });
+        TransferSpool? growing = opt.Growing;
+        var st = new TransferSendState {
+            tx = tx, rx = rx, opt = opt, inventory = inventory, txLock = new SemaphoreSlim(1, 1),
+            xferId = opt.TransferId, log = log, ackLock = new object(), ackedIdx = new HashSet<int>(),
+            growing = growing, peerSkipIdx = -1, stallWatch = new TransferProtocol.IoStallWatch(),
+            sendFileResults = opt.FileResult != null,
+        };
+
+        bool walking = growing != null && !growing.WalkComplete;
+        long totalBytes = 0;
+        if (!walking) for (int i = 0; i < inventory.Count; i++) totalBytes += inventory[i].Size;
+        int flags = (opt.ContentHash ? TransferProtocol.OfferContentHash : 0)
+                  | (opt.VerifyAfter ? TransferProtocol.OfferVerifyAfter : 0)
+                  | (opt.IsUpdatePayload ? TransferProtocol.OfferUpdatePayload : 0)
+                  | (opt.DestIsPath ? TransferProtocol.OfferDestIsPath : 0);
+        string label = inventory.Count > 0 ? inventory[0].RelativePath.Split('/')[0] : "";
+        var offer = new TransferProtocol.Offer(flags, walking ? -1 : inventory.Count, walking ? -1 : totalBytes,
+                                               opt.DestFolderToken ?? "", label);
+
+        await st.SendFrameAsync(TransferProtocol.FrameOffer, TransferProtocol.BuildOffer(offer), ct).ConfigureAwait(false);
+        log(walking ? $"[CLIP] offered '{label}' while it is still being listed — waiting for the far end to accept."
+                    : $"[CLIP] offered {inventory.Count:N0} file(s), {TransferProtocol.FmtBytes(totalBytes)} — waiting for the far end to accept.");
+
+        // The answer. Any frame from the far end shows it is alive (a consent prompt may be
+        // open there), so the wait slides by OfferAcceptTimeoutMs up to OfferAcceptBudgetMs.
+        (int flags, long free, long reserve)? accept = null;
+        using (var readCts = CancellationTokenSource.CreateLinkedTokenSource(ct)) {
+            long started = Environment.TickCount64, lastSign = started;
+            var read = TransferProtocol.ReadFrameAsync(rx, readCts.Token);
+            while (accept is null) {
+                long now = Environment.TickCount64;
+                long window = Math.Min(lastSign + opt.OfferAcceptTimeoutMs, started + opt.OfferAcceptBudgetMs) - now;
+                if (window <= 0 || await Task.WhenAny(read, Task.Delay((int)window, ct)).ConfigureAwait(false) != read) {
+                    readCts.Cancel();
+                    if (ct.IsCancellationRequested) {
+                        log("[CLIP] transfer cancelled on this side before the far end answered.");
+                        await AbortAsync(st, "the transfer was cancelled on the sending side").ConfigureAwait(false);
+                        return false;
+                    }
+                    log($"[CLIP] ✗ the far end did not answer the offer within {(now - started) / 1000.0:0.#}s — giving up.");
+                    try { opt.PeerStopped?.Invoke("the far end did not answer the offer"); } catch { }
+                    return false;
+                }
+                var fr = await read.ConfigureAwait(false);
+                if (fr is null) {
+                    log("[CLIP] ✗ the far end closed the connection before answering the offer.");
+                    try { opt.PeerStopped?.Invoke("the connection closed before the offer was answered"); } catch { }
+                    return false;
+                }
+                lastSign = Environment.TickCount64;
+                switch (fr.Value.type) {
+                    case TransferProtocol.FrameAccept:
+                        accept = TransferProtocol.ParseAccept(fr.Value.payload);
+                        if (accept is null) log("[CLIP] ⚠ a damaged ACCEPT arrived — still waiting.");
+                        break;
+                    case TransferProtocol.FrameRefuse:
+                    case TransferProtocol.FrameAbort: {
+                        string why = TransferProtocol.DecodeReason(fr.Value.payload) ?? "no reason given";
+                        log($"[CLIP] ✗ the far end refused the transfer: {why}");
+                        try {
+                            if (fr.Value.type == TransferProtocol.FrameRefuse) opt.RefusalReason?.Invoke(why);
+                            else opt.PeerStopped?.Invoke(why);
+                        } catch { }
+                        return false;
+                    }
+                }
+                if (accept is null) read = TransferProtocol.ReadFrameAsync(rx, readCts.Token);
+            }
+        }
+
+        var (peerFlags, peerFree, peerReserve) = accept.Value;
+        st.expectAcks = (peerFlags & TransferProtocol.AcceptAcks) != 0;
+        st.peerCanSkip = (peerFlags & TransferProtocol.AcceptCanSkip) != 0;
+        st.peerWantsIoStat = (peerFlags & TransferProtocol.AcceptWantsIoStat) != 0;
+        try { opt.PeerSpaceReport?.Invoke(peerFree, peerReserve); } catch { }
+        log($"[CLIP] the far end accepted{(peerFree >= 0 ? $" ({TransferProtocol.FmtBytes(peerFree)} free there)" : "")}.");
+
+        st.ackCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        st.swCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        st.StartAckReader();
+        Task keepAlive = st.RunKeepAliveAsync();
+        var throttle = new SendThrottle(opt.MaxKBps, opt.LiveMaxKBps);
+        var sentOk = new List<int>();
+        int failed = 0;
+
+        bool PeerGone() => Volatile.Read(ref st.peerAborted) == 1;
+        bool Stopped() {
+            string why = Volatile.Read(ref st.peerAbortReason) ?? "the far end stopped the transfer";
+            log($"[CLIP] ✗ the far end stopped the transfer: {why}");
+            try { opt.PeerStopped?.Invoke(why); } catch { }
+            return false;
+        }
+        void Result(int i, bool ok, string? why) {
+            try { opt.FileResult?.Invoke(i, ok, why); } catch { }
+        }
+
+        // PAUSE holds the loop between chunks. The far end is told, and the keepalive keeps
+        // beating meanwhile, so the pause does not read as a dead link.
+        async Task HoldWhilePausedAsync() {
+            Func<bool>? paused = opt.PauseRequested;
+            if (paused is null || !paused()) return;
+            await st.SendFrameAsync(TransferProtocol.FramePause, new byte[] { 1 }, ct).ConfigureAwait(false);
+            log("[CLIP] paused — holding the transfer until it is resumed.");
+            while (paused() && !PeerGone()) await Task.Delay(100, ct).ConfigureAwait(false);
+            await st.SendFrameAsync(TransferProtocol.FramePause, new byte[] { 0 }, ct).ConfigureAwait(false);
+            log("[CLIP] resumed.");
+        }
+
+        // One file: FILE_BEGIN, DATA…, FILE_END. Returns null when it was sent whole,
+        // otherwise why not.
+        async Task<string?> SendFileAsync(int i, FileEntry e) {
+            FileStream? fs = OpenSourceOrNull(e.SourceFullPath, out Exception? openErr);
+            if (fs is null) {
+                string why = "could not open the source: " + FileWalker.Describe(openErr!);
+                await st.SendFrameAsync(TransferProtocol.FrameFileEnd,
+                    TransferProtocol.BuildFileEnd(i, TransferProtocol.FileEndSourceFailed, null, why), ct).ConfigureAwait(false);
+                return why;
+            }
+            using (fs) {
+                st.ioDrive = Path.GetPathRoot(e.SourceFullPath) ?? "";
+                await st.SendFrameAsync(TransferProtocol.FrameFileBegin, TransferProtocol.BuildFileBegin(i, e.Size), ct).ConfigureAwait(false);
+                opt.Telemetry.BeginFile(ITransferTelemetry.PhaseSend, e.RelativePath, i, inventory.Count,
+                                        Volatile.Read(ref st.bytesDone), totalBytes, e.Size);
+                using var hasher = opt.ContentHash ? TransferProtocol.NewHasher() : null;
+                var data = new byte[4 + TransferProtocol.ChunkBytes];
+                BitConverter.GetBytes(i).CopyTo(data, 0);
+                long fileDone = 0;
+                while (true) {
+                    if (Volatile.Read(ref st.peerSkipIdx) == i) {
+                        await st.SendFrameAsync(TransferProtocol.FrameFileEnd,
+                            TransferProtocol.BuildFileEnd(i, TransferProtocol.FileEndSkipped, null, null), ct).ConfigureAwait(false);
+                        return "the far end skipped it: " + (st.peerSkipReason ?? "no reason given");
+                    }
+                    if (PeerGone()) return "the far end stopped the transfer";
+                    await HoldWhilePausedAsync().ConfigureAwait(false);
+                    int n;
+                    st.stallWatch.BeginRead(Environment.TickCount64);
+                    try { n = await fs.ReadAsync(data, 4, TransferProtocol.ChunkBytes, ct).ConfigureAwait(false); }
+                    catch (IOException ex) {
+                        string why = "reading the source failed: " + FileWalker.Describe(ex);
+                        await st.SendFrameAsync(TransferProtocol.FrameFileEnd,
+                            TransferProtocol.BuildFileEnd(i, TransferProtocol.FileEndSourceFailed, null, why), ct).ConfigureAwait(false);
+                        return why;
+                    }
+                    finally { st.stallWatch.EndRead(); }
+                    if (n <= 0) break;
+                    hasher?.AppendData(data, 4, n);
+                    await st.SendFrameAsync(TransferProtocol.FrameData,
+                        n == TransferProtocol.ChunkBytes ? data : data.AsSpan(0, 4 + n).ToArray(), ct).ConfigureAwait(false);
+                    fileDone += n;
+                    long done = Interlocked.Add(ref st.bytesDone, n);
+                    try { opt.Progress?.Invoke(i, done, Math.Max(totalBytes, done)); } catch { }
+                    opt.Telemetry.Update(ITransferTelemetry.PhaseSend, e.RelativePath, i, inventory.Count,
+                                         done, totalBytes, fileDone, e.Size);
+                    await throttle.PaceAsync(done, ct).ConfigureAwait(false);
+                }
+                byte[]? hash = hasher?.GetHashAndReset();
+                await st.SendFrameAsync(TransferProtocol.FrameFileEnd,
+                    TransferProtocol.BuildFileEnd(i, TransferProtocol.FileEndOk, hash, null), ct).ConfigureAwait(false);
+                if (hash != null) { try { opt.FileHashHex?.Invoke(i, TransferProtocol.HexOf(hash)); } catch { } }
+                return null;
+            }
+        }
+
+        opt.Telemetry.Reset(ITransferTelemetry.PhaseSend, inventory.Count, totalBytes);
+        try {
+            if (growing is null) {
+                st.manifestHash = TransferProtocol.ComputeManifestHash(inventory, inventory.Count);
+                await st.EndInventoryAsync(ct).ConfigureAwait(false);
+            }
+            for (int next = 0; ; next++) {
+                int i = next;
+                FileEntry e;
+                if (growing != null) {
+                    // Slots in walk order; announce the rows ahead of the data that needs them.
+                    var (status, idx, entry) = await growing.TakeAsync(ct).ConfigureAwait(false);
+                    if (status == TakeStatus.Cancelled) ct.ThrowIfCancellationRequested();
+                    if (status != TakeStatus.Item) break;
+                    i = idx; e = entry!;
+                    if (st.announced <= i) await st.AnnounceUpToAsync(Math.Min(growing.DiscoveredCount, i + ANNOUNCE_BATCH), ct).ConfigureAwait(false);
+                    totalBytes = Math.Max(totalBytes, growing.DiscoveredBytes);
+                } else {
+                    if (i >= inventory.Count) break;
+                    e = inventory[i];
+                }
+                if (PeerGone()) return Stopped();
+                await HoldWhilePausedAsync().ConfigureAwait(false);
+                string? failure = await SendFileAsync(i, e).ConfigureAwait(false);
+                if (PeerGone()) return Stopped();
+                if (failure is null) {
+                    sentOk.Add(i);
+                    growing?.Report(i, true, e.Size);
+                    if (!st.expectAcks) Result(i, true, null);   // legacy peer: marked sent optimistically
+                    if (opt.LogEachFile) log($"[CLIP] sent {e.RelativePath} ({TransferProtocol.FmtBytes(e.Size)}).");
+                } else {
+                    failed++;
+                    growing?.Report(i, false, 0);
+                    Result(i, false, failure);
+                    log($"[CLIP] ✗ {e.RelativePath}: {failure}");
+                }
+            }
+            if (growing != null) await st.EndInventoryAsync(ct).ConfigureAwait(false);
+            await st.SendFrameAsync(TransferProtocol.FrameDone, Array.Empty<byte>(), ct).ConfigureAwait(false);
+
+            // The far end's ACKs, verify and COMPLETE arrive on the reader; it ends with COMPLETE.
+            if (st.ackReader != null) await st.ackReader.WaitAsync(ct).ConfigureAwait(false);
+            if (PeerGone()) return Stopped();
+            bool completed = st.ackReader is null || Volatile.Read(ref st.peerCompleted) == 1;
+            if (!completed) log("[CLIP] ✗ the far end went away before confirming the end of the transfer.");
+
+            int unconfirmed = 0;
+            if (st.expectAcks) {
+                foreach (int i in sentOk) {
+                    bool acked;
+                    lock (st.ackLock) acked = st.ackedIdx.Contains(i);
+                    if (acked) continue;
+                    unconfirmed++;
+                    Result(i, false, "the far end did not confirm it wrote this file");
+                }
+            }
+            log(failed + unconfirmed == 0 && completed
+                ? $"[CLIP] ✓ sent {sentOk.Count:N0} file(s), {TransferProtocol.FmtBytes(Volatile.Read(ref st.bytesDone))}."
+                : $"[CLIP] ✗ sent {sentOk.Count - unconfirmed:N0} file(s); {failed + unconfirmed:N0} did not arrive.");
+            return completed && failed == 0 && unconfirmed == 0;
+        } catch (OperationCanceledException) when (ct.IsCancellationRequested) {
+            log("[CLIP] transfer cancelled on this side — telling the far end.");
+            await AbortAsync(st, "the transfer was cancelled on the sending side").ConfigureAwait(false);
+            return false;
+        } catch (Exception ex) when (ex is IOException or InvalidDataException or ObjectDisposedException) {
+            log($"[CLIP] ✗ the send failed: {FileWalker.Describe(ex)}");
+            await AbortAsync(st, "the sending side failed: " + FileWalker.Describe(ex)).ConfigureAwait(false);
+            return false;
+        } finally {
+            try { st.swCts.Cancel(); st.ackCts.Cancel(); } catch { }
+            try { await keepAlive.ConfigureAwait(false); } catch { }
+            opt.Telemetry.Finish();
+        }
+    }
+
+    // The ABORT frame, best effort and bounded: the stream may already be gone.
+    private static async Task AbortAsync(TransferSendState st, string why) {
+        try {
+            using var t = new CancellationTokenSource(2000);
+            await st.SendFrameAsync(TransferProtocol.FrameAbort, TransferProtocol.EncodeReason(why), t.Token).ConfigureAwait(false);
+        } catch { }
+    }
+
     private sealed class TransferSendState {
         // Shared by the sender and the ack reader task.
         public Stream tx = null!, rx = null!;
@@ -43,6 +299,7 @@ internal static class TransferSend {
         public int peerAborted;
 
         public int verifyReported;
+        public int peerCompleted;
         public string? peerSkipReason;
         public int peerSkipIdx;
 
@@ -129,6 +386,10 @@ internal static class TransferSend {
                                 // Deliberately NO FileResult here: the sender reads this
                                 // same signal in its chunk loop and reports the file once.
                             }
+                        } else if (fr.Value.type == 14) {
+                            // The receiver is done: every file it will write is written.
+                            Volatile.Write(ref peerCompleted, 1);
+                            return;
                         } else if (fr.Value.type == 12) {
                             var ack = TransferProtocol.ParseFileAck(fr.Value.payload);
                             if (ack is not null) {
