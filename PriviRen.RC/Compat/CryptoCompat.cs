@@ -1,5 +1,6 @@
 // Compat: cryptography members of newer .NET that .NET Framework 4.8 lacks, named exactly as the
 // API they stand for.
+using System.Formats.Asn1;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
@@ -42,6 +43,45 @@ internal static class CryptoCompat
             byte[] algorithm = Der(0x30, Concat(oid, parameters));
             byte[] bits = Der(0x03, Concat(new byte[] { 0x00 }, key.EncodedKeyValue.RawData));
             return Der(0x30, Concat(algorithm, bits));
+        }
+    }
+
+    private const string EcPublicKey = "1.2.840.10045.2.1";
+
+    extension(ECDsa key)
+    {
+        /// <summary>The public key as a DER SubjectPublicKeyInfo (id-ecPublicKey, named curve,
+        /// uncompressed point).</summary>
+        public byte[] ExportSubjectPublicKeyInfo()
+        {
+            ECParameters p = key.ExportParameters(false);
+            Oid curve = p.Curve.Oid;
+            byte[] algorithm = Der(0x30, Concat(Der(0x06, EncodeOid(EcPublicKey)),
+                                                Der(0x06, EncodeOid(curve.Value ?? new Oid(curve.FriendlyName).Value!))));
+            byte[] point = Concat(new byte[] { 0x00, 0x04 }, Concat(p.Q.X!, p.Q.Y!));
+            return Der(0x30, Concat(algorithm, Der(0x03, point)));
+        }
+
+        /// <summary>Imports the public key of a DER SubjectPublicKeyInfo of a named-curve EC key;
+        /// <paramref name="bytesRead"/> is the length of that structure.</summary>
+        public void ImportSubjectPublicKeyInfo(ReadOnlySpan<byte> source, out int bytesRead)
+        {
+            AsnDecoder.ReadSequence(source, AsnEncodingRules.DER, out int spkiOffset, out int spkiLength, out bytesRead);
+            ReadOnlySpan<byte> spki = source.Slice(spkiOffset, spkiLength);
+            AsnDecoder.ReadSequence(spki, AsnEncodingRules.DER, out int algOffset, out int algLength, out int algRead);
+            ReadOnlySpan<byte> alg = spki.Slice(algOffset, algLength);
+            if (AsnDecoder.ReadObjectIdentifier(alg, AsnEncodingRules.DER, out int oidRead) != EcPublicKey)
+                throw new CryptographicException("The key is not an EC public key.");
+            string curve = AsnDecoder.ReadObjectIdentifier(alg.Slice(oidRead), AsnEncodingRules.DER, out _);
+            byte[] point = AsnDecoder.ReadBitString(spki.Slice(algRead), AsnEncodingRules.DER, out _, out _);
+            if (point.Length % 2 != 1 || point[0] != 0x04)
+                throw new CryptographicException("Only uncompressed EC points are supported.");
+            int n = point.Length / 2;
+            key.ImportParameters(new ECParameters
+            {
+                Curve = ECCurve.CreateFromValue(curve),
+                Q = new ECPoint { X = point.AsSpan(1, n).ToArray(), Y = point.AsSpan(1 + n, n).ToArray() },
+            });
         }
     }
 

@@ -60,6 +60,16 @@ namespace PriviRen.RC.Compat
             }
         }
 
+        extension(SocketOptionName)
+        {
+            /// <summary>TCP_KEEPALIVE: seconds of idle before the first keepalive probe.</summary>
+            public static SocketOptionName TcpKeepAliveTime => (SocketOptionName)3;
+            /// <summary>TCP_KEEPCNT: unanswered probes before the connection drops.</summary>
+            public static SocketOptionName TcpKeepAliveRetryCount => (SocketOptionName)16;
+            /// <summary>TCP_KEEPINTVL: seconds between keepalive probes.</summary>
+            public static SocketOptionName TcpKeepAliveInterval => (SocketOptionName)17;
+        }
+
         extension(TcpListener listener)
         {
             /// <summary>Accept one client; a cancel stops the listener's wait.</summary>

@@ -1,5 +1,5 @@
 using System.Security.Cryptography;
-using PriviRen.RC.Crypto.PeerAuth;
+using static PriviRen.RC.Crypto.PeerAuth;
 
 namespace DorriDor;
 
