@@ -397,6 +397,11 @@ internal sealed class MuxConnection : IDisposable
             return n;
         }
 
+        /// <summary>.NET Framework's Stream has no Memory overload to override: its array form is
+        /// routed here so an awaited read waits on the channel, not on a blocked pool thread.</summary>
+        public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken ct) =>
+            ReadAsync(buffer.AsMemory(offset, count), ct).AsTask();
+
         public override int Read(byte[] buffer, int offset, int count)
             => ReadAsync(buffer.AsMemory(offset, count)).AsTask().GetAwaiter().GetResult();
 
