@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
+using Timer = System.Windows.Forms.Timer;
 
 namespace CybeRix
 {
@@ -577,6 +578,14 @@ namespace CybeRix
             {
                 _tabs.SelectedIndex = hasUnattended ? UnattendedPageIndex : TempPwPageIndex;
             }
+        }
+
+        /// <summary>Control.LogicalToDeviceUnits (.NET Framework 4.7+), which Mono lacks: the same scaling
+        /// from the display's DPI (the process is system-DPI aware).</summary>
+        private new int LogicalToDeviceUnits(int value)
+        {
+            using Graphics g = Graphics.FromHwnd(IntPtr.Zero);
+            return (int)Math.Round(value * g.DpiX / 96f);
         }
 
         private Padding DevicePadding(int left, int top, int right, int bottom)

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Windows.Forms;
 using PriviRen.RC;
 using PriviRen.RC.Pipes;
-using PriviRen.RC.Registry;
 using PriviRen.RC.Runtime;
 using PriviRen.RC.Shared;
 using PriviRen.RC.Ui;
@@ -94,6 +93,8 @@ static class Program
     /// the log, then exits the process.</summary>
     private sealed class DducExitListener : ExitSignalParticipant
     {
+        public DducExitListener(string eventName) : base(eventName) { }
+
         protected override void ExitGracefully()
         {
             Log("[EXIT] Shutdown requested — removing the tray icon and exiting.");
@@ -1154,6 +1155,6 @@ static class Program
     /// </summary>
     private static void InitLog()
     {
-        AsyncFileLog.StartForModule("DalriMex", 100L * 1024 * 1024);
+        AsyncFileLog.StartForModule(RcModules.UserCapture, 100L * 1024 * 1024);
     }
 }

@@ -39,7 +39,7 @@ internal static class RcServiceStart
         try
         {
             using var sc = new ServiceController(ServiceName);
-            if (sc.StartType == ServiceStartMode.Disabled)
+            if (StartTypeOf(sc) == ServiceStartMode.Disabled)
                 return RcServiceState.Disabled;
             return sc.Status switch
             {
@@ -62,6 +62,11 @@ internal static class RcServiceStart
             return RcServiceState.Unknown;
         }
     }
+
+    // ServiceController.StartType (.NET Framework 4.6.1+) is missing on Mono; read in its own
+    // method, a runtime without it fails inside Read's catch like any other SCM failure.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static ServiceStartMode StartTypeOf(ServiceController sc) => sc.StartType;
 
     /// <summary>
     /// Called at the top of the tray's Main. Returns false to leave WITHOUT running the tray, and true to
