@@ -6,6 +6,7 @@ using System.Text;
 using DorriDor;
 using DorriDor.Input;
 using PriviRen.RC.Config;
+using PriviRen.RC.Shared;
 using PriviRen.RC.Wire;
 using Xunit;
 
@@ -149,6 +150,23 @@ public class AgentTests : IClassFixture<TrayStandIn>
     }
 
     [Fact]
+    public void CustomerExitGoesAtOnceOrWaitsOutTheUpdaterFirst()
+    {
+        string lockFile = Path.Combine(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/', '\\'))!, ApplyLock.FileName);
+        try
+        {
+            File.WriteAllText(lockFile, $"PID: {System.Diagnostics.Process.GetCurrentProcess().Id}\n");
+            _tray.Control("RC-EXIT", "None");
+            _tray.Expect("DDC-EXIT/1", "STATE: waiting");
+            File.Delete(lockFile);
+            _tray.Expect("DDC-EXIT/1", "STATE: accepted");
+            _tray.Control("RC-EXIT", "");
+            _tray.Expect("DDC-EXIT/1", "STATE: accepted");
+        }
+        finally { File.Delete(lockFile); }
+    }
+
+    [Fact]
     public void TheHelloFillsTheUserFoldersAndTheTrayGetsItsStartingState()
     {
         Assert.Equal("tester", HeadlessContext.s_dducUsername);
@@ -169,7 +187,7 @@ public class AgentTests : IClassFixture<TrayStandIn>
         HeadlessContext._activeDdrStream = agentSide.GetStream();
         try
         {
-            _tray.Clipboard("DDUC-CLIPBOARD/1\nHAS-FILES: 1\nCOUNT: 2\nTOTAL-BYTES: 30\nPATH: C:\\Users\\t\\a.txt\nPATH: C:\\Users\\t\\dir\\\n\n");
+            _tray.Clipboard("DDUC-CLIPBOARD/1\nHAS-FILES: 1\nCOUNT: 2\nTOTAL-BYTES: 30\nPATH: /home/t/a.txt\nPATH: /home/t/dir/\n\n");
             var s = viewerSide.GetStream();
             byte[] head = ReadExactly(s, 5);
             Assert.Equal(9, head[0]);

@@ -237,13 +237,13 @@ internal partial class HeadlessContext : ApplicationContext
 
     /// <summary>
     /// The customer's answer to the broker's log request shown by DDC-LOGREQ/1:
-    /// <c>&lt;request id&gt;;accept|decline</c>. Only the request asked for is answered, once.
+    /// <c>accept|decline;&lt;request id&gt;</c>. Only the request asked for is answered, once.
     /// </summary>
     private static void OnLogRequestAnswer(string arg)
     {
         string[] parts = (arg ?? "").Split(';');
-        string id = parts[0].Trim();
-        bool accept = parts.Length > 1 && parts[1].Trim().Equals("accept", StringComparison.OrdinalIgnoreCase);
+        bool accept = parts[0].Trim().Equals("accept", StringComparison.OrdinalIgnoreCase);
+        string id = parts.Length > 1 ? parts[1].Trim() : "";
         string note;
         lock (s_logReqLock)
         {

@@ -489,7 +489,7 @@ namespace DorriDor
         {
             try
             {
-                string? exeDir = Path.GetDirectoryName(Environment.ProcessPath ?? "");
+                string? exeDir = AppContext.BaseDirectory.TrimEnd('\\', '/');
                 if (string.IsNullOrEmpty(exeDir)) return null;
                 string? root = Path.GetDirectoryName(exeDir);
                 return string.IsNullOrEmpty(root) ? null : root;
