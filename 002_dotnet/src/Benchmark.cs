@@ -63,7 +63,7 @@ internal static class Benchmark {
             Phase0_SystemSpecs(log.Log);
 
             using (var dxgi = new DxgiCapture()) {
-                if (!dxgi.Initialize(DxgiCapture.PrimaryMonitorIndex(), null)) {
+                if (!dxgi.Initialize(DxgiCapture.PrimaryMonitorIndex(), log.Log)) {
                     log.Log("[BENCH] FATAL: DXGI did not initialize. Cannot benchmark capture.");
                     return 1;
                 }

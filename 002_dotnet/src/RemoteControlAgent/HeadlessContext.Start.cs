@@ -28,6 +28,8 @@ internal partial class HeadlessContext : ApplicationContext
         _acceptConnections = !File.Exists(RcDisabledFile);
         Log($"[START] Remote control is {(_acceptConnections ? "ON" : "OFF (turned off by the customer)")}.");
         if (s_isSafeMode) Log($"[START] Windows is in Safe Mode (SM_CLEANBOOT={s_cleanBoot}).");
+        if (!LooksLikeRealInstall(RcInstallRoot() ?? ""))
+            Log("[START] Not a deployed install (no DDService beside this program's folder) — no install history to seed.");
         SeedInstallHistoryAtStartup();
         DetectPrimaryScalingPct();
         Log($"[START] Primary screen scaling {_screenDpiPct}%.");
