@@ -105,6 +105,7 @@ public sealed class TrayStandIn : IDisposable
     }
 }
 
+[Collection("Agent")]
 public class AgentTests : IClassFixture<TrayStandIn>
 {
     private readonly TrayStandIn _tray;

@@ -583,21 +583,22 @@ namespace DorriDor
         }
 
         private static bool VerifyStagedUpdate(string stagedDir, string commitId)
-            => VerifyStagedUpdate(stagedDir, commitId, out _);
+            => VerifyStagedUpdate(stagedDir, commitId, out _, out _);
 
         /// <summary>
         /// Check every signable binary in a staged update against the pinned
         /// signing key, then seal the folder in the version store.
         /// <paramref name="couldNotCheck"/> tells a check that could not run
-        /// apart from one that failed.
+        /// apart from one that failed; <paramref name="why"/> says why it did not pass.
         /// </summary>
-        private static bool VerifyStagedUpdate(string stagedDir, string commitId, out bool couldNotCheck)
+        private static bool VerifyStagedUpdate(string stagedDir, string commitId, out bool couldNotCheck, out string why)
         {
             couldNotCheck = false;
+            why = "";
             try
             {
                 var files = new List<string>(CodeSignature.SignableFiles(stagedDir));
-                if (!CodeSignature.VerifyAll(files, out string why, out couldNotCheck))
+                if (!CodeSignature.VerifyAll(files, out why, out couldNotCheck))
                 {
                     if (couldNotCheck)
                     {
@@ -621,6 +622,7 @@ namespace DorriDor
             catch (Exception ex)
             {
                 couldNotCheck = true;
+                why = ex.GetType().Name + ": " + ex.Message;
                 Log($"[CLIP] update {commitId} — signature check ERROR ({ex.GetType().Name}: {(string.IsNullOrEmpty(ex.Message) ? "(no message)" : ex.Message)}). "
                     + "Nothing was staged and nothing was judged.");
                 return false;

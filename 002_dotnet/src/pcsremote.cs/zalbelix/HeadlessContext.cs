@@ -44,15 +44,19 @@ internal partial class HeadlessContext : System.Windows.Forms.ApplicationContext
     {
         private readonly string _release;
         private readonly Action<string> _log;
+        private readonly Func<CancellationToken, Task<Stream?>> _open;
         private TcpClient? _tcp;
-        private SslStream? _ssl;
+        private Stream? _ssl;
         private int _dials;
         private int _filesOnOpenLane;
 
-        public UpdateLane(string release, Action<string> log)
+        /// <param name="open">Opens the lane up to and including TLS; null dials the broker of
+        /// <see cref="DDMMSConfig"/> with its pin. Everything after it works on the stream it gives.</param>
+        public UpdateLane(string release, Action<string> log, Func<CancellationToken, Task<Stream?>>? open = null)
         {
             _release = release;
             _log = log;
+            _open = open ?? DialAsync;
         }
 
         public bool CanAskAgain { get; set; }
@@ -79,20 +83,8 @@ internal partial class HeadlessContext : System.Windows.Forms.ApplicationContext
                 Drop();
 
                 var cfg = DDMMSConfig.Current;
-                IPAddress[] addrs = await Dns.GetHostAddressesAsync(cfg.DDMMSHost, ct).ConfigureAwait(false);
-                if (addrs.Length == 0)
-                {
-                    _log("[UPD] could not resolve " + cfg.DDMMSHost + " — no update this time.");
-                    return null;
-                }
-                var tcp = new TcpClient { NoDelay = true };
-                _tcp = tcp;
-                using (var connCts = CancellationTokenSource.CreateLinkedTokenSource(ct))
-                {
-                    connCts.CancelAfter(TimeSpan.FromSeconds(20));
-                    await tcp.ConnectAsync(addrs[0], cfg.DDMMSPort, connCts.Token).ConfigureAwait(false);
-                }
-                var ssl = await DDMMSConnection.WrapTlsAsync(tcp, cfg.DDMMSHost, ct).ConfigureAwait(false);
+                Stream? ssl = await _open(ct).ConfigureAwait(false);
+                if (ssl is null) return null;
                 _ssl = ssl;
                 _dials++;
 
@@ -116,6 +108,26 @@ internal partial class HeadlessContext : System.Windows.Forms.ApplicationContext
                 Drop();
                 return null;
             }
+        }
+
+        /// <summary>TCP to the broker of <see cref="DDMMSConfig"/>, then pinned TLS.</summary>
+        private async Task<Stream?> DialAsync(CancellationToken ct)
+        {
+            var cfg = DDMMSConfig.Current;
+            IPAddress[] addrs = await Dns.GetHostAddressesAsync(cfg.DDMMSHost, ct).ConfigureAwait(false);
+            if (addrs.Length == 0)
+            {
+                _log("[UPD] could not resolve " + cfg.DDMMSHost + " — no update this time.");
+                return null;
+            }
+            var tcp = new TcpClient { NoDelay = true };
+            _tcp = tcp;
+            using (var connCts = CancellationTokenSource.CreateLinkedTokenSource(ct))
+            {
+                connCts.CancelAfter(TimeSpan.FromSeconds(20));
+                await tcp.ConnectAsync(addrs[0], cfg.DDMMSPort, connCts.Token).ConfigureAwait(false);
+            }
+            return await DDMMSConnection.WrapTlsAsync(tcp, cfg.DDMMSHost, ct).ConfigureAwait(false);
         }
 
         /// <summary>Close the connection and forget it, so the next ask opens fresh.</summary>
