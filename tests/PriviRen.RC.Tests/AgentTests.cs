@@ -105,7 +105,13 @@ public sealed class TrayStandIn : IDisposable
     }
 }
 
-public class AgentTests : IClassFixture<TrayStandIn>
+/// <summary>One agent and one tray stand-in for every test that needs them (the pipe names are
+/// the machine's), so those tests run one after another.</summary>
+[CollectionDefinition("agent")]
+public class AgentCollection : ICollectionFixture<TrayStandIn> { }
+
+[Collection("agent")]
+public class AgentTests
 {
     private readonly TrayStandIn _tray;
 

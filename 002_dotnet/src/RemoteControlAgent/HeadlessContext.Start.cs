@@ -160,6 +160,8 @@ internal partial class HeadlessContext : ApplicationContext
         PushTempPwToTray();
         PushBrokerStateToTray();
         PushAcceptStateToTray();
+        PushDdrIdToTray();
+        OfferHeldConsentRequest(first: false);
     }
 
     private static void PushAcceptStateToTray() =>

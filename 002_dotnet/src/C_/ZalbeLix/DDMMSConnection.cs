@@ -24,12 +24,15 @@ namespace DorriDor;
 ///   TEMP-PW-LEN, TEMP-PW-CHARSET, DIRECT-LANE (1/0), UNATTENDED-HASH
 ///   (<c>pbkdf2-sha256:&lt;iterations&gt;:&lt;salt&gt;:&lt;hash&gt;</c>, base64, only when a password is
 ///   set) and NEW-TEMP-PW: 1 when the customer asked for a fresh temp code;</item>
-///   <item><c>DDMMS-NEW-ID/1</c>; <c>DDMMS-CONSENT/1</c> ACTION, TRUST; <c>DDMMS-ABUSE-REPORT/1</c>
+///   <item><c>DDMMS-NEW-ID/1</c>; <c>DDMMS-CONSENT/1</c> TOKEN, ACTION (accept,
+///   decline, blocked, off; or ask while the customer is being asked, with AUDIENCE present or
+///   signedout), TRUST; <c>DDMMS-ABUSE-REPORT/1</c>
 ///   COMPANYID, COMPANY; <c>DDMMS-UPDATE-FAILED/1</c> COMMIT, PHASE, REASON;</item>
 ///   <item><c>DDMMS-PING/1</c> after <see cref="HealthPolicy.BrokerIdle.PingIntervalMs"/> without a
 ///   word from the broker, answered by <c>DDMMS-PONG/1</c> (and the same the other way). After
 ///   <see cref="HealthPolicy.BrokerIdle.LivenessMs"/> of silence the link is dropped.</item>
 /// </list>
+/// What the broker sends, and where it goes, is written at <see cref="OnMessage"/>.
 /// </remarks>
 internal static class DDMMSConnection
 {
@@ -117,6 +120,7 @@ internal static class DDMMSConnection
             s_stream = s;
             Link.ReportBroker(true, DDMMSConfig.Current.DDMMSHost, MonoClock.Ticks);
             s_log("[DDMMS] Link up — hello sent as DDC.");
+            HeadlessContext.OnBrokerLink(true);
             Task keepAlive = KeepAliveAsync(s, linked.Token);
             while (true)
             {
@@ -135,10 +139,41 @@ internal static class DDMMSConnection
             s_stream = null;
             linked.Cancel();
             Link.ReportBroker(false, null, LastSeenTicks);
+            HeadlessContext.OnBrokerLink(false);
         }
     }
 
-    /// <summary>What the broker says; the liveness pair is answered here.</summary>
+    /// <summary>
+    /// What the broker says on the standing link, one text frame each, and where it goes. Unknown
+    /// headers are logged and ignored.
+    /// </summary>
+    /// <remarks>
+    /// <list type="bullet">
+    ///   <item><c>DDMMS-ID/1</c> ID: this machine's ID, the one a technician dials, after each hello
+    ///   and after <c>DDMMS-NEW-ID/1</c>. Kept and shown in the tray.</item>
+    ///   <item><c>RC_SET_TEMP_PW/1</c> PW: the temp code the broker minted (on connect, and after a
+    ///   re-hello that changed its settings or asked for NEW-TEMP-PW). Kept and shown in the tray.</item>
+    ///   <item><c>DDMMS-RC-REQUEST/1</c>: a technician asks to connect. TOKEN (the request's id),
+    ///   COMPANYID, COMPANY, STARS, PHONE, LOCATION, RCCOUNT, HALO (what the consent popup shows),
+    ///   OLD-COMPANYID when the broker has renamed the company, PASSWORD when the technician gave
+    ///   the unattended password, DDR-ADDR and DDR-PORT (where the viewer is reached). It goes
+    ///   through the consent gate (<see cref="HeadlessContext.OnConnectRequest"/>), which answers
+    ///   with <c>DDMMS-CONSENT/1</c>.</item>
+    ///   <item><c>RC_RECONNECT_REQUEST/1</c>: the same, plus PROOF, the one-time reconnect token
+    ///   (base64) the technician was given for the session before. It lets the request in once.</item>
+    ///   <item><c>DDMMS-RC-REQUEST-CLOSE/1</c> TOKEN: the request needs no answer any more; the
+    ///   tray's popup closes.</item>
+    ///   <item><c>DDMMS-RECONNECT-OFFER/1</c> HASH: base64 SHA-256 of the reconnect token minted for
+    ///   the running session. Stored.</item>
+    ///   <item><c>DDMMS-LOG-REQUEST/1</c> REQUEST (<c>lr_</c> and 22 characters), NOTE: the operator
+    ///   asks for this computer's logs. The customer is asked; on yes the logs go up with
+    ///   LOG-REQUEST.</item>
+    ///   <item><c>DDMMS-UPDATE-OFFER/1</c> RELEASE, COMMIT, VER: a new build is ready. Its entry
+    ///   point is <c>HeadlessContext.OnUpdateOffer(BrokerMessage)</c>, the update flow
+    ///   ("Self-update from the broker"); until that flow is in, the offer is logged.</item>
+    ///   <item><c>DDMMS-PING/1</c> and <c>DDMMS-PONG/1</c>: liveness.</item>
+    /// </list>
+    /// </remarks>
     private static void OnMessage(Stream s, BrokerMessage m)
     {
         switch (m.Header.ToUpperInvariant())
@@ -147,6 +182,31 @@ internal static class DDMMSConnection
                 _ = WriteAsync(s, "DDMMS-PONG/1", new List<(string, string)>(), CancellationToken.None);
                 break;
             case "DDMMS-PONG/1":
+                break;
+            case "DDMMS-ID/1":
+                HeadlessContext.OnBrokerId(m.Get("ID") ?? "");
+                break;
+            case "RC_SET_TEMP_PW/1":
+                HeadlessContext.OnBrokerTempPw(m.Get("PW") ?? "");
+                break;
+            case "DDMMS-RC-REQUEST/1":
+                HeadlessContext.OnConnectRequest(m.Fields, reconnect: false);
+                break;
+            case "RC_RECONNECT_REQUEST/1":
+                HeadlessContext.OnConnectRequest(m.Fields, reconnect: true);
+                break;
+            case "DDMMS-RC-REQUEST-CLOSE/1":
+                HeadlessContext.CloseHeldConsentRequest(m.Get("TOKEN") ?? "", "the broker closed it");
+                break;
+            case "DDMMS-RECONNECT-OFFER/1":
+                HeadlessContext.StoreReconnectOffer(m.Get("HASH") ?? "");
+                break;
+            case "DDMMS-LOG-REQUEST/1":
+                HeadlessContext.OnLogRequest(m.Get("REQUEST") ?? "", m.Get("NOTE") ?? "");
+                break;
+            case "DDMMS-UPDATE-OFFER/1":
+                s_log($"[UPD] The broker offers build {m.Get("COMMIT")} ({m.Get("VER")}, release {m.Get("RELEASE")}) — "
+                    + "this build has no update flow (HeadlessContext.OnUpdateOffer) to take it; not installed.");
                 break;
             default:
                 s_log($"[DDMMS] '{m.Header}' from the broker is not handled by this build — ignored.");
@@ -236,9 +296,14 @@ internal static class DDMMSConnection
         _ = PostAsync("DDMMS-REHELLO/1", HelloFields(forceNewPassword), forceNewPassword ? "re-hello (new temp code)" : "re-hello");
     }
 
-    /// <summary>Send the customer's answer to a connect request.</summary>
-    public static void SendConsentAction(string action, bool trust) =>
-        _ = PostAsync("DDMMS-CONSENT/1", new List<(string, string)> { ("ACTION", action), ("TRUST", trust ? "1" : "0") }, "consent answer");
+    /// <summary>Send the answer to the connect request <paramref name="token"/>; while the customer
+    /// is being asked (ACTION ask), <paramref name="audience"/> says who.</summary>
+    public static void SendConsentAction(string action, bool trust, string token = "", string audience = "")
+    {
+        var f = new List<(string, string)> { ("TOKEN", token), ("ACTION", action), ("TRUST", trust ? "1" : "0") };
+        if (audience.Length > 0) f.Add(("AUDIENCE", audience));
+        _ = PostAsync("DDMMS-CONSENT/1", f, "consent answer (" + action + ")");
+    }
 
     /// <summary>Report a company the customer blocked in an emergency.</summary>
     public static void SendAbuseReport(string companyId, string companyName) =>

@@ -362,7 +362,7 @@ namespace DorriDor
 
         /// <summary>Pass the customer's consent decision on to the broker.</summary>
         static void SignalConsentResult(string result, bool trust) =>
-            DDMMSConnection.SendConsentAction(result, trust);
+            AnswerHeldConsentRequest(result, trust);
         /// <summary>Dismiss the tray's open RC-request window.</summary>
         internal static void DismissRcRequestOnTray() => SendDducCommand("DDC-RC-REQUEST-CLOSE/1\n\n");
 
