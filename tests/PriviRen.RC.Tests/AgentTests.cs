@@ -24,6 +24,7 @@ public sealed class TrayStandIn : IDisposable
         "XferConfig.json", "TrustedCompanies.json", "BlockedCompanies.json", "RcDisabled.flag",
     };
 
+    internal const string Collection = "agent";
     private readonly NamedPipeServerStream _info, _control, _clip;
     private readonly BlockingCollection<string> _frames = new();
     internal readonly HeadlessContext Agent;
@@ -105,7 +106,12 @@ public sealed class TrayStandIn : IDisposable
     }
 }
 
-public class AgentTests : IClassFixture<TrayStandIn>
+/// <summary>One agent per test run: every class that talks to it shares the tray stand-in.</summary>
+[CollectionDefinition(TrayStandIn.Collection)]
+public class AgentCollection : ICollectionFixture<TrayStandIn> { }
+
+[Collection(TrayStandIn.Collection)]
+public class AgentTests
 {
     private readonly TrayStandIn _tray;
 

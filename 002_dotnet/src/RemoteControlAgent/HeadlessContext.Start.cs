@@ -13,8 +13,8 @@ namespace DorriDor;
 internal partial class HeadlessContext : ApplicationContext
 {
     /// <summary>
-    /// Start the agent: settings and saved state first, then the tray pipes, the broker link and
-    /// LAN discovery, each on its own thread.
+    /// Start the agent: settings and saved state first, then the tray pipes, the broker link,
+    /// LAN discovery and viewer sessions, each on its own thread.
     /// </summary>
     public HeadlessContext()
     {
@@ -41,6 +41,7 @@ internal partial class HeadlessContext : ApplicationContext
         LongRunning.Start(AudioPipeLoop);
         DDMMSConnection.Start(Log);
         LanDiscovery.Start(DDMMSConfig.Current.Serial, Log);
+        StartViewerSessions();
         Log("[START] Started: tray pipes, broker link and LAN discovery are running.");
     }
 

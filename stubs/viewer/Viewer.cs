@@ -1,0 +1,176 @@
+// The stand-in viewer. The technician's viewer (DDR) is PriviRen's own program and cannot be had,
+// so this small console program plays its part of a session for trying DDC out: it sends the signed
+// LAN wake-up (DDMS-WAKE/1) to the address in DDC's settings file, accepts DDC's connection, sends
+// what the technician would from typed commands, and prints every frame DDC sends back. It speaks
+// the handshake written down beside DDC's reader (HeadlessContext.RunSession) and uses the
+// library's own wire code (SessionTransport, SessionFrames, SessionCaps, InputWire).
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using DorriDor;
+using PriviRen.RC;
+using PriviRen.RC.Transport;
+
+namespace Viewer;
+
+internal static class Program
+{
+    private static readonly object s_writeLock = new();
+    private static volatile NetworkStream? s_session;
+    private static volatile bool s_keepalive = true;
+    private static SessionTransport s_tx = null!;
+
+    private const string Help =
+        "Commands: caps [mux] | chat <text> | clip <text> | size <w> <h> | key <vk> | input <InputWire command> |\n" +
+        "          silent (stop/start keepalives) | bye | wake | quit";
+
+    private static int Main(string[] args)
+    {
+        string target = Environment.MachineName;
+        int port = 0;
+        for (int i = 0; i + 1 < args.Length; i += 2)
+        {
+            if (args[i] == "--target") target = args[i + 1];
+            else if (args[i] == "--port") port = int.Parse(args[i + 1]);
+        }
+        DDMMSConfig.Load(Say);
+        if (DDMMSConfig.Current.Serial.Length == 0)
+        {
+            Say($"No serial in {DDMMSConfig.SettingsFile}: DDC would not trust the wake-up. Set \"Serial\" there.");
+            return 1;
+        }
+        s_tx = new SessionTransport(() => s_session, s_writeLock, Say);
+
+        var listener = new TcpListener(IPAddress.Loopback, port);
+        listener.Start();
+        int listenPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+        new Thread(() => AcceptLoop(listener)) { IsBackground = true }.Start();
+        new Thread(KeepaliveLoop) { IsBackground = true }.Start();
+        SendWake(target, listenPort);
+        Say(Help);
+
+        for (string? line; (line = Console.ReadLine()) != null;)
+        {
+            string[] w = line.Trim().Split(new[] { ' ' }, 2);
+            string rest = w.Length > 1 ? w[1] : "";
+            switch (w[0].ToLowerInvariant())
+            {
+                case "": break;
+                case "caps": Command(SessionCaps.Format(SessionCaps.ProtocolCurrent, SessionCaps.DdrSupported, mux: rest == "mux")); break;
+                case "chat": Command("RC_CHAT|" + B64(rest)); break;
+                case "clip": Command("RC_CLIPTEXT|" + B64(rest)); break;
+                case "size": Command("RC_VIEWER_SIZE|" + rest.Replace(' ', '|')); break;
+                case "key":
+                    if (ushort.TryParse(rest, out ushort vk))
+                    {
+                        Command(InputWire.FormatKey(vk, 0, 0, isDown: true));
+                        Command(InputWire.FormatKey(vk, 0, 0, isDown: false));
+                    }
+                    else Say("key <virtual-key code, 0..255>");
+                    break;
+                case "input": Command(rest); break;
+                case "silent":
+                    s_keepalive = !s_keepalive;
+                    Say(s_keepalive ? "Keepalives on." : "Keepalives off: DDC drops the session after its watchdog time.");
+                    break;
+                case "bye":
+                    if (s_session is { } s)
+                    {
+                        s_tx.SendGoodbye("RC_PEER_BYE|viewer-disconnect");
+                        Say("-> RC_PEER_BYE|viewer-disconnect");
+                        s_session = null;
+                        s.Close();
+                    }
+                    else Say("No session.");
+                    break;
+                case "wake": SendWake(target, listenPort); break;
+                case "quit": return 0;
+                default: Say(Help); break;
+            }
+        }
+        return 0;
+    }
+
+    /// <summary>DDMS-WAKE/1 to DDC's LAN discovery port, signed with the serial.</summary>
+    private static void SendWake(string target, int port)
+    {
+        string body = "DDMS-WAKE/1\n" +
+                      $"TARGET: {target}\n" +
+                      $"DDR-ADDR: {IPAddress.Loopback}\n" +
+                      $"DDR-PORT: {port}\n" +
+                      $"TS: {DateTime.UtcNow.Ticks}\n";
+        using var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(DDMMSConfig.Current.Serial));
+        string sig = BitConverter.ToString(hmac.ComputeHash(Encoding.UTF8.GetBytes(body))).Replace("-", "");
+        byte[] bytes = Encoding.UTF8.GetBytes(body + "HMAC: " + sig + "\n");
+        var to = new IPEndPoint(DDMMSConfig.LanBroadcastAddress, LanDiscovery.DiscoveryPort);
+        using var udp = new UdpClient(AddressFamily.InterNetwork) { EnableBroadcast = true };
+        udp.Send(bytes, bytes.Length, to);
+        Say($"Wake-up sent to {to} for '{target}': dial 127.0.0.1:{port}.");
+    }
+
+    private static void AcceptLoop(TcpListener listener)
+    {
+        while (true)
+        {
+            var tcp = listener.AcceptTcpClient();
+            tcp.NoDelay = true;
+            s_session?.Close();
+            var s = tcp.GetStream();
+            s_session = s;
+            Say($"DDC connected from {tcp.Client.RemoteEndPoint}.");
+            new Thread(() => PrintFrames(s)) { IsBackground = true }.Start();
+        }
+    }
+
+    /// <summary>Print every frame DDC sends; heartbeats are counted and shown every tenth.</summary>
+    private static void PrintFrames(NetworkStream s)
+    {
+        int beats = 0;
+        try
+        {
+            while (SessionFrames.TryRead(s, out byte type, out byte[] body))
+            {
+                if (type == 4)
+                {
+                    if (++beats % 10 == 1) Say($"<- [4] heartbeat #{beats}");
+                    continue;
+                }
+                if (type != 9)
+                {
+                    Say($"<- [{type}] {body.Length} B");
+                    continue;
+                }
+                string cmd = Encoding.UTF8.GetString(body);
+                string shown = cmd.Length > 200 ? cmd.Substring(0, 200) + "…" : cmd;
+                int bar = cmd.IndexOf('|');
+                if (cmd.StartsWith("RC_CHAT|") || cmd.StartsWith("RC_CLIPTEXT|"))
+                    try { shown += "  = \"" + Encoding.UTF8.GetString(Convert.FromBase64String(cmd.Substring(bar + 1))) + "\""; } catch { }
+                Say("<- [9] " + shown);
+            }
+            Say("DDC closed the session.");
+        }
+        catch (Exception ex) { Say(ReferenceEquals(s_session, s) ? $"Session over ({ex.GetType().Name}: {ex.Message})." : "Session closed."); }
+        finally { if (ReferenceEquals(s_session, s)) s_session = null; }
+    }
+
+    private static void KeepaliveLoop()
+    {
+        while (true)
+        {
+            Thread.Sleep(HealthPolicy.Session.HeartbeatMs);
+            if (s_keepalive && s_session != null)
+                try { s_tx.Send(RcPacket.KeepaliveFromDdr, Array.Empty<byte>(), 0); } catch { }
+        }
+    }
+
+    private static void Command(string cmd)
+    {
+        if (s_session == null) { Say("No session yet (type 'wake' to send the wake-up again)."); return; }
+        Say(s_tx.SendCommand(cmd) ? "-> " + cmd : "Not sent: " + cmd);
+    }
+
+    private static string B64(string text) => Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
+
+    private static void Say(string line) => Console.WriteLine(line);
+}
