@@ -1,4 +1,6 @@
 using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using DorriDor;
 using PriviRen.RC.Wire;
@@ -11,7 +13,7 @@ namespace PriviRen.RC.Tests;
 /// stream standing where TLS ends (the pinned TLS itself stays in force and is not passed), and
 /// the tray through <see cref="TrayStandIn"/>.
 /// </summary>
-[Collection("agent")]
+[Collection(TrayStandIn.Collection)]
 public class BrokerTests
 {
     private readonly TrayStandIn _tray;
@@ -76,10 +78,14 @@ public class BrokerTests
     }
 
     [Fact]
-    public async Task TheCustomersAnswerGoesBackAndTrustIsSaved()
+    public async Task TheCustomersAnswerGoesBackTrustIsSavedAndTheViewerIsDialled()
     {
+        var viewer = new TcpListener(IPAddress.Loopback, 0);
+        viewer.Start();
+        var dialled = viewer.AcceptTcpClientAsync();
         await using var broker = await BrokerEnd.OpenAsync();
-        await broker.SendAsync("DDMMS-RC-REQUEST/1", ("TOKEN", "t3"), ("COMPANYID", "a-new"), ("COMPANY", "New Co"));
+        await broker.SendAsync("DDMMS-RC-REQUEST/1", ("TOKEN", "t3"), ("COMPANYID", "a-new"), ("COMPANY", "New Co"),
+                               ("DDR-ADDR", "127.0.0.1"), ("DDR-PORT", ((IPEndPoint)viewer.LocalEndpoint).Port.ToString()));
         Assert.Equal("ask", (await broker.NextAsync("DDMMS-CONSENT/1")).Get("ACTION"));
         _tray.Expect("DDC-RC-REQUEST/1", "COMPANYID: a-new");
 
@@ -88,6 +94,11 @@ public class BrokerTests
         Assert.Equal(("accept", "1", "t3"), (answer.Get("ACTION"), answer.Get("TRUST"), answer.Get("TOKEN")));
         _tray.Expect("DDC-TRUSTLIST/1", "TRUSTED: a-new\tNew Co");
         Assert.Contains("a-new", File.ReadAllText(TrayStandIn.StateFile("TrustedCompanies.json")));
+        Assert.True(dialled == await Task.WhenAny(dialled, Task.Delay(10000)), "DDC did not dial the viewer");
+        _tray.Expect("DDC-RC-STATE/1", "STATE: active");
+        (await dialled).Dispose();
+        viewer.Stop();
+        _tray.Expect("DDC-RC-STATE/1", "STATE: idle");
 
         await broker.SendAsync("DDMMS-RC-REQUEST/1", ("TOKEN", "t4"), ("COMPANYID", "a-other"));
         Assert.Equal("t4", (await broker.NextAsync("DDMMS-CONSENT/1")).Get("TOKEN"));

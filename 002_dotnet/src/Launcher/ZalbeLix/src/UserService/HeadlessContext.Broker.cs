@@ -89,6 +89,7 @@ internal partial class HeadlessContext
             Log($"[RC-GATE] Connect request from {who} let in without asking — {why}.");
             if (why == "reconnect token") PushReconnectToast($"{company} reconnected to this computer with the one-time reconnect permission.");
             DDMMSConnection.SendConsentAction("accept", false, token);
+            HandToViewerSession(fields);
             return;
         }
 
@@ -161,6 +162,7 @@ internal partial class HeadlessContext
             if (trust) AddTrustedCompany(companyId, company);
         }
         DDMMSConnection.SendConsentAction(accept ? "accept" : "decline", accept && trust, h.Token);
+        if (accept) HandToViewerSession(h.Fields);
     }
 
     /// <summary>Whether <paramref name="plain"/> is the unattended password, by its stored PBKDF2 verifier.</summary>
@@ -193,6 +195,20 @@ internal partial class HeadlessContext
         lock (s_logReqLock) { s_askedRequest = request!; s_askedNote = note; s_askedAtUtc = DateTime.UtcNow; }
         Log($"[LOGUP] The operator asks for this computer's logs (request {request}) — asking the customer.");
         SendDducCommand($"DDC-LOGREQ/1\nREQUEST: {request}\nNOTE: {note}\n\n");
+    }
+
+    /// <summary>An accepted session goes to the viewer-session code with the viewer's address
+    /// (DDR-ADDR, DDR-PORT) from the request.</summary>
+    private static void HandToViewerSession(Dictionary<string, string> fields)
+    {
+        string host = Field(fields, "DDR-ADDR");
+        if (host.Length == 0 || !int.TryParse(Field(fields, "DDR-PORT"), System.Globalization.NumberStyles.None,
+                                              System.Globalization.CultureInfo.InvariantCulture, out int port) || port is < 1 or > 65535)
+        {
+            Log("[RC-GATE] The accepted request names no usable viewer address (DDR-ADDR, DDR-PORT) — no session.");
+            return;
+        }
+        DialViewer(host, port, "broker");
     }
 
     private static string Field(Dictionary<string, string> f, string key) => f.TryGetValue(key, out var v) ? v : "";
