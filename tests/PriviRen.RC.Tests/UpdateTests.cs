@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -13,9 +15,9 @@ namespace PriviRen.RC.Tests;
 /// Self-update from the broker, behind the pin: the test plays the broker's update lane on a
 /// plain in-memory stream. The install is deployed around the test's own folder (its parent holds
 /// DDService\DDService.exe), as the agent finds it. It shares the agent's static state, so it runs
-/// in the agent tests' collection.
+/// in the agent's collection, with the broker at a closed loopback port.
 /// </summary>
-[Collection("Agent")]
+[Collection(TrayStandIn.Collection)]
 public sealed class UpdateTests : IDisposable
 {
     const string C = "c0ffee1234";
@@ -32,16 +34,11 @@ public sealed class UpdateTests : IDisposable
     readonly List<Lane> _lanes = new();
     int _dials;
 
-    public UpdateTests()
+    public UpdateTests(TrayStandIn agent)
     {
         Clean();
         Directory.CreateDirectory(Path.Combine(Root, "DDService"));
         File.WriteAllText(Path.Combine(Root, "DDService", "DDService.exe"), "the running service");
-        HardenedConfig.Save(TrayStandIn.StateFile("DDMMSConfig.json"), new DDMMSConfig.Settings
-        {
-            DDMMSHost = "127.0.0.1", DDMMSPort = TrayStandIn.ClosedPort(), Serial = "TEST-SERIAL", LanBroadcast = "127.0.0.1",
-        }, _ => { });
-        DDMMSConfig.Load(_ => { });
     }
 
     public void Dispose() => Clean();
@@ -50,7 +47,7 @@ public sealed class UpdateTests : IDisposable
     {
         foreach (string d in new[] { "DDService", C }) try { Directory.Delete(Path.Combine(Root, d), true); } catch { }
         foreach (string f in new[] { "history.jsonl", "PendingUpdate.txt" }) File.Delete(Path.Combine(Root, f));
-        foreach (string f in new[] { "UpdateState.json", "UpdateFailureLogs.json", "DDMMSConfig.json" })
+        foreach (string f in new[] { "UpdateState.json", "UpdateFailureLogs.json" })
             HardenedConfig.Delete(TrayStandIn.StateFile(f));
     }
 
@@ -197,5 +194,31 @@ public sealed class UpdateTests : IDisposable
         Assert.Equal(dials, _dials);
         Assert.Equal(failures + dials, History().Count(e => e.Ev == "failed"));
         Assert.Equal(failures + dials >= 3 && dials > 0, File.Exists(LogsSent));
+    }
+
+    [Fact]
+    public async Task AnOfferOnTheBrokerLinkIsTakenAndItsFailureReportedThere()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        using var agentSide = new TcpClient();
+        await agentSide.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+        using var brokerSide = await listener.AcceptTcpClientAsync();
+        listener.Stop();
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        Task link = DDMMSConnection.RunAsync(agentSide.GetStream(), cts.Token);
+        var s = brokerSide.GetStream();
+        Assert.Equal("DDMMS-HELLO/1", (await BrokerWire.ReadMessageAsync(s, cts.Token))!.Header);
+
+        // The lane dials the configured broker (a closed loopback port) and gets no answer.
+        await BrokerWire.SendMultiAsync(s, "DDMMS-UPDATE-OFFER/1", new List<(string, string)> { ("COMMIT", C), ("VER", "1.5.0"), ("SEQ", "5") }, cts.Token, true);
+        BrokerMessage? m;
+        do m = await BrokerWire.ReadMessageAsync(s, cts.Token); while (m is { Header: not "DDMMS-UPDATE-FAILED/1" });
+        Assert.Equal((C, "download"), (m!.Get("COMMIT"), m.Get("PHASE")));
+        Assert.Equal(new[] { "staging", "failed" }, History().Select(e => e.Ev));
+
+        brokerSide.Close();
+        await link;
+        await Task.Delay(300);                     // the flow's own thread ends just after its report
     }
 }
