@@ -10,6 +10,7 @@ using System.Security.Cryptography;
 using System.Text;
 using DorriDor;
 using PriviRen.RC;
+using PriviRen.RC.Codec;
 using PriviRen.RC.Transport;
 
 namespace Viewer;
@@ -23,7 +24,7 @@ internal static class Program
 
     private const string Help =
         "Commands: caps [mux] | chat <text> | clip <text> | size <w> <h> | key <vk> | input <InputWire command> |\n" +
-        "          silent (stop/start keepalives) | bye | wake | quit";
+        "          keyframe | monitor <n> | screen 1|0 | silent (stop/start keepalives) | bye | wake | quit";
 
     private static int Main(string[] args)
     {
@@ -70,6 +71,9 @@ internal static class Program
                     else Say("key <virtual-key code, 0..255>");
                     break;
                 case "input": Command(rest); break;
+                case "keyframe": Command("RC_KEYFRAME"); break;
+                case "monitor": Command("RC_MONITOR|" + rest); break;
+                case "screen": Command("RC_SCREEN_WANTED|" + rest); break;
                 case "silent":
                     s_keepalive = !s_keepalive;
                     Say(s_keepalive ? "Keepalives on." : "Keepalives off: DDC drops the session after its watchdog time.");
@@ -138,7 +142,7 @@ internal static class Program
                 }
                 if (type != 9)
                 {
-                    Say($"<- [{type}] {body.Length} B");
+                    Say($"<- [{type}] {PacketRouting.For(type).Name}{Picture(type, body)}, {body.Length} B");
                     continue;
                 }
                 string cmd = Encoding.UTF8.GetString(body);
@@ -152,6 +156,17 @@ internal static class Program
         }
         catch (Exception ex) { Say(ReferenceEquals(s_session, s) ? $"Session over ({ex.GetType().Name}: {ex.Message})." : "Session closed."); }
         finally { if (ReferenceEquals(s_session, s)) s_session = null; }
+    }
+
+    /// <summary>What a screen frame's header says: the picture's size, and for a block frame its
+    /// block count and whether it is a keyframe.</summary>
+    private static string Picture(byte type, byte[] b)
+    {
+        if (type == 13 && BlockFrameHeader.TryParse(b, out var h))
+            return $" {h.FrameW}x{h.FrameH}, {h.BlockCount} blocks" + ((h.Flags & BlockFrameFlags.KeyFrame) != 0 ? ", keyframe" : "");
+        if (type is 5 or 11 or 14 && b.Length >= 4)
+            return $" {BitConverter.ToUInt16(b, 0)}x{BitConverter.ToUInt16(b, 2)}" + (type == 5 && b.Length >= 6 ? $", {BitConverter.ToUInt16(b, 4)} parts" : "");
+        return "";
     }
 
     private static void KeepaliveLoop()

@@ -133,6 +133,53 @@ public class SessionTests
         _tray.Expect("DDC-RC-STATE/1", "STATE: idle");
     }
 
+    [Fact]
+    public void TheSessionsScreenSenderReachesTheViewerAndTakesItsKeyframeMonitorAndScreenRequests()
+    {
+        using (var viewer = new ViewerEnd())
+        {
+            Assert.True(SpinWait.SpinUntil(() => HeadlessContext.s_sender != null, 5000), "no screen sender with the session");
+            var sender = HeadlessContext.s_sender!;
+            using var picture = new System.Drawing.Bitmap(64, 48); // in place of the capture, which cannot run here
+
+            // Each step's frame is a keyframe the request owes: an unchanged picture sends nothing (SenderTests).
+            DeliverUntilAFrame(sender, picture, viewer);
+            viewer.Send("RC_KEYFRAME");
+            DeliverUntilAFrame(sender, picture, viewer);
+            viewer.Send("RC_MONITOR|1");
+            DeliverUntilAFrame(sender, picture, viewer);
+            viewer.Send("RC_SCREEN_WANTED|0");
+            Thread.Sleep(300); // the capture thread takes the pause on a tick
+            viewer.Send("RC_SCREEN_WANTED|1");
+            DeliverUntilAFrame(sender, picture, viewer);
+
+            viewer.Next(f => f.Type == 4); // the session runs on without a captured picture
+            viewer.Send("RC_PEER_BYE|done");
+            Assert.True(viewer.Closed(10000));
+        }
+        Assert.Null(HeadlessContext.s_sender);
+    }
+
+    /// <summary>Hands the sender the picture every 50 ms until a block frame reaches the viewer.</summary>
+    private static void DeliverUntilAFrame(DorriDor.Capture.ScreenSender sender, System.Drawing.Bitmap picture, ViewerEnd viewer)
+    {
+        using var stop = new CancellationTokenSource();
+        var pump = Task.Run(() =>
+        {
+            while (!stop.IsCancellationRequested)
+            {
+                sender.Deliver(picture);
+                Thread.Sleep(50);
+            }
+        });
+        try { viewer.Next(f => f.Type == 13); }
+        finally
+        {
+            stop.Cancel();
+            pump.Wait();
+        }
+    }
+
     [Theory]
     [InlineData(21, 21, true)]   // nothing on any path for PeerGoneMs
     [InlineData(30, 0, false)]   // the session socket is quiet but a direct lane speaks

@@ -136,6 +136,7 @@ internal partial class HeadlessContext
         PushRcStateToTray(true, host, port);
         PushXferAllowedToDdr();
         LongRunning.Start(() => HeartbeatLoop(stream, host, port));
+        StartScreen();
     }
 
     /// <summary>Read the viewer's frames until the session ends; returns why it ended.</summary>
@@ -176,6 +177,8 @@ internal partial class HeadlessContext
     ///   <item><c>RC_PEER_BYE|&lt;reason&gt;</c>: the viewer ends the session.</item>
     ///   <item>The <see cref="InputWire"/> verbs (KEYDOWN, MMOVE, …), positions in the picture's
     ///   pixels: to <see cref="DorriDor.Input.InputEngine"/>.</item>
+    ///   <item><c>RC_KEYFRAME</c>, <c>RC_MONITOR|&lt;index&gt;</c>, <c>RC_SCREEN_WANTED|1|0</c>: to the
+    ///   screen sender (<see cref="OnScreenRequest"/>).</item>
     /// </list>
     /// </summary>
     private static bool HandleViewerCommand(string cmd)
@@ -208,6 +211,11 @@ internal partial class HeadlessContext
                 else Log($"[SESSION] RC_VIEWER_SIZE '{arg}' is not a size — ignored.");
                 return true;
             }
+            case "RC_KEYFRAME":
+            case "RC_MONITOR":
+            case "RC_SCREEN_WANTED":
+                OnScreenRequest(verb, arg);
+                return true;
             case "RC_PEER_BYE":
                 s_sessionEndReason = "the viewer said goodbye" + (arg.Length > 0 ? " (" + arg + ")" : "");
                 return false;
@@ -219,6 +227,7 @@ internal partial class HeadlessContext
         }
         if (_inputEngine.Handle(cmd, ViewerToDesktop))
         {
+            Volatile.Write(ref s_lastInputTicks, MonoClock.Ticks);
             if (Interlocked.Increment(ref s_inputEvents) == 1)
                 Log($"[INPUT] Input from the viewer reaches the input engine (first: {verb}).");
         }
@@ -309,6 +318,7 @@ internal partial class HeadlessContext
     {
         try
         {
+            StopScreen();
             DDMMSConnection.BridgeLive = false;
             s_ddrCaps = SessionCaps.Legacy;
             s_viewerW = s_viewerH = 0;

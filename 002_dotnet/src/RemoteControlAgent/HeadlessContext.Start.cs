@@ -19,6 +19,7 @@ internal partial class HeadlessContext : ApplicationContext
     public HeadlessContext()
     {
         _running = true;
+        s_agent = this;
         Log($"[START] DDC {BuildInfo.Stamp("dev")} starting on {SafeMachineName()} (pid {System.Diagnostics.Process.GetCurrentProcess().Id}).");
         DDMMSConfig.Load(Log);
         ControllerHost = DDMMSConfig.Current.ControllerHost;
@@ -169,7 +170,8 @@ internal partial class HeadlessContext : ApplicationContext
     /// <summary>
     /// Long-running client of the DDUserAudio pipe. Each frame is
     /// <c>[u32 rate][u16 channels][u16 bits][PCM16]</c> after its length; reading them keeps the
-    /// tray's writer moving. The format is logged when it changes.
+    /// tray's writer moving. The format is logged when it changes. While a session runs and
+    /// <see cref="s_allowAudio"/> is on, each frame goes to the viewer whole as type 12.
     /// </summary>
     private void AudioPipeLoop()
     {
@@ -195,6 +197,7 @@ internal partial class HeadlessContext : ApplicationContext
             s_audioFormat = format;
             Log($"[AUDIO] Tray audio is {format}.");
         }
+        if (s_allowAudio && _activeDdrStream != null) SendDataFrame(12, frame, frame.Length);
         return true;
     }
 
