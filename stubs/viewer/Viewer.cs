@@ -41,6 +41,7 @@ internal static class Program
             return 1;
         }
         s_tx = new SessionTransport(() => s_session, s_writeLock, Say);
+        Files.Use(s_tx, Say);
 
         var listener = new TcpListener(IPAddress.Loopback, port);
         listener.Start();
@@ -48,7 +49,7 @@ internal static class Program
         new Thread(() => AcceptLoop(listener)) { IsBackground = true }.Start();
         new Thread(KeepaliveLoop) { IsBackground = true }.Start();
         SendWake(target, listenPort);
-        Say(Help);
+        Say(Help + "\n" + Files.Help);
 
         for (string? line; (line = Console.ReadLine()) != null;)
         {
@@ -86,7 +87,7 @@ internal static class Program
                     break;
                 case "wake": SendWake(target, listenPort); break;
                 case "quit": return 0;
-                default: Say(Help); break;
+                default: if (!Files.Command(w[0].ToLowerInvariant(), rest)) Say(Help + "\n" + Files.Help); break;
             }
         }
         return 0;
@@ -136,6 +137,7 @@ internal static class Program
                     if (++beats % 10 == 1) Say($"<- [4] heartbeat #{beats}");
                     continue;
                 }
+                if (Files.OnFrame(type, body)) continue;
                 if (type != 9)
                 {
                     Say($"<- [{type}] {body.Length} B");

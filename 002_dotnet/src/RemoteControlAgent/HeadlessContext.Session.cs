@@ -158,6 +158,9 @@ internal partial class HeadlessContext
                 return HandleViewerCommand(Encoding.UTF8.GetString(body));
             case RcPacket.KeepaliveFromDdr:
                 return true;
+            case 10:
+                OnFileEnvelope(body);
+                return true;
             default:
                 Log($"[SESSION] Frame type {type} ({body.Length} B) from the viewer is not handled by this build — ignored.");
                 return true;
@@ -171,6 +174,8 @@ internal partial class HeadlessContext
     ///   <item><c>RC_CHAT|&lt;base64 UTF-8&gt;</c>: a chat line for the customer (DDC-CHAT/1).</item>
     ///   <item><c>RC_CLIPTEXT|&lt;base64 UTF-8&gt;</c>: text for the customer's clipboard
     ///   (DDC-SET-CLIPBOARD-TEXT/1).</item>
+    ///   <item><c>RC_FS_*</c> (browsing, pulls) and <c>RC_XFER_CTRL|…</c>: remote files, see
+    ///   <see cref="TryHandleTransferCommand"/>; their transfer frames come as type 10.</item>
     ///   <item><c>RC_VIEWER_SIZE|&lt;w&gt;|&lt;h&gt;</c>: the viewer's canvas in pixels; the picture
     ///   is fitted into it.</item>
     ///   <item><c>RC_PEER_BYE|&lt;reason&gt;</c>: the viewer ends the session.</item>
@@ -212,6 +217,7 @@ internal partial class HeadlessContext
                 s_sessionEndReason = "the viewer said goodbye" + (arg.Length > 0 ? " (" + arg + ")" : "");
                 return false;
         }
+        if (TryHandleTransferCommand(cmd)) return true;
         if (verb.StartsWith("RC_", StringComparison.Ordinal))
         {
             Log($"[SESSION] '{verb}' from the viewer is not handled by this build — ignored.");
@@ -314,6 +320,7 @@ internal partial class HeadlessContext
             s_viewerW = s_viewerH = 0;
             LanDiscovery.SetBusy(false);
             Link.EndSession(why);
+            EndTransfers();
             // Ended while DDC runs: nothing for a later start to come back to.
             HardenedConfig.Delete(RedialStateFile);
             Log($"[SESSION] Session with {peer} ended after {lasted.TotalSeconds:0} s: {why}. {s_inputEvents} input event(s).");

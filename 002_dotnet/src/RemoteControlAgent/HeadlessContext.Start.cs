@@ -25,6 +25,7 @@ internal partial class HeadlessContext : ApplicationContext
         ControllerPort = DDMMSConfig.Current.ControllerPort;
         LoadPasswordState();
         LoadXferConfig();
+        StartTransfers();
         _acceptConnections = !File.Exists(RcDisabledFile);
         Log($"[START] Remote control is {(_acceptConnections ? "ON" : "OFF (turned off by the customer)")}.");
         if (s_isSafeMode) Log($"[START] Windows is in Safe Mode (SM_CLEANBOOT={s_cleanBoot}).");
@@ -304,7 +305,7 @@ internal partial class HeadlessContext : ApplicationContext
     /// <summary>The viewer session's socket; null while there is no session.</summary>
     internal static volatile NetworkStream? _activeDdrStream;
     private static volatile PipeStream? s_dducCommandPipe;
-    private TransferChannel? _xfer;
+    private TransferSession? _xfer;
 
     /// <summary>A chat line's cap in base64 characters: it fits one 4096-byte control frame.</summary>
     private const int MaxChatBase64Chars = 4000;

@@ -94,12 +94,12 @@ namespace PriviRen.RC.Transport
             return false;
         }
 
-        /// <summary>Sends a control command as ASCII text.</summary>
+        /// <summary>Sends a control command as UTF-8 text, as the reader decodes it.</summary>
         public bool SendCommand(string cmd)
         {
             try
             {
-                byte[] b = System.Text.Encoding.ASCII.GetBytes(cmd);
+                byte[] b = System.Text.Encoding.UTF8.GetBytes(cmd);
                 return Send(9, b, b.Length);
             }
             catch (Exception ex) { _log("[TX] control command failed before send: " + ex.Message); return false; }

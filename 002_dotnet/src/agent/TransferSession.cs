@@ -161,6 +161,9 @@ internal sealed class TransferSession : IDisposable
     /// </summary>
     public ChannelUse Current => _gate.Current;
 
+    /// <summary>The id of the transfer that owns the wire, or 0 while none does.</summary>
+    public int CurrentTransferId { get { lock (_lock) return _currentXferId; } }
+
     /// <summary>True while an incoming offer is being held until the pipe frees up.</summary>
     public bool HasStashedOffer { get { lock (_lock) return _stashedOffers.Count > 0; } }
 

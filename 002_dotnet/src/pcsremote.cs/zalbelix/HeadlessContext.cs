@@ -136,7 +136,7 @@ internal partial class HeadlessContext : System.Windows.Forms.ApplicationContext
 
     private sealed record UpdateLogSendRecord(string LastCommit, string LastPhase, DateTime LastUtc);
 
-    private sealed class XferReceiveSession
+    private sealed partial class XferReceiveSession
     {
         internal bool startEmitted;
         internal string? saveDir;
@@ -155,8 +155,8 @@ internal partial class HeadlessContext : System.Windows.Forms.ApplicationContext
             {
                 startEmitted = true;
                 ResetFreeCache();
-                SendDducCommand("DDC-XFER-STATE/1\nPHASE: start\nDIR: down\n" +
-                                XferSpaceTrailer("down", saveDir) + "\n");
+                SendDducCommand("DDC-XFER-STATE/1\nPHASE: start\nDIR: down\n" + FileLines(curIdx) +
+                                $"BYTES-TOTAL: {totalBytes}\n" + XferSpaceTrailer("down", saveDir) + "\n");
             }
             long nowTick = Environment.TickCount64;
             if (nowTick - xferLastEmitTicks < 250) return;
@@ -167,7 +167,7 @@ internal partial class HeadlessContext : System.Windows.Forms.ApplicationContext
             xferLastEmitBytes = bytesDone;
             SendDducCommand(
                 "DDC-XFER-STATE/1\nPHASE: progress\nDIR: down\n" +
-                $"FILES-DONE: {curIdx + 1}\n" +
+                $"FILES-DONE: {curIdx + 1}\n" + FileLines(curIdx) +
                 $"BYTES-DONE: {bytesDone}\n" +
                 $"BYTES-TOTAL: {totalBytes}\n" +
                 $"BYTES-PER-SEC: {rate}\n" +
