@@ -11,7 +11,8 @@ internal partial class HeadlessContext
     /// <summary>The running session's screen sender; null while no session runs.</summary>
     internal static volatile ScreenSender? s_sender;
 
-    /// <summary>The agent this process runs: its snapshot and viewer-fit methods feed the sender.</summary>
+    /// <summary>The agent this process runs: its snapshot and viewer-fit methods feed the sender, and its
+    /// <see cref="_xfer"/> carries the session's transfers.</summary>
     private static HeadlessContext? s_agent;
 
     /// <summary>When input from the viewer was last put on the desktop (<see cref="MonoClock"/> ticks, 0 for never).</summary>

@@ -14,8 +14,6 @@ namespace DorriDor;
 /// </summary>
 internal partial class HeadlessContext
 {
-    /// <summary>The agent whose <see cref="_xfer"/> carries the session's transfers.</summary>
-    private static HeadlessContext? s_xferHost;
     private static readonly XferControlGate s_xferGate = new();
     /// <summary>Set by PAUSE and PAUSEALL, cleared by RESUME: a send from here holds between chunks.</summary>
     private static volatile bool s_xferPaused;
@@ -31,7 +29,6 @@ internal partial class HeadlessContext
     {
         _xfer = new TransferSession(b => s_tx.Send(10, b, b.Length), Log) { ReceiveHandler = ReceiveFromViewerAsync };
         s_fsBrowse.OnPullRequested = StartPull;
-        s_xferHost = this;
     }
 
     /// <summary>The viewer's remote-file commands: <c>RC_XFER_CTRL|…</c> and <c>RC_FS_*</c>.
@@ -46,7 +43,7 @@ internal partial class HeadlessContext
     /// <summary>One type-10 envelope from the viewer, for the transfer pipe.</summary>
     private static void OnFileEnvelope(byte[] body)
     {
-        var xfer = s_xferHost?._xfer;
+        var xfer = s_agent?._xfer;
         if (xfer == null) Log($"[XFER] A transfer frame ({body.Length} B) arrived before the transfer pipe was made — dropped.");
         else xfer.PushInbound(body);
     }
@@ -57,7 +54,7 @@ internal partial class HeadlessContext
         s_fsBrowse.Reset();
         var old = Interlocked.Exchange(ref s_pullCts, new CancellationTokenSource());
         old.Cancel();
-        s_xferHost?._xfer?.ResetForNewSession();
+        s_agent?._xfer?.ResetForNewSession();
         s_xferPaused = false;
     }
 
@@ -81,7 +78,7 @@ internal partial class HeadlessContext
                 return;
         }
         Log($"[XFER] {what} from the viewer{(c.Reason.Length > 0 ? " (" + c.Reason + ")" : "")}.");
-        if (c.Verb == XferVerb.Cancel) s_xferHost?._xfer?.BeginCancel();
+        if (c.Verb == XferVerb.Cancel) s_agent?._xfer?.BeginCancel();
         else s_xferPaused = c.Verb != XferVerb.Resume;
     }
 
