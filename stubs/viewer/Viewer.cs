@@ -3,13 +3,18 @@
 // LAN wake-up (DDMS-WAKE/1) to the address in DDC's settings file, accepts DDC's connection, sends
 // what the technician would from typed commands, and prints every frame DDC sends back. It speaks
 // the handshake written down beside DDC's reader (HeadlessContext.RunSession) and uses the
-// library's own wire code (SessionTransport, SessionFrames, SessionCaps, InputWire).
+// library's own wire code (SessionTransport, SessionFrames, SessionCaps, InputWire). Offered MUX
+// (`caps mux`), it opens its side of the direct lane DDC offers (SessionLanes) where the platform
+// has ECDSA, and prints what arrives on it.
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using DorriDor;
 using PriviRen.RC;
+using PriviRen.RC.Crypto;
+using PriviRen.RC.Direct;
+using PriviRen.RC.Mux;
 using PriviRen.RC.Transport;
 
 namespace Viewer;
@@ -19,6 +24,7 @@ internal static class Program
     private static readonly object s_writeLock = new();
     private static volatile NetworkStream? s_session;
     private static volatile bool s_keepalive = true;
+    private static volatile bool s_offeredMux;
     private static SessionTransport s_tx = null!;
 
     private const string Help =
@@ -57,7 +63,7 @@ internal static class Program
             switch (w[0].ToLowerInvariant())
             {
                 case "": break;
-                case "caps": Command(SessionCaps.Format(SessionCaps.ProtocolCurrent, SessionCaps.DdrSupported, mux: rest == "mux")); break;
+                case "caps": s_offeredMux = rest == "mux"; Command(SessionCaps.Format(SessionCaps.ProtocolCurrent, SessionCaps.DdrSupported, mux: rest == "mux")); break;
                 case "chat": Command("RC_CHAT|" + B64(rest)); break;
                 case "clip": Command("RC_CLIPTEXT|" + B64(rest)); break;
                 case "size": Command("RC_VIEWER_SIZE|" + rest.Replace(' ', '|')); break;
@@ -144,6 +150,7 @@ internal static class Program
                 string cmd = Encoding.UTF8.GetString(body);
                 string shown = cmd.Length > 200 ? cmd.Substring(0, 200) + "…" : cmd;
                 int bar = cmd.IndexOf('|');
+                if (cmd.StartsWith("RC_LANE_OFFER|") && s_offeredMux) _ = Task.Run(() => OpenLaneAsync(cmd));
                 if (cmd.StartsWith("RC_CHAT|") || cmd.StartsWith("RC_CLIPTEXT|"))
                     try { shown += "  = \"" + Encoding.UTF8.GetString(Convert.FromBase64String(cmd.Substring(bar + 1))) + "\""; } catch { }
                 Say("<- [9] " + shown);
@@ -152,6 +159,40 @@ internal static class Program
         }
         catch (Exception ex) { Say(ReferenceEquals(s_session, s) ? $"Session over ({ex.GetType().Name}: {ex.Message})." : "Session closed."); }
         finally { if (ReferenceEquals(s_session, s)) s_session = null; }
+    }
+
+    /// <summary>RC_LANE_OFFER|nonce|DDC's key|port|ips: send this viewer's key (RC_LANE_KEY), dial
+    /// the one mux connection and print the frames on its lanes. The viewer's own frames stay on
+    /// the session connection.</summary>
+    private static async Task OpenLaneAsync(string offer)
+    {
+        string[] p = offer.Split('|');
+        if (p.Length < 5 || !int.TryParse(p[3], out int port)) { Say("RC_LANE_OFFER is malformed — no direct lane."); return; }
+        PeerAuth.Identity me;
+        try
+        {
+            var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+            me = new PeerAuth.Identity { SigningKey = key, PubSpki = key.ExportSubjectPublicKeyInfo() };
+        }
+        catch (Exception ex)
+        {
+            Say($"No ECDSA on this platform ({ex.GetType().Name}) — no direct lane; the session stays on the bridge.");
+            return;
+        }
+        Command("RC_LANE_KEY|" + Convert.ToBase64String(me.PubSpki));
+        var at = p[4].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
+            .Select(ip => new DirectLane.Candidate(ip, IPAddress.TryParse(ip, out var a) && PunchEndpoints.IsPublicRoutable(a))).ToList();
+        var lane = await DirectLane.DialLaneAsync(DirectLane.LaneMuxTag, at, port, p[1], me, DDMMSConfig.Current.Serial,
+            Convert.FromBase64String(p[2]), Say, CancellationToken.None);
+        if (lane == null) { Say("The direct lane did not come up — the session stays on the bridge."); return; }
+        var mux = new MuxConnection(lane.Stream, LaneMux.Specs, () => lane.Tcp.Close());
+        mux.Start();
+        foreach (var tag in new[] { DirectLane.LaneData, DirectLane.LaneAudio, DirectLane.LaneFile })
+        {
+            var st = mux.Stream(LaneMux.IdFor(tag));
+            _ = DirectLane.ReadPacketsAsync(st, mux.Dispose, () => st.PositionText, new DirectChannel { Tag = tag },
+                (t, b) => Say($"<- [{t}] {b.Length} B on the {tag} lane"), Say, CancellationToken.None);
+        }
     }
 
     private static void KeepaliveLoop()

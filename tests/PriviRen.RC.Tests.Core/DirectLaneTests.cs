@@ -1,13 +1,16 @@
 using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using PriviRen.RC.Crypto;
 using PriviRen.RC.Direct;
 using PriviRen.RC.Mux;
+using PriviRen.RC.Transport;
 using Xunit;
 
 namespace PriviRen.RC.Tests;
 
-/// <summary>Direct lanes over loopback: preamble, nonce, PeerAuth handshake, pin, frames, mux.</summary>
+/// <summary>Direct lanes over loopback: preamble, nonce, PeerAuth handshake, pin, frames, mux, and a
+/// session's lanes (SessionLanes) under its SessionTransport.</summary>
 public class DirectLaneTests
 {
     private const string Nonce = "n-4711", CaRoot = "test-root";
@@ -150,5 +153,84 @@ public class DirectLaneTests
         Assert.All(Link.Snapshot().Lanes.Where(l => l.Tag is "data" or "audio" or "file"), l => Assert.False(l.Up));
         Assert.True(Logged("lanes are down together"));
         Assert.False(DirectChannels.Data.TryWriteFrame(2, new byte[1], 1, Log));
+    }
+
+    /// <summary>A session over loopback whose lanes come up through <see cref="SessionLanes"/>: the
+    /// test plays the viewer (MUX in its caps, RC_LANE_KEY, the mux dial to the offered listener).</summary>
+    private async Task<(SessionTransport Tx, NetworkStream ViewerBridge, DirectLane.Session Lane, MuxConnection ViewerMux)> OpenSessionAsync(CancellationToken ct)
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        var viewerTcp = new TcpClient();
+        await viewerTcp.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)l.LocalEndpoint).Port, ct);
+        var bridge = (await l.AcceptTcpClientAsync(ct)).GetStream();
+        l.Stop();
+        var viewerBridge = viewerTcp.GetStream();
+        viewerBridge.ReadTimeout = 10_000;
+        DirectChannels.ResetForNewSession();
+        var tx = new SessionTransport(() => bridge, new object(), Log);
+        var lanes = new SessionLanes(() => _agent, CaRoot, "127.0.0.1", 1, c => tx.SendCommand(c), (_, _) => { }, Log);
+        _ = lanes.RunAsync(ct);
+        DirectChannels.NoteOperatorOffersMux(true);
+
+        Assert.True(SessionFrames.TryRead(viewerBridge, out var type, out var body));
+        var offer = System.Text.Encoding.ASCII.GetString(body).Split('|');   // RC_LANE_OFFER|nonce|key|port|ips
+        Assert.Equal((byte)9, type);
+        Assert.Equal("RC_LANE_OFFER", offer[0]);
+        lanes.NoteViewerKey(Convert.ToBase64String(_viewer.PubSpki));
+        var lane = await DirectLane.DialLaneAsync(DirectLane.LaneMuxTag,
+            offer[4].Split(',').Select(ip => new DirectLane.Candidate(ip, false)).ToList(), int.Parse(offer[3]),
+            offer[1], _viewer, CaRoot, Convert.FromBase64String(offer[2]), Log, ct);
+        Assert.NotNull(lane);
+        var mux = new MuxConnection(lane!.Stream, LaneMux.Specs);
+        mux.Start();
+        Assert.True(SpinWait.SpinUntil(() => DirectChannels.Data.Up && DirectChannels.File.Up, 10_000), "the mux lanes did not come up");
+        return (tx, viewerBridge, lane, mux);
+    }
+
+    [Fact]
+    public async Task ASessionsFramesRideTheMuxLaneAndReturnToTheBridgeWhenItDrops()
+    {
+        using var cts = new CancellationTokenSource(30_000);
+        var (tx, viewerBridge, lane, mux) = await OpenSessionAsync(cts.Token);
+
+        Assert.True(tx.Send(13, new byte[] { 1, 2, 3 }, 3));
+        var got = new byte[8];
+        await mux.Stream(LaneMux.IdFor(DirectLane.LaneData)).ReadExactlyAsync(got, cts.Token);
+        Assert.Equal(new byte[] { 13, 3, 0, 0, 0, 1, 2, 3 }, got);
+        Assert.Equal(DirectChannels.Phase.Up, DirectChannels.State);
+
+        lane.Tcp.Close();
+        Assert.True(SpinWait.SpinUntil(() => !DirectChannels.AnyLaneUp, 10_000), "the lanes stayed up");
+        Assert.True(tx.Send(13, new byte[] { 4, 5 }, 2));
+        Assert.True(SessionFrames.TryRead(viewerBridge, out var type, out var body));
+        Assert.Equal(13, type);
+        Assert.Equal(new byte[] { 4, 5 }, body);
+        Assert.True(SpinWait.SpinUntil(() => DirectChannels.State == DirectChannels.Phase.Down, 5_000));
+        Assert.True(Logged("lane dropped"));
+        cts.Cancel();
+    }
+
+    [Fact]
+    public async Task AFileTransferPinnedToALaneThatDropsIsAborted()
+    {
+        using var cts = new CancellationTokenSource(30_000);
+        var (tx, _, lane, _) = await OpenSessionAsync(cts.Token);
+        DirectChannels.EnterFileTransfer();
+        try
+        {
+            Assert.Equal(DirectChannels.FileRoute.MustUseLane, DirectChannels.FileEnvelopeRoute());
+            Assert.True(tx.Send(10, new byte[] { 7 }, 1));
+            Assert.Equal(6, DirectChannels.File.BytesSent);
+
+            lane.Tcp.Close();
+            Assert.True(SpinWait.SpinUntil(() => !DirectChannels.File.Up, 10_000), "the file lane stayed up");
+            Assert.Equal(DirectChannels.FileRoute.TransportGone, DirectChannels.FileEnvelopeRoute());
+            var ex = Assert.Throws<IOException>(() => tx.Send(10, new byte[] { 8 }, 1));
+            Assert.Contains("changed under a transfer", ex.Message);
+            Assert.Equal(DirectChannels.FileRoute.MustUseBridge, DirectChannels.FileEnvelopeRoute());
+        }
+        finally { DirectChannels.ExitFileTransfer(); }
+        cts.Cancel();
     }
 }

@@ -135,6 +135,7 @@ internal partial class HeadlessContext
         Log($"[SESSION] Session up with the viewer at {peer} ({source}).");
         PushRcStateToTray(true, host, port);
         PushXferAllowedToDdr();
+        StartLanes(host, port);
         LongRunning.Start(() => HeartbeatLoop(stream, host, port));
     }
 
@@ -174,6 +175,7 @@ internal partial class HeadlessContext
     ///   <item><c>RC_VIEWER_SIZE|&lt;w&gt;|&lt;h&gt;</c>: the viewer's canvas in pixels; the picture
     ///   is fitted into it.</item>
     ///   <item><c>RC_PEER_BYE|&lt;reason&gt;</c>: the viewer ends the session.</item>
+    ///   <item><c>RC_LANE_KEY|…</c>, <c>RC_PUNCH|…</c>: direct lanes, see <see cref="SessionLanes"/>.</item>
     ///   <item>The <see cref="InputWire"/> verbs (KEYDOWN, MMOVE, …), positions in the picture's
     ///   pixels: to <see cref="DorriDor.Input.InputEngine"/>.</item>
     /// </list>
@@ -187,6 +189,10 @@ internal partial class HeadlessContext
         {
             case "RC_CAPS":
                 OnViewerCaps(cmd);
+                return true;
+            case "RC_LANE_KEY":
+            case "RC_PUNCH":
+                OnLaneCommand(cmd, arg);
                 return true;
             case "RC_CHAT":
                 if (RelayToTray("DDC-CHAT/1", arg, MaxChatBase64Chars))
@@ -310,6 +316,7 @@ internal partial class HeadlessContext
         try
         {
             DDMMSConnection.BridgeLive = false;
+            StopLanes();
             s_ddrCaps = SessionCaps.Legacy;
             s_viewerW = s_viewerH = 0;
             LanDiscovery.SetBusy(false);
