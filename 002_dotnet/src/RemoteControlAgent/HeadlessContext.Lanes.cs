@@ -45,14 +45,14 @@ internal partial class HeadlessContext
         if (!OnViewerFrame(type, body)) _activeDdrStream?.Close();
     }
 
-    /// <summary>End the session's lanes and forget their state.</summary>
+    /// <summary>End the session's lanes; their state is reset when the next session begins
+    /// (<see cref="DirectChannels.ResetForNewSession"/>), after a transfer still winding down has left.</summary>
     private static void StopLanes()
     {
         s_lanesCts?.Cancel();
         s_lanesCts = null;
         s_lanes = null;
         DirectChannels.PunchAnswerSender = null;
-        DirectChannels.ResetForNewSession();
     }
 
     private static volatile SessionLanes? s_lanes;
