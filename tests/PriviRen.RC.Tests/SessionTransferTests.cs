@@ -101,15 +101,7 @@ public sealed class SessionTransferTests : IDisposable
         }
     }
 
-    private string Put(string rel, int size, int seed = 1)
-    {
-        string p = Path.Combine(_root, "src", rel);
-        Directory.CreateDirectory(Path.GetDirectoryName(p)!);
-        var data = new byte[size];
-        new Random(seed).NextBytes(data);
-        File.WriteAllBytes(p, data);
-        return p;
-    }
+    private string Put(string rel, int size, int seed = 1) => TransferTests.PutFile(_root, rel, size, seed);
 
     /// <summary>Push <paramref name="path"/> from the viewer: true when DDC confirmed every file.</summary>
     private static Task<bool> Push(Viewer v, string path, Action<int>? id = null, string? destPath = null,
@@ -147,9 +139,7 @@ public sealed class SessionTransferTests : IDisposable
             using var v = new Viewer();
             Assert.True(await Within(Push(v, Path.Combine(_root, "src", label))));
             landed = Directory.GetDirectories(inbox, label, SearchOption.AllDirectories).Single();
-            var want = Directory.GetFiles(Path.Combine(_root, "src", label), "*", SearchOption.AllDirectories).Select(f => f.Substring(_root.Length + 5 + label.Length)).OrderBy(f => f);
-            Assert.Equal(want, Directory.GetFiles(landed, "*", SearchOption.AllDirectories).Select(f => f.Substring(landed.Length)).OrderBy(f => f));
-            foreach (var f in want) Assert.Equal(File.ReadAllBytes(Path.Combine(_root, "src", label) + f), File.ReadAllBytes(landed + f));
+            TransferTests.AssertSameTree(Path.Combine(_root, "src", label), landed);
 
             string back = Path.Combine(_root, "back");
             Assert.Equal(new[] { Path.Combine(back, "b.bin") }, await Within(v.Pull(b, back)));

@@ -27,9 +27,12 @@ public sealed class TransferTests : IDisposable
         try { Directory.Delete(_root, true); } catch { }
     }
 
-    private string Put(string rel, int size, int seed = 1)
+    private string Put(string rel, int size, int seed = 1) => PutFile(_root, rel, size, seed);
+
+    /// <summary>Write <paramref name="size"/> seeded random bytes to <c>&lt;root&gt;/src/&lt;rel&gt;</c>.</summary>
+    internal static string PutFile(string root, string rel, int size, int seed)
     {
-        string p = Path.Combine(_root, "src", rel);
+        string p = Path.Combine(root, "src", rel);
         Directory.CreateDirectory(Path.GetDirectoryName(p)!);
         var data = new byte[size];
         new Random(seed).NextBytes(data);
@@ -83,7 +86,7 @@ public sealed class TransferTests : IDisposable
         return await t;
     }
 
-    private static void AssertSameTree(string src, string dst)
+    internal static void AssertSameTree(string src, string dst)
     {
         var want = Directory.GetFiles(src, "*", SearchOption.AllDirectories).Select(f => f.Substring(src.Length)).OrderBy(f => f).ToList();
         var got = Directory.GetFiles(dst, "*", SearchOption.AllDirectories).Select(f => f.Substring(dst.Length)).OrderBy(f => f).ToList();
@@ -193,6 +196,7 @@ public sealed class TransferTests : IDisposable
 
         Task<bool> send = Send(Walk(Path.Combine(_root, "src", "big.bin")), paused: () => paused.Value,
             progress: (_, _, _) => { if (Interlocked.Exchange(ref first, 1) == 0) control(XferControl.Format(XferVerb.Pause, 9)); });
+        Assert.True(SpinWait.SpinUntil(() => paused.Value, 10000), "the transfer never paused");
         await Task.Delay(300);
         control(XferControl.Format(XferVerb.Cancel, 9, "operator | changed mind"));
 
