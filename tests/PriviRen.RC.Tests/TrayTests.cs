@@ -12,7 +12,7 @@ namespace PriviRen.RC.Tests;
 // instance, and the windows. Opens windows: run under xvfb-run.
 public sealed class TrayTests : IDisposable
 {
-    private static readonly Type Prog = typeof(TrayUi).Assembly.GetType("CybeRix.Program")!;
+    internal static readonly Type Prog = typeof(TrayUi).Assembly.GetType("CybeRix.Program")!;
     private readonly TrayUi _tray = new(_ => { });
 
     public void Dispose()
@@ -210,7 +210,7 @@ public sealed class TrayTests : IDisposable
         throw new InvalidOperationException($"No {typeof(T).Name} '{text}' under {root.Name}.");
     }
 
-    private static string ReadFrame(Stream s)
+    internal static string ReadFrame(Stream s)
     {
         var read = Task.Run(() =>
         {
@@ -222,5 +222,34 @@ public sealed class TrayTests : IDisposable
         });
         Assert.True(read.Wait(5000), "No control frame arrived.");
         return read.Result;
+    }
+}
+
+// The tray's own side of the info pipe, under its real name: run after the parallel collections,
+// so the agent tests' stand-in no longer holds DDUserInfo.
+[CollectionDefinition("tray-pipes", DisableParallelization = true)]
+public class TrayPipeCollection { }
+
+[Collection("tray-pipes")]
+public sealed class TrayPipeTests
+{
+    [Fact]
+    public void TheInfoPipeGreetsDdcAndTakesItsFrames()
+    {
+        using var tray = new TrayUi(_ => { });
+        var server = (ThreadStart)Delegate.CreateDelegate(typeof(ThreadStart),
+            TrayTests.Prog.GetMethod("RunInfoPipeServer", BindingFlags.NonPublic | BindingFlags.Static)!);
+        new Thread(server) { IsBackground = true }.Start();
+        using var ddc = new NamedPipeClientStream(".", "DDUserInfo", PipeDirection.InOut);
+        ddc.Connect(10000);
+        Assert.StartsWith("DDUC-HELLO/1\nUSERNAME: ", TrayTests.ReadFrame(ddc));
+
+        byte[] frame = Encoding.UTF8.GetBytes("DDC-DDRID/1\nID: 123456789012\n\n");
+        ddc.Write(BitConverter.GetBytes(frame.Length), 0, 4);
+        ddc.Write(frame, 0, frame.Length);
+        ddc.Flush();
+        var until = DateTime.UtcNow.AddSeconds(5);
+        while (tray.SnapshotForStats().ddrId != "123456789012" && DateTime.UtcNow < until) Thread.Sleep(20);
+        Assert.Equal("123456789012", tray.SnapshotForStats().ddrId);
     }
 }

@@ -14,8 +14,9 @@ internal static class DducPipe
 
     // Full control for LocalSystem and for the account this process runs as.
     [SupportedOSPlatform("windows")]
-    public static PipeSecurity Security()
+    public static PipeSecurity? Security()
     {
+        if (!OperatingSystem.IsWindows()) return null; // Mono off Windows: pipes take no access list
         var access = new PipeSecurity();
         access.AddAccessRule(new PipeAccessRule(
             new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
