@@ -21,13 +21,13 @@ public class FoundationTests
     public async Task BrokerFrameIsReadUpToTheBlankLineSoARawBodyCanFollow()
     {
         var ms = new MemoryStream();
-        await BrokerWire.SendMultiAsync(ms, "DDMMS-UPDATE-DATA/1", new List<(string, string)> { ("SIZE", "3"), ("more", "1") }, default, true);
+        await BrokerWire.SendMultiAsync(ms, "DDMMS-UPDATE-DATA/1", new List<(string, string)> { ("SIZE", "3"), ("more", "Müller IT") }, default, true);
         ms.Write(new byte[] { 7, 8, 9 }, 0, 3);
         ms.Position = 0;
         var m = await BrokerWire.ReadMessageAsync(ms, default);
         Assert.Equal("DDMMS-UPDATE-DATA/1", m!.Header);
         Assert.Equal("3", m.Get("size"));
-        Assert.Equal("1", m.Get("MORE"));
+        Assert.Equal("Müller IT", m.Get("MORE"));
         Assert.Equal(7, ms.ReadByte());
     }
 

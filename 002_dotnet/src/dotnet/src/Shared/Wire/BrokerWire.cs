@@ -29,7 +29,7 @@ internal static class BrokerWire
     {
         var buf = new byte[1];
         var lines = new List<string>();
-        var line = new StringBuilder();
+        var line = new List<byte>();
         while (true)
         {
             int n;
@@ -40,7 +40,7 @@ internal static class BrokerWire
             if (c == '\r') continue;
             if (c == '\n')
             {
-                if (line.Length == 0)
+                if (line.Count == 0)
                 {
                     if (lines.Count == 0) return null;
                     var frame = new BrokerMessage { Header = lines[0] };
@@ -52,13 +52,13 @@ internal static class BrokerWire
                     }
                     return frame;
                 }
-                lines.Add(line.ToString());
+                lines.Add(Encoding.UTF8.GetString(line.ToArray()));
                 line.Clear();
             }
             else
             {
-                line.Append(c);
-                if (line.Length > 4096) return null;
+                line.Add(buf[0]);
+                if (line.Count > 4096) return null;
             }
         }
     }
