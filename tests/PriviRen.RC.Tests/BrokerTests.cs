@@ -109,6 +109,31 @@ public class BrokerTests
     }
 
     [Fact]
+    public async Task AnEmergencyBlockBlocksTheCompanyInTheSessionNotALaterRefusedOne()
+    {
+        HeadlessContext.AddTrustedCompany("e-in", "In Co");
+        HeadlessContext.AddBlockedCompany("e-out", "Out Co");
+        var viewer = new TcpListener(IPAddress.Loopback, 0);
+        viewer.Start();
+        var dialled = viewer.AcceptTcpClientAsync();
+        await using var broker = await BrokerEnd.OpenAsync();
+        await broker.SendAsync("DDMMS-RC-REQUEST/1", ("TOKEN", "t8"), ("COMPANYID", "e-in"), ("COMPANY", "In Co"),
+                               ("DDR-ADDR", "127.0.0.1"), ("DDR-PORT", ((IPEndPoint)viewer.LocalEndpoint).Port.ToString()));
+        Assert.Equal("accept", (await broker.NextAsync("DDMMS-CONSENT/1")).Get("ACTION"));
+        Assert.True(dialled == await Task.WhenAny(dialled, Task.Delay(10000)), "DDC did not dial the viewer");
+        _tray.Expect("DDC-RC-STATE/1", "COMPANY: In Co");
+        await broker.SendAsync("DDMMS-RC-REQUEST/1", ("TOKEN", "t9"), ("COMPANYID", "e-out"), ("COMPANY", "Out Co"));
+        Assert.Equal("blocked", (await broker.NextAsync("DDMMS-CONSENT/1")).Get("ACTION"));
+
+        _tray.Control("RC-EMERGENCY-BLOCK");
+        Assert.Equal("e-in", (await broker.NextAsync("DDMMS-ABUSE-REPORT/1")).Get("COMPANYID"));
+        _tray.Expect("DDC-TRUSTLIST/1", "BLOCKED: e-in\tIn Co");
+        _tray.Expect("DDC-RC-STATE/1", "STATE: idle");
+        (await dialled).Dispose();
+        viewer.Stop();
+    }
+
+    [Fact]
     public async Task ARenameByTheBrokerCarriesTheTrustToTheNewId()
     {
         HeadlessContext.AddTrustedCompany("r-old", "Renamed Co");

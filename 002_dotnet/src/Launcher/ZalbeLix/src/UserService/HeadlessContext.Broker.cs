@@ -58,8 +58,6 @@ internal partial class HeadlessContext
         string oldId = Field(fields, "OLD-COMPANYID");
         if (oldId.Length > 0 && companyId.Length > 0 && !oldId.Equals(companyId, StringComparison.OrdinalIgnoreCase))
             RenameTrustedCompany(oldId, companyId, company);
-        DDMMSConnection.CurrentCompanyId = companyId;
-        DDMMSConnection.CurrentCompanyName = company;
         CloseHeldConsentRequest(null, "a new connect request came");
         string who = $"'{company}' ({companyId})";
 
@@ -208,6 +206,8 @@ internal partial class HeadlessContext
             Log("[RC-GATE] The accepted request names no usable viewer address (DDR-ADDR, DDR-PORT) — no session.");
             return;
         }
+        DDMMSConnection.CurrentCompanyId = Field(fields, "COMPANYID");
+        DDMMSConnection.CurrentCompanyName = Field(fields, "COMPANY");
         DialViewer(host, port, "broker");
     }
 
