@@ -361,14 +361,8 @@ internal static partial class TransferProtocol
         return $"{m / 1024.0:F2} GB";
     }
 
-    /// <summary>True for a git commit id (7 to 40 hex digits), the name of an update's folder.</summary>
-    public static bool IsCommitToken(string? token)
-    {
-        if (token is null || token.Length < 7 || token.Length > 40) return false;
-        foreach (char c in token)
-            if (!Uri.IsHexDigit(c)) return false;
-        return true;
-    }
+    /// <summary>True for a commit id (<see cref="PriviRen.RC.Shared.ReleaseCapsule.IsCommit"/>), the name of an update's folder.</summary>
+    public static bool IsCommitToken(string? token) => PriviRen.RC.Shared.ReleaseCapsule.IsCommit(token);
 
     private const int THREAD_MODE_BACKGROUND_BEGIN = 0x00010000;
     private const int THREAD_MODE_BACKGROUND_END = 0x00020000;
