@@ -78,7 +78,7 @@ public sealed class TrayStandIn : IDisposable
         throw new Xunit.Sdk.XunitException($"no {header} frame with '{text}' from the agent");
     }
 
-    private static void WriteFrame(Stream s, string body)
+    internal static void WriteFrame(Stream s, string body)
     {
         byte[] b = Encoding.UTF8.GetBytes(body);
         lock (s)

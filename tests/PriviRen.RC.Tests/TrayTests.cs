@@ -244,10 +244,7 @@ public sealed class TrayPipeTests
         ddc.Connect(10000);
         Assert.StartsWith("DDUC-HELLO/1\nUSERNAME: ", TrayTests.ReadFrame(ddc));
 
-        byte[] frame = Encoding.UTF8.GetBytes("DDC-DDRID/1\nID: 123456789012\n\n");
-        ddc.Write(BitConverter.GetBytes(frame.Length), 0, 4);
-        ddc.Write(frame, 0, frame.Length);
-        ddc.Flush();
+        TrayStandIn.WriteFrame(ddc, "DDC-DDRID/1\nID: 123456789012\n\n");
         var until = DateTime.UtcNow.AddSeconds(5);
         while (tray.SnapshotForStats().ddrId != "123456789012" && DateTime.UtcNow < until) Thread.Sleep(20);
         Assert.Equal("123456789012", tray.SnapshotForStats().ddrId);
