@@ -249,4 +249,33 @@ public sealed class TrayPipeTests
         while (tray.SnapshotForStats().ddrId != "123456789012" && DateTime.UtcNow < until) Thread.Sleep(20);
         Assert.Equal("123456789012", tray.SnapshotForStats().ddrId);
     }
+
+    [Fact]
+    public void TheControlPipeServesDdcAgainAfterAFailedWrite()
+    {
+        var server = (ThreadStart)Delegate.CreateDelegate(typeof(ThreadStart),
+            TrayTests.Prog.GetMethod("RunControlPipeServer", BindingFlags.NonPublic | BindingFlags.Static)!);
+        new Thread(server) { IsBackground = true }.Start();
+        var send = (Func<string, bool>)Delegate.CreateDelegate(typeof(Func<string, bool>),
+            TrayTests.Prog.GetMethod("SendControlCommand", BindingFlags.NonPublic | BindingFlags.Static, null, new[] { typeof(string) }, null)!);
+        bool Until(Func<bool> done)
+        {
+            for (var until = DateTime.UtcNow.AddSeconds(10); DateTime.UtcNow < until; Thread.Sleep(50)) if (done()) return true;
+            return false;
+        }
+
+        using (var first = new NamedPipeClientStream(".", "DDUserControl", PipeDirection.In))
+        {
+            first.Connect(10000);
+            Assert.True(Until(() => send("RC-ENABLE")));
+            TrayTests.ReadFrame(first);
+        }
+        Assert.True(Until(() => !send("RC-DISABLE")));
+        Thread.Sleep(1500); // the loop looks at the pipe every half second, then makes the next one
+
+        using var second = new NamedPipeClientStream(".", "DDUserControl", PipeDirection.In);
+        second.Connect(10000);
+        Assert.True(Until(() => send("RC-ENABLE")), "The tray never served the second DDC.");
+        Assert.Equal("DDUC-CONTROL/1\nCMD: RC-ENABLE\n\n", TrayTests.ReadFrame(second));
+    }
 }

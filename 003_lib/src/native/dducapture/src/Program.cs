@@ -379,9 +379,10 @@ static class Program
     {
         while (true)
         {
+            NamedPipeServerStream? pipe = null;
             try
             {
-                var pipe = NamedPipeServerStreamAcl.Create(
+                pipe = NamedPipeServerStreamAcl.Create(
                     ControlPipeName, PipeDirection.Out,
                     maxNumberOfServerInstances: 1,
                     transmissionMode: PipeTransmissionMode.Byte,
@@ -410,9 +411,8 @@ static class Program
             }
             finally
             {
-                var p = s_currentControlPipe;
                 s_currentControlPipe = null;
-                try { p?.Dispose(); } catch { }
+                try { pipe?.Dispose(); } catch { }
             }
         }
     }
@@ -436,9 +436,10 @@ static class Program
     {
         while (true)
         {
+            NamedPipeServerStream? pipe = null;
             try
             {
-                var pipe = NamedPipeServerStreamAcl.Create(
+                pipe = NamedPipeServerStreamAcl.Create(
                     ClipboardPipeName, PipeDirection.Out,
                     maxNumberOfServerInstances: 1,
                     transmissionMode: PipeTransmissionMode.Byte,
@@ -470,9 +471,8 @@ static class Program
             }
             finally
             {
-                var p = s_currentClipboardPipe;
                 s_currentClipboardPipe = null;
-                try { p?.Dispose(); } catch { }
+                try { pipe?.Dispose(); } catch { }
             }
         }
     }
