@@ -18,6 +18,7 @@ internal static class ExitSignal
         {
             using var ev = new EventWaitHandle(false, EventResetMode.ManualReset, eventName);
             ev.Set();
+            if (!OperatingSystem.IsWindows()) File.WriteAllText(SignalFile(eventName), DateTime.UtcNow.ToString("O"));
             log("[EXIT] Exit signal raised on " + eventName + ".");
             return true;
         }
@@ -27,6 +28,11 @@ internal static class ExitSignal
             return false;
         }
     }
+
+    /// <summary>Off Windows, Mono keeps named events inside one process: there the signal also
+    /// crosses processes as this file in the temp folder, raised by a change of its write time.</summary>
+    internal static string SignalFile(string eventName) =>
+        Path.Combine(Path.GetTempPath(), eventName.Replace("Global\\", ""));
 }
 
 /// <summary>
@@ -46,9 +52,12 @@ internal abstract class ExitSignalParticipant
     {
         EventName = eventName;
         _event = new EventWaitHandle(false, EventResetMode.ManualReset, eventName);
+        string file = ExitSignal.SignalFile(eventName);
+        DateTime seen = File.GetLastWriteTimeUtc(file);
         var t = new Thread(() =>
         {
-            _event.WaitOne();
+            if (OperatingSystem.IsWindows()) _event.WaitOne();
+            else while (!_event.WaitOne(500) && File.GetLastWriteTimeUtc(file) == seen) { }
             ExitGracefully();
         }) { IsBackground = true, Name = "ExitSignal" };
         t.Start();
