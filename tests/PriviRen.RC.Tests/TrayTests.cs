@@ -233,13 +233,15 @@ public class TrayPipeCollection { }
 [Collection("tray-pipes")]
 public sealed class TrayPipeTests
 {
+    // One of the tray's pipe server loops, on a background thread as the tray's Main starts it.
+    private static void Serve(string loop) => new Thread((ThreadStart)Delegate.CreateDelegate(typeof(ThreadStart),
+        TrayTests.Prog.GetMethod(loop, BindingFlags.NonPublic | BindingFlags.Static)!)) { IsBackground = true }.Start();
+
     [Fact]
     public void TheInfoPipeGreetsDdcAndTakesItsFrames()
     {
         using var tray = new TrayUi(_ => { });
-        var server = (ThreadStart)Delegate.CreateDelegate(typeof(ThreadStart),
-            TrayTests.Prog.GetMethod("RunInfoPipeServer", BindingFlags.NonPublic | BindingFlags.Static)!);
-        new Thread(server) { IsBackground = true }.Start();
+        Serve("RunInfoPipeServer");
         using var ddc = new NamedPipeClientStream(".", "DDUserInfo", PipeDirection.InOut);
         ddc.Connect(10000);
         Assert.StartsWith("DDUC-HELLO/1\nUSERNAME: ", TrayTests.ReadFrame(ddc));
@@ -253,9 +255,7 @@ public sealed class TrayPipeTests
     [Fact]
     public void TheControlPipeServesDdcAgainAfterAFailedWrite()
     {
-        var server = (ThreadStart)Delegate.CreateDelegate(typeof(ThreadStart),
-            TrayTests.Prog.GetMethod("RunControlPipeServer", BindingFlags.NonPublic | BindingFlags.Static)!);
-        new Thread(server) { IsBackground = true }.Start();
+        Serve("RunControlPipeServer");
         var send = (Func<string, bool>)Delegate.CreateDelegate(typeof(Func<string, bool>),
             TrayTests.Prog.GetMethod("SendControlCommand", BindingFlags.NonPublic | BindingFlags.Static, null, new[] { typeof(string) }, null)!);
         bool Until(Func<bool> done)
