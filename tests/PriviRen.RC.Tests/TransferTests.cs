@@ -169,7 +169,7 @@ public sealed class TransferTests : IDisposable
         Task<bool> send = Send(Walk(Path.Combine(_root, "src", "big.bin")), paused: () => paused.Value,
             progress: (_, _, _) => { if (Interlocked.Exchange(ref first, 1) == 0) control(XferControl.Format(XferVerb.Pause, 5)); });
         long held = -1;
-        for (int i = 0; i < 50 && held != Interlocked.Read(ref inbox.Bytes); i++)
+        for (int i = 0; i < 50 && (held <= 0 || held != Interlocked.Read(ref inbox.Bytes)); i++)
         {
             held = Interlocked.Read(ref inbox.Bytes);   // what was in flight at the pause lands, then nothing more
             await Task.Delay(300);
