@@ -247,8 +247,7 @@ public sealed class TrayPipeTests
         Assert.StartsWith("DDUC-HELLO/1\nUSERNAME: ", TrayTests.ReadFrame(ddc));
 
         TrayStandIn.WriteFrame(ddc, "DDC-DDRID/1\nID: 123456789012\n\n");
-        var until = DateTime.UtcNow.AddSeconds(5);
-        while (tray.SnapshotForStats().ddrId != "123456789012" && DateTime.UtcNow < until) Thread.Sleep(20);
+        SpinWait.SpinUntil(() => tray.SnapshotForStats().ddrId == "123456789012", 5000);
         Assert.Equal("123456789012", tray.SnapshotForStats().ddrId);
     }
 
@@ -258,24 +257,19 @@ public sealed class TrayPipeTests
         Serve("RunControlPipeServer");
         var send = (Func<string, bool>)Delegate.CreateDelegate(typeof(Func<string, bool>),
             TrayTests.Prog.GetMethod("SendControlCommand", BindingFlags.NonPublic | BindingFlags.Static, null, new[] { typeof(string) }, null)!);
-        bool Until(Func<bool> done)
-        {
-            for (var until = DateTime.UtcNow.AddSeconds(10); DateTime.UtcNow < until; Thread.Sleep(50)) if (done()) return true;
-            return false;
-        }
 
         using (var first = new NamedPipeClientStream(".", "DDUserControl", PipeDirection.In))
         {
             first.Connect(10000);
-            Assert.True(Until(() => send("RC-ENABLE")));
+            Assert.True(SpinWait.SpinUntil(() => send("RC-ENABLE"), 10000));
             TrayTests.ReadFrame(first);
         }
-        Assert.True(Until(() => !send("RC-DISABLE")));
+        Assert.True(SpinWait.SpinUntil(() => !send("RC-DISABLE"), 10000));
         Thread.Sleep(1500); // the loop looks at the pipe every half second, then makes the next one
 
         using var second = new NamedPipeClientStream(".", "DDUserControl", PipeDirection.In);
         second.Connect(10000);
-        Assert.True(Until(() => send("RC-ENABLE")), "The tray never served the second DDC.");
+        Assert.True(SpinWait.SpinUntil(() => send("RC-ENABLE"), 10000), "The tray never served the second DDC.");
         Assert.Equal("DDUC-CONTROL/1\nCMD: RC-ENABLE\n\n", TrayTests.ReadFrame(second));
     }
 }
