@@ -62,6 +62,9 @@ public sealed class InstallTests : IDisposable
 
         Ev("rolled_back", 3, B, to: A);
         Assert.Equal(A, Load().RunningCommit);
+
+        BuildDir(B, seal: true); Ev("applied", 4, B); Ev("healthy", 4, B);
+        Assert.Equal(2, Load().RollbackTarget()!.Gen); // not gen 3, an older copy of the running B
     }
 
     [Theory]

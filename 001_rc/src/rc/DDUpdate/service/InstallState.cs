@@ -287,7 +287,7 @@ internal sealed class InstallState
 		for(int i = _gens.Count - 1; i >= 0; i--)
 		{
 			Generation g = _gens[i];
-			if(!g.IsRunning && g.ReachedHealthy)
+			if(!IsRunning(g.Commit) && g.ReachedHealthy)
 			{
 				if(g.OnDisk && g.Sealed)
 					return g;
