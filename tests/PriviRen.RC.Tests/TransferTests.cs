@@ -124,6 +124,19 @@ public sealed class TransferTests : IDisposable
     }
 
     [Theory]
+    [InlineData(false)]
+    [InlineData(true)]   // the spool is closed instead
+    public async Task EveryReaderWaitingOnTheSpoolWakesWhenTheWalkEnds(bool dispose)
+    {
+        var spool = new TransferSpool(1, TransferDirection.CustomerToOperator);
+        var takes = Enumerable.Range(0, 3).Select(_ => spool.TakeAsync()).ToList();
+        var counts = Enumerable.Range(0, 2).Select(_ => spool.WaitForCountAsync(1)).ToList();
+        if (dispose) spool.Dispose(); else spool.CompleteWalk();
+        Assert.All(await Within(Task.WhenAll(takes), 5), t => Assert.Equal(TakeStatus.Drained, t.Status));
+        Assert.Equal(new[] { 0, 0 }, await Within(Task.WhenAll(counts), 5));
+    }
+
+    [Theory]
     [InlineData("gate", "file transfers are turned off on that computer")]
     [InlineData("consent", "the person at that computer declined the transfer")]
     [InlineData("space", "not enough free space on that computer")]

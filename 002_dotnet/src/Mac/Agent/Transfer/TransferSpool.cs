@@ -104,7 +104,7 @@ internal sealed class TransferSpool : IDisposable, IList<FileEntry>
             _walkComplete = true;
             _walkError = error;
         }
-        Pulse();
+        PulseAll();
     }
 
     // -- The transfer thread --------------------------------------------------------------------------------
@@ -150,7 +150,7 @@ internal sealed class TransferSpool : IDisposable, IList<FileEntry>
                     _cursorIndex = i;
                     return (TakeStatus.Item, i, _items[i]);
                 }
-                if (_walkComplete) return (TakeStatus.Drained, -1, null);
+                if (_walkComplete || _disposed) return (TakeStatus.Drained, -1, null);
             }
             try { await _signal.WaitAsync(ct).ConfigureAwait(false); }
             catch (OperationCanceledException) { return (TakeStatus.Cancelled, -1, null); }
@@ -206,7 +206,7 @@ internal sealed class TransferSpool : IDisposable, IList<FileEntry>
         {
             lock (_lock)
             {
-                if (_items.Count >= atLeast || _walkComplete) return _items.Count;
+                if (_items.Count >= atLeast || _walkComplete || _disposed) return _items.Count;
             }
             try { await _signal.WaitAsync(ct).ConfigureAwait(false); }
             catch (OperationCanceledException) { lock (_lock) return _items.Count; }
@@ -261,6 +261,14 @@ internal sealed class TransferSpool : IDisposable, IList<FileEntry>
         catch (ObjectDisposedException) { }
     }
 
+    /// <summary>Wakes every reader waiting now: while one waits, a release hands the permit straight to it.</summary>
+    private void PulseAll()
+    {
+        try { while (_signal.CurrentCount == 0) _signal.Release(); }
+        catch (SemaphoreFullException) { }
+        catch (ObjectDisposedException) { }
+    }
+
     public void Dispose()
     {
         lock (_lock)
@@ -268,7 +276,7 @@ internal sealed class TransferSpool : IDisposable, IList<FileEntry>
             if (_disposed) return;
             _disposed = true;
         }
-        Pulse();
+        PulseAll();
         _signal.Dispose();
     }
 }
