@@ -42,6 +42,14 @@ public class CaptureTests
     public void CodecSelfTestPassesEveryCase()
     {
         Assert.Equal(0, BlockCodecSelfTest.Run());
+
+        var bw = new BitWriter();
+        bw.WriteBits(5, 3);
+        bw.WriteBits(0xFFFFFFFF, 32);   // spans five bytes
+        var br = new BitReader();
+        br.Init(bw.Buffer, 0, bw.ByteLength);
+        Assert.Equal(5u, br.ReadBits(3));
+        Assert.Equal(0xFFFFFFFFu, br.ReadBits(32));
     }
 
     [Fact]

@@ -81,7 +81,8 @@ internal sealed class BitWriter
         bitsValue >>= 8;
         if (bitsValue != 0) { _buf[byteIdx + 1] |= (byte)bitsValue; bitsValue >>= 8; }
         if (bitsValue != 0) { _buf[byteIdx + 2] |= (byte)bitsValue; bitsValue >>= 8; }
-        if (bitsValue != 0) _buf[byteIdx + 3] |= (byte)bitsValue;
+        if (bitsValue != 0) { _buf[byteIdx + 3] |= (byte)bitsValue; bitsValue >>= 8; }
+        if (bitsValue != 0) _buf[byteIdx + 4] |= (byte)bitsValue;
         _bitPos += bits;
     }
 }
