@@ -198,6 +198,27 @@ public sealed class TransferTests : IDisposable
     }
 
     [Fact]
+    public async Task ThePipeStaysWithTheTransferThatHoldsItNow()
+    {
+        var s = new TransferSession(_ => { }, null);
+        var oldMayEnd = new TaskCompletionSource<bool>();
+        Task<bool> old = s.TryRunSendAsync(async (_, _, _) => await oldMayEnd.Task);
+        s.ResetForNewSession();
+        var newMayEnd = new TaskCompletionSource<bool>();
+        Task<bool> next = s.TryRunSendAsync(async (_, _, _) => await newMayEnd.Task);
+        oldMayEnd.SetResult(true);
+        Assert.True(await Within(old, 5));
+        Assert.False(await s.TryRunSendAsync((_, _, _) => Task.CompletedTask));   // the reset transfer's end freed nothing
+        newMayEnd.SetResult(true);
+        Assert.True(await Within(next, 5));
+
+        // A send that ends at once starts the offer held meanwhile; waiting for idle waits for that one.
+        s.ReceiveHandler = (_, _) => Task.Delay(500);
+        Assert.True(await s.TryRunSendAsync((_, _, _) => { s.PushInbound(new byte[] { 1, 0, 0, 0, 0, 7, 0, 0, 0 }); return Task.CompletedTask; }));
+        Assert.True(await s.WaitForIdleAsync(5000));
+    }
+
+    [Fact]
     public async Task CancelStopsBothEndsAndLeavesNoPartFile()
     {
         Put("big.bin", 1_000_000);

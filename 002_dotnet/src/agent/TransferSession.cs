@@ -288,7 +288,7 @@ internal sealed class TransferSession : IDisposable
                 FinishAndDrain(cts);
             }
         });
-        lock (_lock) _active = run;
+        lock (_lock) if (_activeCts == cts) _active = run;
     }
 
     /// <summary>
@@ -321,7 +321,7 @@ internal sealed class TransferSession : IDisposable
             _log("[XFER] the channel was parked after an abandoned transfer — un-parking it, because this side is starting a new one and the far end's answer arrives here.");
 
         Task run = RunSendAsync();
-        lock (_lock) _active = run;
+        lock (_lock) if (_activeCts == cts) _active = run;
         await run.ConfigureAwait(false);
         return true;
 
@@ -385,15 +385,17 @@ internal sealed class TransferSession : IDisposable
     }
 
     /// <summary>
-    /// The terminal edge of every send and receive. It clears the active state (only if it
-    /// still belongs to <paramref name="cts"/>) and remembers the finished id. It then releases
-    /// the pipe and starts the next held offer.
+    /// The terminal edge of every send and receive. Only while the active state still belongs
+    /// to <paramref name="cts"/> does it clear it, remember the finished id, release the pipe
+    /// and start the next held offer; after a reset the pipe may already be the next transfer's.
     /// </summary>
     private void FinishAndDrain(CancellationTokenSource cts)
     {
+        bool owned;
         lock (_lock)
         {
-            if (_activeCts == cts)
+            owned = _activeCts == cts;
+            if (owned)
             {
                 _activeCts = null;
                 _active = null;
@@ -403,6 +405,7 @@ internal sealed class TransferSession : IDisposable
             }
         }
         try { cts.Dispose(); } catch { }
+        if (!owned) return;
         _gate.Release();
 
         byte[] next;
