@@ -88,7 +88,8 @@ internal static class DDMMSConnection
                     s_log($"[DDMMS] Dialling the broker at {cfg.DDMMSHost}:{cfg.DDMMSPort} ({addrs[0]}).");
                     await tcp.ConnectAsync(addrs[0], cfg.DDMMSPort, cts.Token).ConfigureAwait(false);
                 }
-                using var ssl = await WrapTlsAsync(tcp, cfg.DDMMSHost, CancellationToken.None).ConfigureAwait(false);
+                using var tls = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+                using var ssl = await WrapTlsAsync(tcp, cfg.DDMMSHost, tls.Token).ConfigureAwait(false);
                 cause = ReconnectCause.LostIdleConnection;
                 await RunAsync(ssl, CancellationToken.None).ConfigureAwait(false);
                 downSince = MonoClock.Ticks;
