@@ -101,7 +101,7 @@ internal partial class HeadlessContext : System.Windows.Forms.ApplicationContext
                 CanAskAgain = false;
                 return await DDMMSConnection.ReadMessageAsync(_ssl, ct).ConfigureAwait(false);
             }
-            catch (OperationCanceledException) { throw; }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch (Exception ex)
             {
                 _log("[UPD] update connection failed: " + ex.GetType().Name + ": " + ex.Message);
@@ -126,8 +126,8 @@ internal partial class HeadlessContext : System.Windows.Forms.ApplicationContext
             {
                 connCts.CancelAfter(TimeSpan.FromSeconds(20));
                 await tcp.ConnectAsync(addrs[0], cfg.DDMMSPort, connCts.Token).ConfigureAwait(false);
+                return await DDMMSConnection.WrapTlsAsync(tcp, cfg.DDMMSHost, connCts.Token).ConfigureAwait(false);
             }
-            return await DDMMSConnection.WrapTlsAsync(tcp, cfg.DDMMSHost, ct).ConfigureAwait(false);
         }
 
         /// <summary>Close the connection and forget it, so the next ask opens fresh.</summary>
