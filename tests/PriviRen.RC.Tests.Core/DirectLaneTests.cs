@@ -232,5 +232,10 @@ public class DirectLaneTests
         }
         finally { DirectChannels.ExitFileTransfer(); }
         cts.Cancel();
+
+        DirectChannels.EnterFileTransfer();
+        DirectChannels.ResetForNewSession();   // the session ends under the transfer, which exits later
+        DirectChannels.ExitFileTransfer();
+        Assert.True(DirectChannels.FileTransferIdle);
     }
 }

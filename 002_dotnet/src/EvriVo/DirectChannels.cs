@@ -214,7 +214,10 @@ internal static class DirectChannels
 
     public static void ExitFileTransfer()
     {
-        if (Interlocked.Decrement(ref s_fileXferDepth) == 0) s_pinnedFileStream = null;
+        int d;
+        do d = Volatile.Read(ref s_fileXferDepth);
+        while (d > 0 && Interlocked.CompareExchange(ref s_fileXferDepth, d - 1, d) != d);
+        if (d == 1) s_pinnedFileStream = null;   // at 0 a session reset has already let this transfer go
     }
 
     /// <summary>Records a send failure on the pinned lane route: the rest of the transfer goes over
