@@ -44,7 +44,13 @@ internal sealed class XferControlGate
         lock (_lock)
         {
             if (_cancelledEarly.Remove(jobId))
+            {
+                // Its place in the eviction order goes too: a later early cancel of the same id must not be evicted by it.
+                int[] rest = _order.Where(id => id != jobId).ToArray();
+                _order.Clear();
+                foreach (int id in rest) _order.Enqueue(id);
                 return false;
+            }
 
             CurrentJobId = jobId;
             return true;
