@@ -73,7 +73,7 @@ internal static class TransferVerify
                                 ct.ThrowIfCancellationRequested();
                                 progress?.Invoke(i, readSoFar, totalToRead);
                                 telemetry.Update(ITransferTelemetry.PhaseVerify,
-                                    rel, fileDone, countToRead, readSoFar, totalToRead, 0, relSize);
+                                    rel, fileDone, countToRead, readSoFar, totalToRead, src.Position, relSize);
                             }
                         }                        
                         actual = hasher.GetHashAndReset();
