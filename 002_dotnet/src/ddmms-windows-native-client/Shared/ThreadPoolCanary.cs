@@ -10,7 +10,7 @@ namespace PriviRen.RC;
 /// Every 5 s it queues a work item that does nothing on the ordinary thread pool and
 /// measures how long it waits to be scheduled. A wait of 1 s or more is logged with the
 /// pool's thread count, queue length and completed-item delta; a standing stall is
-/// repeated at most every 30 s of further waiting, and recovery is logged too.
+/// repeated at most every 30 s while it lasts, and recovery is logged too.
 /// </summary>
 internal static class ThreadPoolCanary
 {
@@ -28,7 +28,7 @@ internal static class ThreadPoolCanary
     static long s_lastCompleted;
     static double s_worstMs;
     static bool s_starved;
-    static double s_lastReportMs;
+    static long s_lastReportTs;     // Stopwatch.GetTimestamp() of the last stall line
 
     /// <summary>Milliseconds elapsed since Stopwatch timestamp <paramref name="t"/>.</summary>
     private static double MsSince(long t) => (Stopwatch.GetTimestamp() - t) * 1000.0 / Stopwatch.Frequency;
@@ -87,8 +87,8 @@ internal static class ThreadPoolCanary
         // A standing stall gets one line per RepeatMs, not one per 5000 ms tick —
         // otherwise a 20-minute stall buries the support log it is meant to surface in.
         bool wasStarved = s_starved; s_starved = true;
-        if (wasStarved && waitedMs < s_lastReportMs + RepeatMs) return;
-        s_lastReportMs = waitedMs;
+        if (wasStarved && MsSince(s_lastReportTs) < RepeatMs) return;
+        s_lastReportTs = Stopwatch.GetTimestamp();
 
         s_log?.Invoke(
             $"[POOL] ⚠ STARVED — a work item that does nothing {(stillWaiting ? "has waited" : "waited")} {waitedMs:F0} ms to be scheduled. " +
@@ -102,7 +102,7 @@ internal static class ThreadPoolCanary
     private static void Recovered(double waitedMs)
     {
         s_starved = false;
-        s_lastReportMs = 0;
+        s_lastReportTs = 0;
         s_log?.Invoke($"[POOL] Recovered — work items are being scheduled again ({waitedMs:F0} ms). " +
                       $"Worst wait seen this run: {s_worstMs:F0} ms.");
     }
