@@ -269,6 +269,7 @@ internal static class TransferSend {
         } finally {
             try { st.swCts.Cancel(); st.ackCts.Cancel(); } catch { }
             try { await keepAlive.ConfigureAwait(false); } catch { }
+            st.swCts.Dispose(); st.ackCts.Dispose();
             opt.Telemetry.Finish();
         }
     }
