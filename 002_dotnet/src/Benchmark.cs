@@ -107,9 +107,10 @@ internal static class Benchmark {
         } finally {
             // Always write the log file even if a phase crashed — partial
             // data is still useful.
-            try { File.WriteAllText(logPath, log.lines.ToString()); } catch {}
+            string? notWritten = null;
+            try { File.WriteAllText(logPath, log.lines.ToString()); } catch (Exception ex) { notWritten = ex.Message; }
             Console.WriteLine();
-            Console.WriteLine("Full log written to: " + logPath);
+            Console.WriteLine(notWritten == null ? "Full log written to: " + logPath : "The full log could not be written to " + logPath + ": " + notWritten);
             Console.WriteLine("Press any key to close…");
             try { Console.ReadKey(true); } catch {}
         }
@@ -246,7 +247,7 @@ internal static class Benchmark {
         var results = new (long Q, double MsPerFrame, double AvgKB)[qualities.Length];
         for (int i = 0; i < qualities.Length; i++) {
             long q = qualities[i];
-            var p = new EncoderParameters(1);
+            using var p = new EncoderParameters(1);
             p.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, q);
 
             var sw = Stopwatch.StartNew();
@@ -279,7 +280,7 @@ internal static class Benchmark {
         Log("--- PHASE C: CAPTURE + ENCODE COMBINED ---------------------");
         Log($"  (Running {CombinedPhaseMs / 1000} s — MOVE A WINDOW)");
         ImageCodecInfo codec = GetJpegEncoder();
-        var p = new EncoderParameters(1);
+        using var p = new EncoderParameters(1);
         p.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, 75L);
 
         int frames = 0; long totalBytes = 0;
@@ -316,7 +317,7 @@ internal static class Benchmark {
         Log("--- PHASE D: TILE-COUNT SWEEP (Q=75) -----------------------");
         Log("  cols×rows    tiles    total ms    total KB   avg ms/tile");
         ImageCodecInfo codec = GetJpegEncoder();
-        var p = new EncoderParameters(1);
+        using var p = new EncoderParameters(1);
         p.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, 75L);
 
         var results = new (int Tiles, double TotalMs, double TotalKB)[s_tileGrids.Length];
