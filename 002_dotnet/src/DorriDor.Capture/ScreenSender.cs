@@ -118,7 +118,11 @@ internal sealed class ScreenSender
             if (Task.WaitAny(new[] { t }, StopWaitMs) == 0)
                 LongRunning.Join("SENDER", t, _log);
             else
-                _log($"[SENDER] The capture thread did not stop within {StopWaitMs} ms — left to finish on its own.");
+            {
+                _log($"[SENDER] The capture thread did not stop within {StopWaitMs} ms — left to finish on its own; the encoders go when it does.");
+                t.ContinueWith(_ => { _block.Dispose(); _tiles.Dispose(); });
+                return;
+            }
         }
         _block.Dispose();
         _tiles.Dispose();
