@@ -79,9 +79,10 @@ internal static class HardenedConfig
             if (File.Exists(path))
             {
                 if (IsSoundJson(path)) File.Copy(path, path + BackupSuffix, overwrite: true);
-                File.Delete(path);
+                File.Replace(tmp, path, null);   // one step: if it fails, the file in place stays as it was
             }
-            File.Move(tmp, path);
+            else
+                File.Move(tmp, path);
             return true;
         }
         catch (Exception ex)
