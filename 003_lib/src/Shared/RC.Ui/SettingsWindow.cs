@@ -207,7 +207,7 @@ namespace CybeRix
                 FlatStyle = FlatStyle.Flat,
                 ForeColor = Color.White,
                 BackColor = bg,
-                Font = new Font("Segoe UI", 9F, FontStyle.Bold),
+                Font = ButtonFont,
                 Cursor = Cursors.Hand
             };
             return b;
@@ -273,14 +273,6 @@ namespace CybeRix
                 ForeColor = FgDim,
                 Font = new Font("Segoe UI", 8.5F)
             });
-            root.Controls.Add(new Label
-            {
-                Text = "Always keep this much free space on this computer (GB)",
-                AutoSize = true,
-                Margin = new Padding(0, 0, 0, 4),
-                ForeColor = FgText,
-                Font = new Font("Segoe UI", 9F)
-            });
 
             // ---- Allow / don't-allow file transfers at all ----
             _chkXferAllowed = new CheckBox
@@ -332,6 +324,14 @@ namespace CybeRix
                 _xferDebounce.Start();
             };
             _numXferMinFree.Leave += (s, e) => FlushXferChange();
+            root.Controls.Add(new Label
+            {
+                Text = "Always keep this much free space on this computer (GB)",
+                AutoSize = true,
+                Margin = new Padding(0, 0, 0, 4),
+                ForeColor = FgText,
+                Font = new Font("Segoe UI", 9F)
+            });
             root.Controls.Add(_numXferMinFree);
 
             root.Controls.Add(new Label
@@ -446,7 +446,7 @@ namespace CybeRix
                     Text = isBlocked ? "(none)" : "(none yet)",
                     AutoSize = true,
                     ForeColor = FgDim,
-                    Font = new Font("Segoe UI", 9F),
+                    Font = NormalFont,
                     Margin = new Padding(2, 2, 0, 2)
                 });
             }
@@ -498,7 +498,7 @@ namespace CybeRix
                 AutoSize = true,
                 MaximumSize = new Size(LogicalToDeviceUnits(320), 0),
                 ForeColor = FgText,
-                Font = new Font("Segoe UI", 9F),
+                Font = NormalFont,
                 Margin = DevicePadding(2, 4, 12, 4)
             };
             row.Controls.Add(lbl, 0, 0);
@@ -1091,6 +1091,7 @@ namespace CybeRix
         private static readonly Color LockAmber = Color.FromArgb(255, 196, 60);
         private static readonly Font LockFont = new Font("Segoe UI", 9.5F, FontStyle.Bold);
         private static readonly Font NormalFont = new Font("Segoe UI", 9F);
+        private static readonly Font ButtonFont = new Font("Segoe UI", 9F, FontStyle.Bold);
 
         // Connections page
         private Button _btnToggleRc;
