@@ -261,7 +261,7 @@ internal sealed class ChatPopup : TrayPopup
 internal sealed class ToastPopup : TrayPopup
 {
     private const int ShowMs = 8000;
-    private static int s_open;
+    private static readonly HashSet<int> s_open = new();   // the slots of the toasts on screen
     private readonly System.Windows.Forms.Timer _timer = new() { Interval = ShowMs };
     private readonly int _slot;
 
@@ -273,9 +273,13 @@ internal sealed class ToastPopup : TrayPopup
         ShowInTaskbar = false;
         BackColor = UiPalette.PanelBg;
         AddText(text, UiPalette.Text);
-        _slot = s_open++;
+        while (!s_open.Add(_slot)) _slot++;   // the lowest slot no open toast holds
         _timer.Tick += (_, _) => Close();
-        foreach (Control c in Controls) c.Click += (_, _) => Close();
+        foreach (Control c in Controls)
+        {
+            c.Click += (_, _) => Close();
+            foreach (Control child in c.Controls) child.Click += (_, _) => Close();
+        }
         Click += (_, _) => Close();
     }
 
@@ -292,7 +296,7 @@ internal sealed class ToastPopup : TrayPopup
     protected override void OnFormClosed(FormClosedEventArgs e)
     {
         _timer.Dispose();
-        s_open = Math.Max(0, s_open - 1);
+        s_open.Remove(_slot);
         base.OnFormClosed(e);
     }
 }
