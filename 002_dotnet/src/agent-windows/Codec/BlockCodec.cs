@@ -27,7 +27,7 @@ internal struct BlockFrameHeader
         hdr.BlockCount = BinaryPrimitives.ReadUInt16LittleEndian(body.Slice(6));
         hdr.RawLen = BinaryPrimitives.ReadInt32LittleEndian(body.Slice(8));
 
-        if (hdr.Version != 1) return false;
+        if (hdr.Version != BlockCodec.Version) return false;
         const byte unknown = 0xF0;
         if ((byte)(hdr.Flags & (BlockFrameFlags)unknown) != 0) return false;
         if (hdr.FrameW == 0 || hdr.FrameH == 0 || hdr.BlockCount == 0 || hdr.RawLen < 0) return false;

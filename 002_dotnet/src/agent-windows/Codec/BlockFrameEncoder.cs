@@ -24,11 +24,11 @@ internal sealed class BlockFrameEncoder
 
     private const int SortCacheCap = 2048;
 
-    private const int BlockDim = 16;
+    private const int BlockDim = BlockCodec.BlockSize;
     private const int BlockMaxPixels = 256;
     private const int MaxPaletteColors = 256;
-    private const int PaletteRingSlots = 4096;
-    private const int BlockRingSlots = 8192;
+    private const int PaletteRingSlots = BlockCodec.PaletteRingSize;
+    private const int BlockRingSlots = BlockCodec.BlockRingSize;
 
     private int _w, _h, _cols, _rows;
     private byte[] _prev = Array.Empty<byte>();
@@ -100,7 +100,7 @@ internal sealed class BlockFrameEncoder
         }
         int cols = (w + BlockDim - 1) / BlockDim;
         int rows = (h + BlockDim - 1) / BlockDim;
-        if ((long)cols * rows > 65535) { unsupportedDims = true; return null; }
+        if ((long)cols * rows > BlockCodec.MaxBlocksPerFrame) { unsupportedDims = true; return null; }
 
         if (w != _w || h != _h)
         {
@@ -169,9 +169,9 @@ internal sealed class BlockFrameEncoder
 
                 int x = col * BlockDim;
                 int y = row * BlockDim;
-                int alignedW = Math.Min(BlockDim, w - x);
-                int alignedH = Math.Min(BlockDim, h - y);
-                EncodeBlock((ushort)blockIndex, x, y, alignedW, alignedH, turbo);
+                int bw = Math.Min(BlockDim, w - x);
+                int bh = Math.Min(BlockDim, h - y);
+                EncodeBlock((ushort)blockIndex, x, y, bw, bh, turbo);
                 n++;
             }
         }
@@ -194,7 +194,7 @@ internal sealed class BlockFrameEncoder
         MemoryStream bodyStream = _body;
         long tDeflate0 = Stopwatch.GetTimestamp();
         long tDeflate1 = tDeflate0;
-        if (rawLen >= 64)
+        if (rawLen >= BlockCodec.MinDeflateLen)
         {
             _deflated.SetLength(0);
             using (var z = new DeflateStream(_deflated, CompressionLevel.Fastest, leaveOpen: true))
@@ -209,7 +209,7 @@ internal sealed class BlockFrameEncoder
         int wirePayloadLen = (int)bodyStream.Length;
         var hdr = new BlockFrameHeader
         {
-            Version = 1,
+            Version = BlockCodec.Version,
             Flags = flags,
             FrameW = (ushort)w,
             FrameH = (ushort)h,
@@ -348,18 +348,18 @@ internal sealed class BlockFrameEncoder
         int[] sorted = ResolveSortedPalette(p);
 
         ulong palHash = BlockCodec.HashPalette(sorted.AsSpan(0, p));
-        int perPixelBlockBits = turbo ? 2 : 3;
+        int colorBytes = turbo ? 2 : 3;
 
         PalSrc palSrc;
         int?   palRefSlot = null;
-        int    palBitsCost;
+        int    palBytes;
 
         bool sameAsReg = _regCount == p
             && _regColors.AsSpan(0, p).SequenceEqual(sorted.AsSpan(0, p));
         if (sameAsReg)
         {
             palSrc = PalSrc.Same;
-            palBitsCost = 0;
+            palBytes = 0;
         }
         else if (_palMap.TryGetValue(palHash, out int slot)
             && _palRingCount[slot] == p
@@ -368,12 +368,12 @@ internal sealed class BlockFrameEncoder
         {
             palSrc = PalSrc.PalRef;
             palRefSlot = slot;
-            palBitsCost = 2;
+            palBytes = 2;
         }
         else
         {
             palSrc = PalSrc.Inline;
-            palBitsCost = 1 + p * perPixelBlockBits;
+            palBytes = 1 + p * colorBytes;
         }
 
         if (p == 1)
@@ -410,17 +410,17 @@ internal sealed class BlockFrameEncoder
                 i = r;
             }
         }
-        int rleBlockBits = (int)((rleBitsTotal + 7) >> 3);
-        int bitmapBlockBits = ((n * pixelBits + 7) >> 3);
-        int rawBlockBits = n * perPixelBlockBits;
+        int rleBytes = (int)((rleBitsTotal + 7) >> 3);
+        int bitmapBytes = (n * pixelBits + 7) >> 3;
+        int rawBytes = n * colorBytes;
 
         PixelEnc pixSrc;
-        if (bitmapBlockBits + palBitsCost <= rleBlockBits + palBitsCost &&
-            bitmapBlockBits + palBitsCost <= rawBlockBits)
+        if (bitmapBytes + palBytes <= rleBytes + palBytes &&
+            bitmapBytes + palBytes <= rawBytes)
         {
             pixSrc = PixelEnc.Bitmap;
         }
-        else if (rleBlockBits + palBitsCost <= rawBlockBits)
+        else if (rleBytes + palBytes <= rawBytes)
         {
             pixSrc = PixelEnc.Rle;
         }
