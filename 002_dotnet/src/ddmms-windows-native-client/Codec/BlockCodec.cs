@@ -17,7 +17,7 @@ internal static class BlockCodec
     public const int BlockSize = 16;            // tiles are 16×16 pixels
     public const int PaletteRingSize = 4096;
     public const int BlockRingSize = 8192;
-    public const int RingSlotStride = 256;      // bytes per ring slot
+    public const int RingSlotStride = 256;      // entries per ring slot
     public const int MaxBlocksPerFrame = 65535; // u16 block count
     public const int MinDeflateLen = 64;        // below this, deflate cannot win
 
