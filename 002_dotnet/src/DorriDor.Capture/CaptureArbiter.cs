@@ -215,7 +215,7 @@ internal sealed class CaptureArbiter : IDisposable
         if (_verifyNextDxgiFrame)
         {
             _verifyNextDxgiFrame = false;
-            long ageMs = (MonoClock.Ticks - _fireTicks) / 10_000;
+            long ageMs = (MonoClock.Ticks - _fireTicks) / TimeSpan.TicksPerMillisecond;
 
             if (ageMs >= PostFireVerdictTimeoutMs)
             {
@@ -258,12 +258,12 @@ internal sealed class CaptureArbiter : IDisposable
                 _nullStreakLastErrorTicks = MonoClock.Ticks;
 
             bool currentlyErroring = _nullStreakLastErrorTicks != 0 &&
-                (MonoClock.Ticks - _nullStreakLastErrorTicks) / 10_000 <= ErrorRecencyMs;
-            long streakMs = (MonoClock.Ticks - _nullStreakStartTicks) / 10_000;
+                (MonoClock.Ticks - _nullStreakLastErrorTicks) / TimeSpan.TicksPerMillisecond <= ErrorRecencyMs;
+            long streakMs = (MonoClock.Ticks - _nullStreakStartTicks) / TimeSpan.TicksPerMillisecond;
             long relogInterval = currentlyErroring ? StuckReLogIntervalMs : IdleReLogIntervalMs;
 
             bool timeToLog = (!_nullStreakLogged && streakMs >= FirstStuckLogMs) ||
-                             (_nullStreakLogged && (MonoClock.Ticks - _lastStuckLogTicks) / 10_000 >= relogInterval);
+                             (_nullStreakLogged && (MonoClock.Ticks - _lastStuckLogTicks) / TimeSpan.TicksPerMillisecond >= relogInterval);
             if (timeToLog)
             {
                 _log($"[DXGI-DIAG] TryCaptureBitmap() returned NULL for {streakMs} ms" +
@@ -278,10 +278,10 @@ internal sealed class CaptureArbiter : IDisposable
             bool inputRecentlyAfterStreakBegan =
                 _lastScreenChangingInputTicks() > _nullStreakStartTicks &&
                 _lastScreenChangingInputTicks() > _lastForcedReinitTicks &&
-                (MonoClock.Ticks - _lastScreenChangingInputTicks()) / 10_000 >= InputSettleMs;
+                (MonoClock.Ticks - _lastScreenChangingInputTicks()) / TimeSpan.TicksPerMillisecond >= InputSettleMs;
 
             if (Dxgi.IsInitialized && streakMs >= ForceReinitAfterMs &&
-                (MonoClock.Ticks - _lastForcedReinitTicks) / 10_000 >= ForceReinitAfterMs &&
+                (MonoClock.Ticks - _lastForcedReinitTicks) / TimeSpan.TicksPerMillisecond >= ForceReinitAfterMs &&
                 (currentlyErroring || inputRecentlyAfterStreakBegan))
             {
                 string reason = currentlyErroring ? "persistent capture errors" : "input injected but screen never updated";
@@ -297,7 +297,7 @@ internal sealed class CaptureArbiter : IDisposable
             }
 
             if (_verifyNextDxgiFrame && _fireTicks != 0 &&
-                (MonoClock.Ticks - _fireTicks) / 10_000 >= PostFireVerdictTimeoutMs)
+                (MonoClock.Ticks - _fireTicks) / TimeSpan.TicksPerMillisecond >= PostFireVerdictTimeoutMs)
             {
                 _verifyNextDxgiFrame = false;
                 _log($"[DXGI-VERIFY] No frame at all in the {PostFireVerdictTimeoutMs} ms since the " +
@@ -312,7 +312,7 @@ internal sealed class CaptureArbiter : IDisposable
         {
             if (_nullStreakLogged)
             {
-                long streakMs = (MonoClock.Ticks - _nullStreakStartTicks) / 10_000;
+                long streakMs = (MonoClock.Ticks - _nullStreakStartTicks) / TimeSpan.TicksPerMillisecond;
                 _log($"[DXGI-DIAG] capture recovered after {streakMs} ms ({_consecutiveNulls} consecutive null ticks)");
             }
             _consecutiveNulls = 0;

@@ -36,7 +36,7 @@ internal sealed class OffDefaultEpisode
         if (_ourPictureTicks != 0) return null;
         _ourPictureTicks = now;
         return $"[CAPTURE] Capturing {ScreenDesktop.Quote(Desktop)} ourselves: first picture " +
-               $"{(now - _settledTicks) / 10_000} ms after the screen settled there.";
+               $"{(now - _settledTicks) / TimeSpan.TicksPerMillisecond} ms after the screen settled there.";
     }
 
     /// <summary>
