@@ -58,7 +58,7 @@ internal sealed class TileJpegEncoder : IFrameEncoder, IDisposable
 
     public string Name => "JPEG-TILE";
 
-    public string Slot => "tiles";
+    public string Slot => EncoderSlots.Tiles;
 
     public string Codec => "JPEG";
 
