@@ -30,8 +30,8 @@ internal static class BlockCodecSelfTest
     {
         try
         {
-            var localAppData = AppContext.BaseDirectory;
-            var logPath = Path.Combine(localAppData, "codec-selftest.log");
+            var baseDir = AppContext.BaseDirectory;
+            var logPath = Path.Combine(baseDir, "codec-selftest.log");
             try { s_log = new StreamWriter(logPath, append: false); } catch { }
             AppDomain.CurrentDomain.UnhandledException += (_, e) => Say("UNHANDLED: " + e.ExceptionObject);
             BitsForTable();
