@@ -114,12 +114,12 @@ namespace PriviRen.RC
 		/// <summary>
 		/// VK_CAPITAL, VK_NUMLOCK and VK_SCROLL — the lock keys.
 		/// </summary>
-		public static bool IsLockKey(int vk) => vk is 0x14 or 0x90 or 0x91;
+		public static bool IsLockKey(int vk) => vk is VkCapital or VkNumLock or VkScroll;
 
 		/// <summary>Modifier set: Shift, Ctrl, Alt, generic and left/right.</summary>
 		public static bool IsModifier(int vk) =>
 			vk is VkShift or VkControl or VkMenu
-			or 0xA0 or 0xA1 or 0xA2 or 0xA3 or 0xA4 or 0xA5;
+			or VkLShift or VkRShift or VkLControl or VkRControl or VkLMenu or VkRMenu;
 
 		/// <summary>Modifiers plus both Win keys.</summary>
 		public static bool IsModifierOrWin(int vk) => IsModifier(vk) || vk is VkLWin or VkRWin;

@@ -36,13 +36,13 @@ namespace PriviRen.RC
 				13 => new(
 					"block frame",
 					LanePolicy.FallBack, BridgePolicy.Propagate, LaneData),
-				11 => new(
+				RcPacket.SnapshotLegacy => new(
 					"snapshot (legacy)",
 					LanePolicy.FallBack, BridgePolicy.Propagate, LaneData),
-				14 => new(
+				RcPacket.Snapshot => new(
 					"snapshot",
 					LanePolicy.FallBack, BridgePolicy.Propagate, LaneData),
-				15 => new(
+				RcPacket.Pointer => new(
 					"pointer",
 					LanePolicy.FallBack, BridgePolicy.Swallow, LaneData),
 				12 => new(

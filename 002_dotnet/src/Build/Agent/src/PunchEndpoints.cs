@@ -15,16 +15,15 @@ internal static class PunchEndpoints
         endpoint = new IPEndPoint(IPAddress.None, 0);
         if (string.IsNullOrWhiteSpace(text)) return false;
 
-        var value = text;
-        if (value.Length > 21) return false;
+        if (text.Length > 21) return false;
 
-        int colon = value.LastIndexOf(':');
-        if (colon <= 0 || colon == value.Length - 1) return false;
-        if (!IPAddress.TryParse(value.AsSpan(0, colon), out var ip)) return false;
+        int colon = text.LastIndexOf(':');
+        if (colon <= 0 || colon == text.Length - 1) return false;
+        if (!IPAddress.TryParse(text.AsSpan(0, colon), out var ip)) return false;
         if (ip.AddressFamily != AddressFamily.InterNetwork) return false;
-        if (!int.TryParse(value.AsSpan(colon + 1), out int port)) return false;
+        if (!int.TryParse(text.AsSpan(colon + 1), out int port)) return false;
         if (port < 1 || port > 65535) return false;
-        if (ip.ToString() + ":" + port != value) return false;
+        if (ip.ToString() + ":" + port != text) return false;
         if (!IsPublicRoutable(ip)) return false;
 
         endpoint = new IPEndPoint(ip, port);

@@ -103,7 +103,6 @@ internal static class DirectLane
             Action<string> log, CancellationToken ct)
         {
             using var reg = ct.Register(() => { try { listener.Stop(); } catch { } });
-            _ = ((IPEndPoint)listener.LocalEndpoint).Port;
             try
             {
                 while (!ct.IsCancellationRequested)
