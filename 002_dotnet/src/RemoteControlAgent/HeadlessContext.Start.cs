@@ -325,9 +325,9 @@ internal partial class HeadlessContext : ApplicationContext
     /// <summary>Larger than any file we ship.</summary>
     private const long MaxUpdateFileBytes = 512L << 20;
     /// <summary>How often the customer-exit wait looks at the apply lock again.</summary>
-    private const int BenchmarkCaptureMs = 1000;
+    private const int ApplyLockPollMs = 1000;
     /// <summary>How long leaving may take: letting go of held input, flushing the log.</summary>
-    private const int RapidFailWindowMs = 2000;
+    private const int ExitGraceMs = 2000;
     private const int PwIterations = 100_000;
 
     private Rectangle _screenBounds;

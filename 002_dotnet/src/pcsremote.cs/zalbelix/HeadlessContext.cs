@@ -31,8 +31,8 @@ internal partial class HeadlessContext : System.Windows.Forms.ApplicationContext
         protected override void ExitGracefully()
         {
             Log("[EXIT] Shutdown requested — releasing held input, then flushing the log.");
-            try { _inputEngine.RequestShutdownRelease(RapidFailWindowMs); } catch { }
-            try { AsyncFileLog.Shutdown(RapidFailWindowMs); } catch { }
+            try { _inputEngine.RequestShutdownRelease(ExitGraceMs); } catch { }
+            try { AsyncFileLog.Shutdown(ExitGraceMs); } catch { }
             Environment.Exit(0);
         }
     }

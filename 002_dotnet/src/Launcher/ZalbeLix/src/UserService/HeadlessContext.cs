@@ -93,7 +93,7 @@ namespace DorriDor
                 var started = MonoClock.Ticks;
                 var limit = CustomerExit.MaxUpdateWait.Ticks;
                 while (ReadApplyOwner(out _) == ApplyOwner.Alive && (MonoClock.Ticks - started) < limit)
-                    Thread.Sleep(BenchmarkCaptureMs);
+                    Thread.Sleep(ApplyLockPollMs);
                 Log($"[EXIT] Waited {TimeSpan.FromTicks(MonoClock.Ticks - started).TotalSeconds:0.0}s for the update.");
                 var d = DecideCustomerExit(warned, mayWait: false, out bool sessionLive, "after waiting for the update");
                 CarryOutCustomerExit(d, sessionLive);
