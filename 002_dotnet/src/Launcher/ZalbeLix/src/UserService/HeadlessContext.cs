@@ -123,7 +123,7 @@ namespace DorriDor
                 try { streamToClose?.Close(); } catch { }
             }
 
-            if (ExitSignal.RequestExits(msg => Log(msg), "Global\\PriviRen_RC_Shutdown_288a022a-cace-4ac7-88eb-c91755b786e9"))
+            if (ExitSignal.RequestExits(Log, ExitSignal.ShutdownEvent))
                 PushExitReply("accepted", "");
             else
             {
