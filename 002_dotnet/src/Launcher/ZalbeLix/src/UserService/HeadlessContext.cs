@@ -595,9 +595,8 @@ namespace DorriDor
                 {
                     _screenDpiPct = (int)Math.Round(dx * 100.0 / 96.0); // 120 dpi => 125
                 }
-                return;
             }
-            catch (Exception ex) { Log("[INFO] DPI detect failed: " + ex.Message); return; }
+            catch (Exception ex) { Log("[INFO] DPI detect failed: " + ex.Message); }
             finally { ThreadDpi.Restore(dpiCtx); }
         }
         /// <summary>Per-monitor scaling for a captured rect — the monitor nearest the rect's centre.</summary>
