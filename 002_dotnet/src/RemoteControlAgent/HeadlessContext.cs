@@ -260,7 +260,7 @@ namespace DorriDor
         private static string ParseControlCmd(string body, out string arg)
         {
             string cmd = "";
-            string? legacyFirst = null;
+            string? cmdValue = null;
             arg = "";
             foreach (string raw in body.Split('\n'))
             {
@@ -274,11 +274,11 @@ namespace DorriDor
                 }
                 string key = line.Substring(0, colon).Trim();
                 string val = line.Substring(colon + 1).Trim();
-                if (key.Equals("CMD", StringComparison.OrdinalIgnoreCase)) legacyFirst = val;
+                if (key.Equals("CMD", StringComparison.OrdinalIgnoreCase)) cmdValue = val;
                 else if (key.Equals("ARG", StringComparison.OrdinalIgnoreCase)) arg = val;
             }
             if (!cmd.StartsWith("DDUC-CONTROL/", StringComparison.OrdinalIgnoreCase)) return "";
-            return legacyFirst ?? "";
+            return cmdValue ?? "";
         }
 
         /// <summary>
@@ -776,8 +776,8 @@ namespace DorriDor
         /// </summary>
         private static byte SnapshotPacketType()
             => s_ddrCaps.Protocol < 3
-                ? (byte)0x0B
-                : (byte)0x0E;
+                ? RcPacket.SnapshotLegacy
+                : RcPacket.Snapshot;
 
         private void SendSnapshot(Bitmap bmp)
         {
