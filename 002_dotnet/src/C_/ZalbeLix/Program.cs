@@ -45,11 +45,11 @@ internal static class Program
         if (args.Length > 0 && args[0] == "--config-selftest")
         {
             AllocConsoleIfNeeded();
-            string out0;
-            try { out0 = PriviRen.RC.Config.HardenedConfig.SelfTest(); } catch (Exception ex) { out0 = "HardenedConfig self-test: 1 failed\n  EXCEPTION: " + ex; }
-            try { File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "config-selftest.log"), out0); } catch { }
-            try { Console.WriteLine(out0); } catch { }
-            return System.Text.RegularExpressions.Regex.IsMatch(out0, @"(?<!\d)0 failed") ? 0 : 1;
+            string report;
+            try { report = PriviRen.RC.Config.HardenedConfig.SelfTest(); } catch (Exception ex) { report = "HardenedConfig self-test: 1 failed\n  EXCEPTION: " + ex; }
+            try { File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "config-selftest.log"), report); } catch { }
+            try { Console.WriteLine(report); } catch { }
+            return System.Text.RegularExpressions.Regex.IsMatch(report, @"(?<!\d)0 failed") ? 0 : 1;
         }
 
         Application.EnableVisualStyles();

@@ -62,7 +62,7 @@ sealed class PrecisionWait : IDisposable
     {
         if (ms <= 0) return;
         if (_handle == null || _wait == null) { Thread.Sleep(ms); return; }
-        long due = -((long)ms * 10_000); // negative = relative, 100 ns units
+        long due = -(ms * TimeSpan.TicksPerMillisecond); // negative = relative, 100 ns units
         if (!SetWaitableTimer(_handle, ref due, 0, IntPtr.Zero, IntPtr.Zero, false))
         {
             Thread.Sleep(ms);
