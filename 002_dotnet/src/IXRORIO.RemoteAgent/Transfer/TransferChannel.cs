@@ -5,7 +5,7 @@ using System.IO.Compression;
 namespace PriviRen.RC.Transfer;
 
 // ═══════════════════════════════════════════════════════════════════════════
-//  PHASE 2 — one transfer shaped like one hose.
+//  One transfer shaped like one hose.
 //
 //  A socket is a byte STREAM: there is no message boundary, so whatever reader
 //  turns bytes back into FRAMES is where corruption enters. Rather than write a
