@@ -31,7 +31,7 @@ internal static class TransferEngine
                                               CancellationToken ct = default)
     {
         await TransferProtocol.WriteFrameAsync(tx,
-            3, TransferProtocol.EncodeReason(reason), 0, ct).ConfigureAwait(false);
+            TransferProtocol.FrameRefuse, TransferProtocol.EncodeReason(reason), 0, ct).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -69,8 +69,8 @@ internal static class TransferEngine
         => await TransferSend.SendAsync(tx, rx, inventory, new SendOptions
         {
             Growing = growing, RefusalReason = refusalReason, PeerStopped = peerStopped,
-            OfferAcceptTimeoutMs = offerAcceptTimeoutMs > 0 ? offerAcceptTimeoutMs : 10000,
-            OfferAcceptBudgetMs  = offerAcceptBudgetMs  > 0 ? offerAcceptBudgetMs  : 600000,
+            OfferAcceptTimeoutMs = offerAcceptTimeoutMs > 0 ? offerAcceptTimeoutMs : TransferPolicy.Handshake.OfferAcceptTimeoutMs,
+            OfferAcceptBudgetMs  = offerAcceptBudgetMs  > 0 ? offerAcceptBudgetMs  : TransferPolicy.Silence.OfferAcceptBudgetMs,
             MaxKBps = maxKBps, LiveMaxKBps = liveMaxKBps, ContentHash = contentHash, VerifyAfter = verifyAfter,
             DestFolderToken = destFolderToken, DestIsPath = destIsPath,
             IsUpdatePayload = isUpdatePayload,

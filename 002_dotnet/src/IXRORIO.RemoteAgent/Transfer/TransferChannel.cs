@@ -127,7 +127,7 @@ internal sealed class TransferChannel : IDisposable {
     // length counts exactly the bytes after the header. Structural rather than "starts with
     // the tag" — other bytes ride the same pipe and must not be mistaken for one.
     public static bool LooksLikeOffer(byte[] p) =>
-        p is not null && p.Length >= 9 && p[0] == 1 &&
+        p is not null && p.Length >= 9 && p[0] == TransferProtocol.FrameOffer &&
         BitConverter.ToInt32(p, 1) == p.Length - 9;
 
     /// Signal EOF. The reader then finishes its current frame and reports end-of-stream

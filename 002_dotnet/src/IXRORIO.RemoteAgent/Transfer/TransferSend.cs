@@ -330,7 +330,7 @@ internal static class TransferSend {
                     while (true) {
                         var fr = await TransferProtocol.ReadFrameAsync(rx, ackCts!.Token).ConfigureAwait(false);
                         if (fr is null) break;
-                        if (fr.Value.type == 8) {
+                        if (fr.Value.type == TransferProtocol.FrameAbort) {
                             // Remember it BEFORE doing anything else. The next thing that
                             // happens might be the sender making a Send that succeeds
                             // into a socket the peer has already walked away from.
@@ -338,30 +338,26 @@ internal static class TransferSend {
                             Volatile.Write(ref peerAborted, 1);
                             return;
                         }
-                        if (fr.Value.type == 16) {
+                        if (fr.Value.type == TransferProtocol.FrameIoStat) {
                             // The far end's disk on the far end's clock, for the meter in
                             // the middle. Nothing on the timing path waits for this.
                             var s = TransferProtocol.ParseIoStat(fr.Value.payload);
                             if (s is null) continue;
-                            Action<IoStat>? iR = opt.IoStatReport;
-                            if (iR is null) continue;
-                            try { iR(s.Value); } catch { /* a broken meter is not a broken send */ }
+                            try { opt.IoStatReport?.Invoke(s.Value); } catch { /* a broken meter is not a broken send */ }
                             continue;
                         }
-                        if (fr.Value.type == 17) {
+                        if (fr.Value.type == TransferProtocol.FrameVerifyProgress) {
                             var p = TransferProtocol.ParseVerifyProgress(fr.Value.payload);
                             if (p is null) continue;
-                            Action<int, int, int, long>? vP = opt.VerifyProgress;
-                            if (vP is null) continue;
-                            try { vP(p.Value.Item1, p.Value.Item2, p.Value.Item3, p.Value.Item4); } catch { }
+                            try { opt.VerifyProgress?.Invoke(p.Value.Item1, p.Value.Item2, p.Value.Item3, p.Value.Item4); } catch { }
                             continue;
                         }
-                        if (fr.Value.type == 13) {
+                        if (fr.Value.type == TransferProtocol.FrameVerifyResult) {
                             if (fr.Value.payload.Length < 8) continue;
                             var (okN, badN, badIdx) = TransferProtocol.ParseVerifyResult(fr.Value.payload);
                             Volatile.Write(ref verifyReported, 1);
                             if (okN + badN > 0) {
-                                try { Action<int, int>? vR = opt.VerifyResult; if (vR != null) vR(okN, badN); }
+                                try { opt.VerifyResult?.Invoke(okN, badN); }
                                 catch { }
                                 log(badN == 0
                                     ? $"[CLIP] ✓ peer verified {okN:N0} file(s) against the source."
@@ -369,8 +365,7 @@ internal static class TransferSend {
                                 foreach (int bi in badIdx) {
                                     if (bi < 0 || bi >= inventory.Count) continue;
                                     try {
-                                        Action<int, bool, string?>? fR = opt.FileResult;
-                                        if (fR != null) fR(bi, false, "[integrity] the far end re-read this file and it does not match the source");
+                                        opt.FileResult?.Invoke(bi, false, "[integrity] the far end re-read this file and it does not match the source");
                                     } catch { }
                                 }
                             } else {
@@ -379,7 +374,7 @@ internal static class TransferSend {
                                 // never run.
                                 log("[CLIP] — peer had NOTHING TO VERIFY: no file landed there, so nothing was checked. This is NOT a clean verification result.");
                             }
-                        } else if (fr.Value.type == 15) {
+                        } else if (fr.Value.type == TransferProtocol.FrameSkip) {
                             var sk = TransferProtocol.ParseSkipFile(fr.Value.payload);
                             if (sk is not null) {
                                 peerSkipReason = sk.Value.reason;
@@ -387,11 +382,11 @@ internal static class TransferSend {
                                 // Deliberately NO FileResult here: the sender reads this
                                 // same signal in its chunk loop and reports the file once.
                             }
-                        } else if (fr.Value.type == 14) {
+                        } else if (fr.Value.type == TransferProtocol.FrameComplete) {
                             // The receiver is done: every file it will write is written.
                             Volatile.Write(ref peerCompleted, 1);
                             return;
-                        } else if (fr.Value.type == 12) {
+                        } else if (fr.Value.type == TransferProtocol.FrameAck) {
                             var ack = TransferProtocol.ParseFileAck(fr.Value.payload);
                             if (ack is not null) {
                                 int n = ack.Value.n;
@@ -399,13 +394,13 @@ internal static class TransferSend {
                                 // A peer that did not compute it sends no hash and
                                 // `peerHash` is null.
                                 if (ack.Value.peerHash is not null) {
-                                    try { Action<int, string>? hR = opt.PeerFileHashHex; if (hR != null) hR(n, ack.Value.peerHash); }
+                                    try { opt.PeerFileHashHex?.Invoke(n, ack.Value.peerHash); }
                                     catch { }
                                 }
                                 bool set;
                                 lock (ackLock) set = ackedIdx.Add(n);
                                 Volatile.Write(ref lastAckTicks, Environment.TickCount64);
-                                if (set) { try { Action<int, bool, string?>? fR = opt.FileResult; if (fR != null) fR(n, true, null); } catch { } }
+                                if (set) { try { opt.FileResult?.Invoke(n, true, null); } catch { } }
                             }
                         }
                     }
@@ -445,7 +440,7 @@ internal static class TransferSend {
                     if (n == 0) break;
                     byte[] frame = cms.ToArray();
                     BitConverter.GetBytes(n).CopyTo(frame, 4);
-                    await SendFrameAsync(10, frame, c).ConfigureAwait(false);
+                    await SendFrameAsync(TransferProtocol.FrameRows, frame, c).ConfigureAwait(false);
                     announced += n;
                 }
             }
@@ -461,7 +456,7 @@ internal static class TransferSend {
                 TransferProtocol.WriteInt64(ems, totalBytes);
                 ems.WriteByte((byte)hash.Length);
                 ems.Write(hash, 0, hash.Length);
-                await SendFrameAsync(11, ems.ToArray(), c).ConfigureAwait(false);
+                await SendFrameAsync(TransferProtocol.FrameManifest, ems.ToArray(), c).ConfigureAwait(false);
                 log($"[CLIP] manifest streamed: {finalCount:N0} entries.");
             }
         }
@@ -479,13 +474,13 @@ internal static class TransferSend {
         // because a clip's bridge is one-way and has no back-channel a beat could ride home
         // on.
         private async Task EmitIoStatAsync(IoStat st) {
-            try { Action<IoStat>? d = opt.IoStatReport; if (d != null) d(st); } catch { }
+            try { opt.IoStatReport?.Invoke(st); } catch { }
             if (!peerWantsIoStat) return;
             try {
                 await txLock.WaitAsync(swCts!.Token).ConfigureAwait(false);
                 try {
                     if (swCts.IsCancellationRequested) return;
-                    await TransferProtocol.WriteFrameAsync(tx, 16,
+                    await TransferProtocol.WriteFrameAsync(tx, TransferProtocol.FrameIoStat,
                         TransferProtocol.BuildIoStat(st.Writing, st.Drive, st.Micros, st.Phase, 0),
                         xferId, swCts.Token).ConfigureAwait(false);
                 } finally { try { txLock.Release(); } catch { } }
