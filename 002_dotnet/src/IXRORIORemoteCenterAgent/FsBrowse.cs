@@ -38,7 +38,7 @@ internal sealed class FsBrowseServer {
 
         switch (verb) {
             case "RC_FS_HELLO": {
-                int cap = 7;
+                int cap = FsBrowseProtocol.CapDestPath | FsBrowseProtocol.CapPullByPath | FsBrowseProtocol.CapMkdir;
                 _send($"RC_FS_CAPS|{reqId}|2|{cap}");
                 _log ($"[FS] HELLO #{reqId} — answered v2, caps={cap}.");
                 return true;
@@ -166,7 +166,7 @@ internal sealed class FsBrowseServer {
     }
 
     private void StartListing(int reqId, string? path) {
-        if (_inflight.Count >= 4) {
+        if (_inflight.Count >= FsBrowseProtocol.MaxConcurrentListings) {
             EndListing(reqId, "busy",
                 $"already listing {_inflight.Count} folder(s)");
             return;
@@ -183,10 +183,10 @@ internal sealed class FsBrowseServer {
                 _log($"[FS] LS #{reqId} unhandled {ex.GetType().Name}: {Describe(ex)}");
                 EndListing(reqId, "error", Describe(ex));
             } finally {
-                    if (_inflight.TryRemove(reqId, out var done)) {
-                        try { done.Dispose(); } catch { /* ignore */ }
-                    }
+                if (_inflight.TryRemove(reqId, out var done)) {
+                    try { done.Dispose(); } catch { /* ignore */ }
                 }
+            }
         });
     }
 
@@ -229,11 +229,11 @@ internal sealed class FsBrowseServer {
         try {
             foreach (var e in roots ? EnumerateRoots() : EnumerateDirectory(listingRoot)) {
                 ct.ThrowIfCancellationRequested();
-                if (total >= 500000) { truncated = true; break; }
+                if (total >= FsBrowseProtocol.MaxEntriesPerListing) { truncated = true; break; }
 
                 // Conservative size estimate.
                 int est = 19 + System.Text.Encoding.UTF8.GetByteCount(e.Name);
-                if ((e.Flags & 32) != 0) est += 2 + System.Text.Encoding.UTF8.GetByteCount(e.FullPath ?? "");
+                if ((e.Flags & FsBrowseProtocol.EntryHasPath) != 0) est += 2 + System.Text.Encoding.UTF8.GetByteCount(e.FullPath ?? "");
 
                 if (batch.Count > 0 && batchBytes + est > MaxChunkBytes)
                     Flush();
@@ -299,17 +299,17 @@ internal sealed class FsBrowseServer {
             long mtime = 0;
             try {
                 var attrs = fsi.Attributes;
-                if ((attrs & FileAttributes.Directory)      != 0) flags |= 1;
-                if ((attrs & FileAttributes.Hidden)         != 0) flags |= 2;
-                if ((attrs & FileAttributes.System)         != 0) flags |= 4;
-                if ((attrs & FileAttributes.ReparsePoint)   != 0) flags |= 8;
-                if ((attrs & FileAttributes.ReadOnly)       != 0) flags |= 64;
+                if ((attrs & FileAttributes.Directory)      != 0) flags |= FsBrowseProtocol.EntryDirectory;
+                if ((attrs & FileAttributes.Hidden)         != 0) flags |= FsBrowseProtocol.EntryHidden;
+                if ((attrs & FileAttributes.System)         != 0) flags |= FsBrowseProtocol.EntrySystem;
+                if ((attrs & FileAttributes.ReparsePoint)   != 0) flags |= FsBrowseProtocol.EntryReparse;
+                if ((attrs & FileAttributes.ReadOnly)       != 0) flags |= FsBrowseProtocol.EntryReadOnly;
 
                 mtime = new DateTimeOffset(fsi.LastWriteTimeUtc, TimeSpan.Zero).ToUnixTimeMilliseconds();
                 if (fsi is FileInfo fi) size = fi.Length;
             } catch {
                 // Deleted/encrypted between enumeration and stat — still worth listing by name.
-                flags |= 16;
+                flags |= FsBrowseProtocol.EntryStatDenied;
             }
 
             yield return new FsEntry { Name = fsi.Name, Size = size, ModifiedUnixMs = mtime, Flags = flags };
@@ -355,7 +355,7 @@ internal sealed class FsBrowseServer {
 
             yield return new FsEntry {
                 Name = label, Size = 0, ModifiedUnixMs = 0,
-                Flags = 33,
+                Flags = FsBrowseProtocol.EntryDirectory | FsBrowseProtocol.EntryHasPath,
                 FullPath = path,
             };
         }
@@ -383,7 +383,7 @@ internal sealed class FsBrowseServer {
                     Name           = name,
                     Size           = free,
                     ModifiedUnixMs = 0,
-                    Flags          = 33,
+                    Flags          = FsBrowseProtocol.EntryDirectory | FsBrowseProtocol.EntryHasPath,
                     // The drive's real root.
                     FullPath       = d.RootDirectory.FullName,
                 };

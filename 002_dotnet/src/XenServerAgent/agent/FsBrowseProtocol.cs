@@ -100,7 +100,7 @@ namespace PriviRen.RC.Fs
 
                 byte flags = e.Flags;
                 byte[] pathBytes = Array.Empty<byte>();
-                if (((int)flags & EntryHasPath) != 0)
+                if ((flags & EntryHasPath) != 0)
                 {
                     pathBytes = Encoding.UTF8.GetBytes(e.FullPath ?? "");
                     if (pathBytes.Length > 65535) pathBytes = pathBytes[..65535];
@@ -108,7 +108,7 @@ namespace PriviRen.RC.Fs
                         flags &= unchecked((byte)~EntryHasPath);
                 }
                 int entrySize = 1 + 8 + 8 + 2 + nameBytes.Length +
-                                (((int)flags & EntryHasPath) != 0 ? 2 + pathBytes.Length : 0);
+                                ((flags & EntryHasPath) != 0 ? 2 + pathBytes.Length : 0);
 
                 // Always emit at least one entry (guards against a single
                 // near-limit name overflowing the budget forever).
@@ -120,7 +120,7 @@ namespace PriviRen.RC.Fs
                 WriteInt64(body, e.ModifiedUnixMs);
                 WriteUInt16(body, (ushort)nameBytes.Length);
                 body.Write(nameBytes, 0, nameBytes.Length);
-                if (((int)flags & EntryHasPath) != 0)
+                if ((flags & EntryHasPath) != 0)
                 {
                     WriteUInt16(body, (ushort)pathBytes.Length);
                     body.Write(pathBytes, 0, pathBytes.Length);
@@ -153,7 +153,7 @@ namespace PriviRen.RC.Fs
                 if (p + nameLen > payload.Length) return null;
                 string name = Encoding.UTF8.GetString(payload, p, nameLen); p += nameLen;
                 string? path = null;
-                if (((int)flags & EntryHasPath) != 0)
+                if ((flags & EntryHasPath) != 0)
                 {
                     if (p + 2 > payload.Length) return null;
                     int pathLen = BitConverter.ToUInt16(payload, p); p += 2;
