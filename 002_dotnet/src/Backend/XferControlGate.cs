@@ -72,7 +72,7 @@ internal sealed class XferControlGate
     }
 
     /// <summary>
-    /// Decides how a command from <see cref="XferCommand.TryParse"/> is to be handled.
+    /// Decides how a command from <see cref="XferControl.TryParse"/> is to be handled.
     /// </summary>
     public XferControlAction Decide(in XferCommand cmd)
     {

@@ -17,7 +17,8 @@ internal sealed class TransferSpool : IDisposable, IList<FileEntry>
     /// Guards <c>_items</c>, the cursor and the counters. Never held across a file operation: the walk adds
     /// entries one at a time, and a reader copies a slice and releases before it opens anything.
     /// </summary>
-    private readonly object _lock = new(); private readonly List<FileEntry> _items = new();
+    private readonly object _lock = new();
+    private readonly List<FileEntry> _items = new();
     /// <summary>Wakes readers waiting for the walk; keeps at most one pending wake-up.</summary>
     private readonly SemaphoreSlim _signal = new(0, 1);
     // The cursor and the accounting of what has *happened* to the slots already taken, end to end.

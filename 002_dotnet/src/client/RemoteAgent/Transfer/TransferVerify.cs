@@ -20,9 +20,7 @@ internal static class TransferVerify
     {
         long totalToRead = 0;
         int countToRead = 0;
-        for (
-            int i = 0;
-            i < writtenByIdx.Length && i < expected.Length; i++)
+        for (int i = 0; i < writtenByIdx.Length && i < expected.Length; i++)
         {
             if (expected[i] != null && writtenByIdx[i] != null)
             {
