@@ -84,13 +84,13 @@ internal sealed class InstallState
 		// Keyed by gen so a generation that was written twice (a crash between two
 		// appends) is one line in the table, not two. The later write wins on outcome.
 		Dictionary<int, Generation> byGen = new Dictionary<int, Generation>();
-		string reachedHealthy = ""; // the last commit known to be running here
+		string runningCommit = ""; // the last commit known to be running here
 		foreach(HistoryEntry e in entries)
 		{
 			if(e == null || string.IsNullOrWhiteSpace(e.Ev))
 				continue;
 
-			if(e.Ev == "pruned")
+			if(e.Ev == HistoryEv.Pruned)
 			{
 				// A prune is a fact recorded against every row of that commit seen so
 				// far, not a generation event of its own.
@@ -100,7 +100,7 @@ internal sealed class InstallState
 				continue;
 			}
 
-			if(e.Ev == "refused")
+			if(e.Ev == HistoryEv.Refused)
 				continue; // never touched the install
 			if(e.Gen <= 0)
 				continue;
@@ -119,30 +119,30 @@ internal sealed class InstallState
 
 			switch(e.Ev)
 			{
-				case "healthy":
+				case HistoryEv.Healthy:
 					// Fact, not state — rollback correctness depends on this staying set.
 					g.ReachedHealthy = true;
 					// A later success settles an earlier failure of the same generation.
 					g.HasFailed = false; g.FailPhase = ""; g.FailWhy = "";
-					reachedHealthy = g.Commit;
+					runningCommit = g.Commit;
 					break;
 
-				case "applied":
+				case HistoryEv.Applied:
 					// The running build, but not yet proven.
-					reachedHealthy = g.Commit;
+					runningCommit = g.Commit;
 					break;
 
-				case "failed":
+				case HistoryEv.Failed:
 					g.HasFailed = true;
 					g.FailPhase = e.Phase ?? "";
 					g.FailWhy = e.Why ?? "";
 					break;
 
-				case "rolled_back":
+				case HistoryEv.RolledBack:
 					// `to` is the commit the rollback restored; that is the build
 					// now running.
 					if(!string.IsNullOrEmpty(e.To))
-						reachedHealthy = e.To;
+						runningCommit = e.To;
 					break;
 			}
 		}
@@ -170,10 +170,10 @@ internal sealed class InstallState
 				}
 		}
 
-		state.RunningCommit = reachedHealthy;
-		if(reachedHealthy.Length > 0)
+		state.RunningCommit = runningCommit;
+		if(runningCommit.Length > 0)
 			for(int i = state._gens.Count - 1; i >= 0; i--)
-				if(SameCommit(state._gens[i].Commit, reachedHealthy))
+				if(SameCommit(state._gens[i].Commit, runningCommit))
 				{
 					state._gens[i].IsRunning = true; // newest recorded copy of it
 					state.Running = state._gens[i];
@@ -198,8 +198,8 @@ internal sealed class InstallState
 	{
 		try
 		{
-			String p = System.IO.Path.Combine(root, commit);
-			if(!System.IO.Directory.Exists(p))
+			string p = Path.Combine(root, commit);
+			if(!Directory.Exists(p))
 				return (false, false);
 			return (true, VersionStore.IsSealed(p));
 		}
@@ -365,7 +365,7 @@ internal sealed class InstallState
 	// may simply need another attempt. Every other phase (download and the checks before
 	// it, among others) is never a reason to refuse.
 	static bool IsQuarantining(string phase)
-		=> phase == "apply" || phase == "watch" || phase == "verify";
+		=> phase == HistoryPhase.Apply || phase == HistoryPhase.Watch || phase == HistoryPhase.Verify;
 
 	/// <summary>
 	/// The failed generation of <paramref name="commit"/> whose failure quarantines it — its
@@ -438,7 +438,7 @@ internal sealed class InstallState
 			Generation g = _gens[i];
 			if(!SameCommit(g.Commit, commit))
 				continue;
-			if(!g.Failed || g.FailPhase != "download")
+			if(!g.Failed || g.FailPhase != HistoryPhase.Download)
 				break;
 			last = g.LastUtc;
 			break;
@@ -470,7 +470,7 @@ internal sealed class InstallState
 			Generation g = _gens[i];
 			if(!SameCommit(g.Commit, commit))
 				continue;
-			if(!g.Failed || g.FailPhase != "download")
+			if(!g.Failed || g.FailPhase != HistoryPhase.Download)
 				break;
 			count++;
 		}
@@ -636,8 +636,8 @@ internal sealed class Generation
 {
 	// Filled in by InstallState.Build from every history line of this generation.
 	public int Gen;
-	public String Commit = "";
-	public String Ver = "";
+	public string Commit = "";
+	public string Ver = "";
 	public DateTime FirstUtc;
 	public DateTime LastUtc;
 
@@ -680,20 +680,20 @@ internal sealed class Generation
 	/// The outcome as it stands now, folding failure back in — a generation that is named
 	/// "applied" but has a failure recorded against it did not simply apply.
 	/// </summary>
-	public String EffectiveOutcome
+	public string EffectiveOutcome
 		=> Failed ? "failed" + (FailPhase.Length > 0 ? ":" + FailPhase : "")
 		   : ReachedHealthy ? "healthy" : Outcome;
 
 	/// <summary>The retention class of this copy, named the way the log reports it — the same words
 	/// the prune log uses, so a person cross-reading the history and the log is not translating.</summary>
-	public String Budget
+	public string Budget
 	{
 		get
 		{
-			if(!OnDisk) return "gone";
-			if(Failed)  return "bad";
-			if(ReachedHealthy && Sealed) return "working";
-			return "partial";
+			if(!OnDisk) return HistoryBudget.Gone;
+			if(Failed)  return HistoryBudget.Bad;
+			if(ReachedHealthy && Sealed) return HistoryBudget.Working;
+			return HistoryBudget.Partial;
 		}
 	}
 
