@@ -19,7 +19,7 @@ internal sealed class StatsWindow : Form
     private readonly Label _lblDdrId;       // "Your ID: 1234 5678 9012"
     // Status block
     private readonly Label _lblState;       // "● Remote session active"
-    private readonly Label _lblDdc;          // "Remote Control: <version>"
+    private readonly Label _lblDdc;          // "Remote Control: <status>"
     // Activity block
     private readonly Label _lblXfer;        // multi-line: direction, file count, bytes, elapsed
     private readonly ProgressBar _progress;
@@ -40,8 +40,8 @@ internal sealed class StatsWindow : Form
         AutoScaleMode = AutoScaleMode.Dpi;
 
         // Dark scrollbars and disabled text to match the dark theme.
-        PriviRen.RC.Ui.DarkScrollbars.ApplyAll(this);
-        PriviRen.RC.Ui.DarkDisabledText.ApplyAll(this);
+        DarkScrollbars.ApplyAll(this);
+        DarkDisabledText.ApplyAll(this);
 
         Text = "PriviRen RC — " + Environment.MachineName;
         StartPosition = FormStartPosition.Manual; // positioned above the tray in OnLoad
@@ -117,7 +117,7 @@ internal sealed class StatsWindow : Form
         // session controls below, so a running verify never overlaps either.
         _verifyDivider = new Panel
         {
-            BackColor = Color.FromArgb(60, 64, 74),
+            BackColor = UiPalette.Border,
             Location = new Point(12, 222), Size = new Size(416, 1),
             Visible = false,
         };
@@ -132,14 +132,14 @@ internal sealed class StatsWindow : Form
 
         var btnPassword = MakeActionButton(
             text: "Show my temp password",
-            bg: Color.FromArgb(55, 110, 150),
+            bg: UiPalette.Accent,
             x: 12, y: 260, w: 250, h: 30);
         btnPassword.Click += (_, _) => ShowTempPassword();
         Controls.Add(btnPassword);
 
         var btnSettings = MakeActionButton(
             text: "Settings",
-            bg: PriviRen.RC.Ui.UiPalette.BtnBg,
+            bg: UiPalette.BtnBg,
             x: 272, y: 260, w: 156, h: 30);
         btnSettings.Click += (_, _) => _tray.ShowSettingsWindow();
         Controls.Add(btnSettings);
@@ -169,7 +169,7 @@ internal sealed class StatsWindow : Form
         // line above it rather than sitting tight against the two End-session controls.
         Controls.Add(new Panel
         {
-            BackColor = Color.FromArgb(60, 64, 74),
+            BackColor = UiPalette.Border,
             Location = new Point(12, 360), Size = new Size(416, 1),
         });
         Controls.Add(new Label
@@ -258,7 +258,7 @@ internal sealed class StatsWindow : Form
 
         // ── Connection footer ──
         // The banner follows the tray's own broker classification.
-        _lblDdc.Text = "Remote Control: " + s.ddcVersion;
+        _lblDdc.Text = "Remote Control: " + s.ddcStatus;
         if (s.state == TrayState.Disabled)
         {
             _lblBroker.BackColor = Color.FromArgb(70, 70, 74);
@@ -310,7 +310,7 @@ internal sealed class StatsWindow : Form
                 _progress.Visible = true;
                 // Determinate bar: fraction of the byte counter, clamped to [0, 1], so it
                 // agrees with the "bytes: X / Y" line above.
-                int pct = (int)(1000.0 * Math.Clamp((double)s.xferBytesDone / (double)s.xferTotalBytes, 0.0, 1.0));
+                int pct = (int)(1000.0 * Math.Clamp((double)s.xferBytesDone / s.xferTotalBytes, 0.0, 1.0));
                 _progress.Value = pct;
             }
             else

@@ -43,7 +43,7 @@ internal sealed class TrayUi : ApplicationContext
         public DateTime brokerLastLiveAt;
         public bool brokerLinked;
         public string ddrId;
-        public string ddcVersion;
+        public string ddcStatus;
         public DateTime xferStartedAt;
         public long xferTotalFiles, xferFilesDone, xferTotalBytes, xferBytesDone, xferBytesPerSec;
         public string xferCurrentPath;
@@ -154,7 +154,7 @@ internal sealed class TrayUi : ApplicationContext
                 brokerLastLiveAt = _brokerLastLive,
                 brokerLinked = _ddcLinked && _brokerUp,
                 ddrId = _ddrId,
-                ddcVersion = _ddcStatus,
+                ddcStatus = _ddcStatus,
                 xferStartedAt = _xferActive ? _xferStarted : default,
                 xferTotalFiles = _filesTotal, xferFilesDone = _filesDone,
                 xferTotalBytes = _bytesTotal, xferBytesDone = _bytesDone, xferBytesPerSec = _bytesPerSec,
