@@ -172,7 +172,7 @@ namespace CybeRix
                 ForeColor = FgText,
                 Font = new Font("Segoe UI", 9F)
             });
-            Button about = MakeButton("About IXRORIO Remote", Color.FromArgb(55, 110, 150));
+            Button about = MakeButton("About IXRORIO Remote", PriviRen.RC.Ui.UiPalette.Accent);
             about.Width = 170;
             about.Click += (s, e) => TrayUi.ShowAbout(this);
             root.Controls.Add(about);
@@ -198,7 +198,7 @@ namespace CybeRix
 
         private static Button MakeButton(string text, Color bg)
         {
-            var b = new Button
+            return new Button
             {
                 Text = text,
                 AutoSize = false,
@@ -210,7 +210,6 @@ namespace CybeRix
                 Font = ButtonFont,
                 Cursor = Cursors.Hand
             };
-            return b;
         }
 
         // -------- Tab pages --------
@@ -504,7 +503,7 @@ namespace CybeRix
             row.Controls.Add(lbl, 0, 0);
 
             Button btnRevoke = MakeButton(isBlocked ? "Unblock" : "Revoke",
-                isBlocked ? Color.FromArgb(55, 110, 150) : Color.FromArgb(150, 70, 70));
+                isBlocked ? PriviRen.RC.Ui.UiPalette.Accent : Color.FromArgb(150, 70, 70));
             btnRevoke.AutoSize = true;                 // grow to fit the text, never clip it
             btnRevoke.AutoSizeMode = AutoSizeMode.GrowAndShrink;
             btnRevoke.Padding = DevicePadding(12, 3, 12, 3);
@@ -854,7 +853,7 @@ namespace CybeRix
                 Padding = new Padding(0),
                 BackColor = Color.Transparent
             };
-            _btnApplyTemp = MakeButton("Apply", Color.FromArgb(55, 110, 150));
+            _btnApplyTemp = MakeButton("Apply", PriviRen.RC.Ui.UiPalette.Accent);
             _btnApplyTemp.Margin = new Padding(0, 0, 8, 0);
             _btnApplyTemp.Click += (s, e) => OnApplyTemp();
             _btnRegenTemp = MakeButton("New code", Color.FromArgb(80, 80, 110));
@@ -924,7 +923,7 @@ namespace CybeRix
             if (!_numXferMinFree.Focused)
             {
                 _suppressXferEvent = true;
-                _numXferMinFree.Value = Math.Min(_numXferMinFree.Maximum, Math.Max(_numXferMinFree.Minimum, (decimal)_tray.XferMinFreeGb));
+                _numXferMinFree.Value = Math.Min(_numXferMinFree.Maximum, Math.Max(_numXferMinFree.Minimum, _tray.XferMinFreeGb));
                 _suppressXferEvent = false;
             }
 
@@ -1083,10 +1082,10 @@ namespace CybeRix
 
         // -------- State --------
 
-        private static readonly Color BgForm = Color.FromArgb(28, 28, 32);
-        private static readonly Color BgGroup = Color.FromArgb(36, 36, 42);
-        private static readonly Color FgText = Color.FromArgb(228, 228, 233);
-        private static readonly Color FgDim = Color.FromArgb(150, 150, 160);
+        private static readonly Color BgForm = PriviRen.RC.Ui.UiPalette.FormBg;
+        private static readonly Color BgGroup = PriviRen.RC.Ui.UiPalette.PanelBg;
+        private static readonly Color FgText = PriviRen.RC.Ui.UiPalette.Text;
+        private static readonly Color FgDim = PriviRen.RC.Ui.UiPalette.DimText;
         private static readonly Color Warn = Color.FromArgb(235, 120, 120);
         private static readonly Color LockAmber = Color.FromArgb(255, 196, 60);
         private static readonly Font LockFont = new Font("Segoe UI", 9.5F, FontStyle.Bold);
