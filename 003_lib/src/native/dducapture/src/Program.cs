@@ -111,7 +111,7 @@ static class Program
     static void Main(string[] args)
     {
         InitLog();
-        if (args.Length == 1 && string.Equals(args[0], "--start-service", StringComparison.Ordinal))
+        if (args.Length == 1 && string.Equals(args[0], RcServiceStart.ElevatedSwitch, StringComparison.Ordinal))
         {
             Log("IXRORIO Remote - elevated start helper (--start-service)");
             int rc = RcServiceStart.RunElevated(Log);
@@ -201,7 +201,7 @@ static class Program
 
         ThreadPoolCanary.Start(Log);
 
-        s_exitListener = new DducExitListener("Global\\PriviRen_RC_Shutdown_288a022a-cace-4ac7-88eb-c91755b786e9");
+        s_exitListener = new DducExitListener(ExitSignal.ShutdownEvent);
         s_recycleListener = new DducExitListener("Global\\PriviRen_RC_Recycle_9f3c71d4-2b8e-4a16-9d55-c0ab7e41f2aa");
 
         // The four pipe servers are lifetime listeners.
@@ -779,7 +779,7 @@ static class Program
                 // what to do with it.
                 var state = headers.GetValueOrDefault("STATE", "").Trim().ToLowerInvariant();
                 var reason = headers.GetValueOrDefault("REASON", "");
-                Log($"[INFO-PIPE] {"DDC-EXIT/1"} {state}{(reason.Length > 0 ? ": " + reason : "")}");
+                Log($"[INFO-PIPE] DDC-EXIT/1 {state}{(reason.Length > 0 ? ": " + reason : "")}");
                 TrayUi.Instance?.SetExitReply(state, reason);
                 break;
             }
