@@ -497,7 +497,7 @@ internal static class TransferSend {
                     if (peerWantsIoStat || opt.IoStatReport != null) {
                         // A stall wins over the idle beat: a lopsided transfer needs to say
                         // WHICH disk is holding it up. The basis test lives on IoStallWatch
-                        // (TransferStall.cs).
+                        // (TransferProtocol.IoStallWatch.cs).
                         long now = Environment.TickCount64;
                         long doneNow = Volatile.Read(ref bytesDone);
                         int? stuck = stallWatch.DueReport(now, doneNow);
