@@ -564,7 +564,7 @@ internal sealed class TrayUi : ApplicationContext
         if (!_ui.InvokeRequired) TearDown();
         else
         {
-            try { _ui.BeginInvoke((Action)TearDown); }
+            try { _ui.BeginInvoke(TearDown); }
             catch (Exception) { return false; }
         }
         return done.Wait(timeoutMs);

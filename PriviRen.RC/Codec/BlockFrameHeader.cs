@@ -29,7 +29,7 @@ internal struct BlockFrameHeader
 
         if (hdr.Version != BlockCodec.Version) return false;
         const byte unknown = 0xF0;
-        if ((byte)(hdr.Flags & (BlockFrameFlags)unknown) != 0) return false;
+        if ((hdr.Flags & (BlockFrameFlags)unknown) != 0) return false;
         if (hdr.FrameW == 0 || hdr.FrameH == 0 || hdr.BlockCount == 0 || hdr.RawLen < 0) return false;
         return true;
     }

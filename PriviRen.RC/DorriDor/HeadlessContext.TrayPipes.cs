@@ -55,7 +55,7 @@ namespace DorriDor
                 s.DDMMSHost, s.DDMMSPort, s.Serial,
                 note,
                 Log,
-                reportToTray ? (Action<LogUploadProgress>)PushLogUploadProgress : null,
+                reportToTray ? PushLogUploadProgress : null,
                 answersRequest: answersRequest);
         }
 
