@@ -32,8 +32,8 @@ internal sealed class TransferChannel : IDisposable {
     readonly Action<string> _log;
     volatile bool _disposed;
 
-    // Set when an abandoned transfer left this channel parked while frames are still
-    // arriving. The dispatcher reads it to drop — not execute — such frames.
+    // Set when a transfer ends, so that frames still arriving for it are not left for the
+    // next one. The dispatcher reads it to drop — not execute — such frames.
     volatile bool _quarantined;
     public bool Quarantined => _quarantined;
 
@@ -78,7 +78,7 @@ internal sealed class TransferChannel : IDisposable {
                 Interlocked.Increment(ref _droppedWhileQuarantined);
                 if (!_quarantineSaidSo) {
                     _quarantineSaidSo = true;
-                    _log("[XFER] ⚠ the channel is parked after an abandoned transfer and a "
+                    _log("[XFER] ⚠ the channel is parked after a transfer ended and a "
                        + "frame that is not an OFFER arrived — dropped. If a transfer hangs "
                        + "from here, this is why: the far end is waiting for an answer this "
                        + "side threw away.");
@@ -93,7 +93,7 @@ internal sealed class TransferChannel : IDisposable {
         } catch (InvalidOperationException) { /* CompleteAdding after teardown */ }
     }
 
-    // Park the channel and drain whatever a stalled transfer left behind: frames before
+    // Park the channel and drain whatever an ended transfer left behind: frames before
     // the first offer are dropped, the offer and everything after it are kept in order.
     public void Quarantine() {
         _quarantined = true;

@@ -318,7 +318,7 @@ internal sealed class TransferSession : IDisposable
         }
 
         if (ch.EndQuarantine())
-            _log("[XFER] the channel was parked after an abandoned transfer — un-parking it, because this side is starting a new one and the far end's answer arrives here.");
+            _log("[XFER] the channel was parked when the last transfer ended — un-parking it, because this side is starting a new one and the far end's answer arrives here.");
 
         Task run = RunSendAsync();
         lock (_lock) if (_activeCts == cts) _active = run;
@@ -386,8 +386,9 @@ internal sealed class TransferSession : IDisposable
 
     /// <summary>
     /// The terminal edge of every send and receive. Only while the active state still belongs
-    /// to <paramref name="cts"/> does it clear it, remember the finished id, release the pipe
-    /// and start the next held offer; after a reset the pipe may already be the next transfer's.
+    /// to <paramref name="cts"/> does it clear it, remember the finished id, park the channel
+    /// (dropping what the transfer left in it), release the pipe and start the next held
+    /// offer; after a reset the pipe may already be the next transfer's.
     /// </summary>
     private void FinishAndDrain(CancellationTokenSource cts)
     {
@@ -402,6 +403,7 @@ internal sealed class TransferSession : IDisposable
                 _inFlightOffer = null;
                 RememberFinished(_currentXferId);
                 _currentXferId = 0;
+                _channel?.Quarantine();
             }
         }
         try { cts.Dispose(); } catch { }

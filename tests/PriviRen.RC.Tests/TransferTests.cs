@@ -243,6 +243,43 @@ public sealed class TransferTests : IDisposable
     }
 
     [Fact]
+    public async Task ATransferCancelledMidFrameLeavesNothingInThePipeForTheNext()
+    {
+        using var s = new TransferSession(_ => { }, null);
+        static byte[] Frame(byte type, int id, byte[] payload)
+        {
+            var ms = new MemoryStream();
+            TransferProtocol.WriteFrameAsync(ms, type, payload, id, default).Wait();
+            return ms.ToArray();
+        }
+        var headerRead = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        s.ReceiveHandler = async (ch, ct) =>
+        {
+            await TransferProtocol.ReadFrameAsync(ch.Rx, ct);   // the offer
+            await ch.Rx.ReadAsync(new byte[9], 0, 9, ct);       // the data frame's header, not its payload
+            headerRead.SetResult(true);
+            await Task.Delay(Timeout.Infinite, ct);
+        };
+        byte[] data = new byte[4 + 100];   // file index 0, then the file's bytes
+        data.AsSpan(4).Fill(0x55);
+        s.PushInbound(Frame(TransferProtocol.FrameOffer, 77, new byte[8]));
+        s.PushInbound(Frame(TransferProtocol.FrameData, 77, data));
+        s.PushInbound(Frame(TransferProtocol.FrameData, 77, data));   // queued behind it
+        await Within(headerRead.Task, 5);
+        s.BeginCancel();
+        Assert.True(await s.WaitForIdleAsync(5000));
+
+        byte? answer = null;
+        Assert.True(await s.TryRunSendAsync(async (ch, id, ct) =>
+        {
+            await TransferProtocol.WriteFrameAsync(ch.Tx, TransferProtocol.FrameOffer, new byte[8], id, ct);
+            s.PushInbound(Frame(TransferProtocol.FrameAccept, id, new byte[4]));   // the far end's answer
+            answer = (await TransferProtocol.ReadFrameAsync(ch.Rx, ct))?.type;
+        }));
+        Assert.Equal(TransferProtocol.FrameAccept, answer);
+    }
+
+    [Fact]
     public async Task VerifyAfterCatchesAFileChangedOnDisk()
     {
         Put("V/keep.txt", 5000);
